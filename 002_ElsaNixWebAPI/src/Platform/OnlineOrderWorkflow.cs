@@ -1,0 +1,261 @@
+using ElsaNix.Web.Domain.Entities.Sales;
+using ElsaNix.Web.Domain.Models.Common;
+using ElsaNix.Web.Domain.Models.Sales;
+using ElsaNix.Web.Domain.Payments;
+using ElsaNix.Web.Domain.Services.Interfaces;
+using ElsaNix.Web.Infrastructure.DbContexts;
+using Microsoft.EntityFrameworkCore;
+
+namespace ElsaNix.Web.API.Platform;
+
+public sealed class OnlineOrderWorkflow
+{
+    private readonly ApplicationDbContext _db;
+    private readonly IInvoiceService _invoices;
+    private readonly ISaleReturnService _returns;
+
+    public OnlineOrderWorkflow(ApplicationDbContext db, IInvoiceService invoices, ISaleReturnService returns)
+    {
+        _db = db;
+        _invoices = invoices;
+        _returns = returns;
+    }
+
+    private DbSet<OnlineOrderRequest> Orders => _db.Set<OnlineOrderRequest>();
+
+    public Task<bool> ManagesInvoice(int invoiceId, RequestScopeModel scope, CancellationToken ct)
+        => Orders.AnyAsync(x => x.InvoiceId == invoiceId && (scope.BranchId == 0 || x.BranchId == scope.BranchId), ct);
+
+    public async Task<bool> Transition(
+        Guid id, string caseId, RequestScopeModel scope, OnlineOrderStatus target,
+        string actor, string? reference, decimal? amount, CancellationToken ct,
+        string? authority = null, IPaymentGateway? gateway = null)
+    {
+        // The transaction with the UPDLOCK read in GetLocked makes concurrent transitions on the
+        // same order wait for each other until commit or rollback.
+        await using var tx = await _db.Database.BeginTransactionAsync(ct);
+        var order = await GetLocked(id, ct);
+        if (order is null || order.CaseId != caseId)
+            return false;
+        // A refund request must pass an amount of exactly 0. A null amount also compares unequal
+        // to 0 and is rejected.
+        if (target == OnlineOrderStatus.RefundPending)
+        {
+            if (amount != 0)
+                return false;
+            // Repeating the call while your own lease is still live returns true and changes
+            // nothing.
+            if (order.Status == OnlineOrderStatus.RefundPending && order.RefundAttemptBy == actor
+                && order.RefundLeaseUntil > DateTimeOffset.UtcNow)
+                return true;
+            // A live lease held by another actor blocks the request.
+            if (order.RefundLeaseUntil > DateTimeOffset.UtcNow)
+                return false;
+            // Reserved stock is released only if the refund is not already complete and the order
+            // does not already hold a refund lease.
+            var completedRefund = await _returns.RefundCompletedAsync(order.LinkedReturnId, ct);
+            if (!completedRefund
+                && (order.Status != OnlineOrderStatus.RefundPending || order.RefundLeaseUntil is null))
+            {
+                // A payment mismatch that is already linked to a return and was resolved by this
+                // same actor has released its stock already.
+                if (order.Status != OnlineOrderStatus.PaymentMismatch || !order.LinkedReturnId.HasValue
+                    || order.ResolvedBy != actor)
+                    await Release(order.BranchId, order.Lines.ToArray(), ct);
+            }
+
+            order.Status = OnlineOrderStatus.RefundPending;
+            order.RefundAttemptBy = actor;
+            order.RefundLeaseUntil = DateTimeOffset.UtcNow.AddMinutes(10);
+            order.RefundCompletedUtc = null;
+            order.AuditCode = null;
+            order.Version++;
+            await _db.SaveChangesAsync(ct);
+            await tx.CommitAsync(ct);
+            return true;
+        }
+        if (target is OnlineOrderStatus.Paid or OnlineOrderStatus.PaidUnverified)
+        {
+            // The refunded path requires a completed refund, an amount, and completion within the
+            // last 10 minutes.
+            var refunding = order.Status == OnlineOrderStatus.RefundPending
+                || (order.Status == OnlineOrderStatus.PaymentMismatch && order.LinkedReturnId.HasValue);
+            var refunded = refunding && order.RefundCompletedUtc.HasValue;
+            if ((order.Status != OnlineOrderStatus.Open && order.Status != OnlineOrderStatus.PaidUnverified && !refunded)
+                || refunded && (!amount.HasValue || order.RefundCompletedUtc!.Value < DateTimeOffset.UtcNow.AddMinutes(-10)))
+                return false;
+            if (order.Status == OnlineOrderStatus.Open)
+            {
+                // The authority must match the stored one ordinally, so a callback for a different
+                // checkout fails.
+                if (authority is null || order.GatewayAuthority is null
+                    || !authority.Equals(order.GatewayAuthority, StringComparison.Ordinal) || gateway is null)
+                    return false;
+                // Branch scope checked before a provider round-trip
+                if (scope.BranchId != 0 && order.BranchId != scope.BranchId)
+                    return false;
+                // The provider reference replaces the caller's reference. It must be 4 to 40 ASCII
+                // digits.
+                var result = await gateway.VerifyAsync((long)order.Total, authority, ct);
+                if (!result.Ok || result.Authority != authority || !result.ReferenceId!.All(char.IsAsciiDigit)
+                    || result.ReferenceId!.Length is < 4 or > 40
+                    || result.Amount != (long)order.Total
+                    || result.Amount != ((gateway is PilotPaymentGateway) ? result.Amount : (long)(order.Total / 10)))
+                    return false;
+                reference = result.ReferenceId;
+            }
+            // A repeated call on an unverified payment must carry the same reference it was first
+            // recorded with.
+            if (order.Status == OnlineOrderStatus.PaidUnverified
+                && order.GatewayReference != null
+                && !order.GatewayReference.Equals(reference, StringComparison.Ordinal))
+                return false;
+            if (order.Status == OnlineOrderStatus.RefundPending && string.IsNullOrWhiteSpace(reference))
+                return false;
+            // A refunded order creates no new invoice. Its original invoice, keyed
+            // "online-order:{id}", must already be finalized.
+            var orderReference = refunded ? "online-order:" + id : null;
+            if (orderReference != null && !await _invoices.FinalizedByReferenceAsync(scope, orderReference, ct))
+                return false;
+            // An invoice is created only when coming from Open. For example, Total 90000 with
+            // Discount 10000 gives SubTotal 100000.
+            if (!refunded && order.Status != OnlineOrderStatus.PaidUnverified)
+            {
+                var payment = new InvoicePayment { PaymentTypeId = order.PaymentTypeId, Amount = order.Total };
+                var result = await _invoices.CreateAsync(scope, new InvoiceCreateModel
+                {
+                    InvoiceType = 5,
+                    Date = DateTimeOffset.UtcNow.ToString("O"),
+                    Discount = order.Discount,
+                    SubTotal = order.Total + order.Discount,
+                    Total = order.Total,
+                    Description = "خرید از فروشگاه",
+                    InvoiceItems = order.Lines.Select(x => new InvoiceItemCreateModel
+                        { ProductId = x.ProductId, Qty = x.Quantity }).ToList(),
+                    invoicePayments = [payment],
+                    Payments = [payment],
+                    Tax = new TaxModel { Mode = TaxMode.None, Percent = 0, Amount = 0 },
+                    ConcurrencySalt = reference,
+                    ExternalReference = "online-order:" + id, Actor = actor
+                });
+                // On failure the method returns before commit, so disposing the transaction rolls
+                // it back.
+                if (result.Status != StatusCodes.Status201Created || result.Data == null || result.Data.Id <= 0)
+                {
+                    order.AuditCode = "INVOICE_CREATE_FAILED";
+                    await _db.SaveChangesAsync(ct);
+                    return false;
+                }
+                order.InvoiceId = result.Data.Id;
+            }
+            order.Status = target;
+            order.GatewayReference = reference;
+            order.PaidUtc = DateTimeOffset.UtcNow;
+            order.AuditCode = null;
+            order.Version++;
+            var recorded = await _db.SaveChangesAsync(ct);
+            await tx.CommitAsync(ct);
+            // The refunded path counts as success even when nothing was saved.
+            return recorded > 0 || refunded;
+        }
+        if (target == OnlineOrderStatus.Cancelled)
+        {
+            // Only an open order can be cancelled, and its reservations are released.
+            if (order.Status != OnlineOrderStatus.Open)
+                return false;
+            await Release(order.BranchId, order.Lines.ToArray(), ct);
+        }
+        else if (target == OnlineOrderStatus.Resolved && actor == "admin"
+            && order.Status == OnlineOrderStatus.PaymentMismatch)
+        {
+            if (string.IsNullOrWhiteSpace(reference))
+                return false;
+            // Only the literal actor "admin" can resolve a mismatch, and only with a non-blank
+            // reference.
+            order.ResolvedBy = actor;
+        }
+        else
+            return false;
+        // Both branches clear the refund link and lease, so a later refund starts fresh.
+        order.Status = target;
+        order.GatewayReference = reference;
+        order.PaidUtc = DateTimeOffset.UtcNow;
+        order.AuditCode = null;
+        order.LinkedReturnId = null;
+        order.RefundAttemptBy = null;
+        order.RefundLeaseUntil = null;
+        order.RefundCompletedUtc = null;
+        order.Version++;
+        await _db.SaveChangesAsync(ct);
+        await tx.CommitAsync(ct);
+        return true;
+    }
+
+    public async Task<string?> StartGateway(
+        Guid id, string caseId, IPaymentGateway gateway, string callback, CancellationToken ct)
+    {
+        await using var tx = await _db.Database.BeginTransactionAsync(ct);
+        var order = await GetLocked(id, ct);
+        string? redirect = null;
+        if (order != null && order.CaseId == caseId && order.Status == OnlineOrderStatus.Open
+            && !(order.ExpiresUtc <= DateTimeOffset.UtcNow)
+            && GatewayAmount(order.Total))
+        {
+            // A stored redirect is reused only when the sandbox gateway pairs with a "TEST-"
+            // authority, or a real gateway with a non-"TEST-" one. On a mismatch the method
+            // returns null and makes no new request.
+            if (order.GatewayRedirectUrl is not null)
+                redirect = (gateway is PilotPaymentGateway) == (order.GatewayAuthority?.StartsWith("TEST-", StringComparison.Ordinal) == true)
+                    ? order.GatewayRedirectUrl : null;
+            else
+            {
+            var started = await gateway.RequestAsync((long)order.Total, callback, "خرید از فروشگاه", ct);
+            // On failure nothing is committed and the method returns null.
+            if (started.Ok && started.Authority.Length <= 100 && started.RedirectUrl.Length <= 300)
+            {
+                order.GatewayAuthority = started.Authority;
+                order.GatewayRedirectUrl = started.RedirectUrl;
+                await _db.SaveChangesAsync(ct);
+                await tx.CommitAsync(ct);
+                redirect = order.GatewayRedirectUrl;
+            }
+            }
+        }
+        return redirect;
+    }
+
+    private Task<OnlineOrderRequest?> GetLocked(Guid id, CancellationToken ct)
+        => Orders.FromSqlInterpolated($"SELECT * FROM [Sales].[OnlineOrderRequests] WITH (UPDLOCK) WHERE [Id] = {id}").SingleOrDefaultAsync(ct);
+
+    /// <summary>
+    /// The amount must be whole, at least 15000 and fit in a long. For example, 15000.5 is
+    /// rejected.
+    /// </summary>
+    private static bool GatewayAmount(decimal amount)
+        => amount >= 15000 && amount <= long.MaxValue && amount == decimal.Truncate(amount);
+
+    private async Task Release(int branchId, OnlineOrderItem[] lines, CancellationToken ct)
+    {
+        foreach (var line in lines)
+        {
+            for (var attempt = 0; attempt < 5; attempt++)
+            {
+                // When several stock rows match, the one with the highest quantity takes the
+                // release.
+                var stock = await _db.Stocks.Where(x => x.BranchId == branchId && x.ProductId == line.ProductId)
+                    .OrderByDescending(x => x.Quantity).FirstOrDefaultAsync(ct);
+                // A product with no stock row is skipped.
+                if (stock is null)
+                    break;
+                try
+                {
+                    stock.Reserved -= line.Quantity;
+                    await _db.SaveChangesAsync(ct);
+                    break;
+                }
+                catch (DbUpdateConcurrencyException) when (attempt != 4)
+                { }
+            }
+        }
+    }
+}
