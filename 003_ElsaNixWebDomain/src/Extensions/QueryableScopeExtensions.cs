@@ -1,6 +1,5 @@
 using System.Linq.Expressions;
 using ElsaNix.Web.Domain.Models.Common;
-using ElsaNix.Web.Domain.Models.Interfaces;
 
 namespace ElsaNix.Web.Domain.Extensions;
 

@@ -9,7 +9,7 @@ public static class ScopeResolveExtensions
     /// Gives the seller and branch a request acts for. A scoped user's own ids always win over the
     /// requested ones.
     /// </summary>
-    public static (int SellerId, int BranchId) RequireEffectiveIds(this RequestScopeModel scope, int? sellerId, int? branchId)
+    public static (int SellerId, int BranchId) RequireEffectiveIds(this RequestScopeModel scope, int? sellerId = null, int? branchId = null)
     {
         // If either scope id is non-zero, both are returned unchanged, even when one of them is 0.
         if (scope.SellerId != 0 || scope.BranchId != 0)

@@ -5,6 +5,6 @@ public interface IClockMirror
     /// <summary>
     /// These calls are synchronous, unlike the clock calls on ILicenseRepository.
     /// </summary>
-    ClockMark Read();
+    ClockMark? Read();
     void Write(ClockMark mark);
 }

@@ -3,18 +3,31 @@ namespace ElsaNix.Web.Domain.Licensing;
 /// <summary>Thrown when a saved record needs a capability the installation's plan does not include (licensing.md §6.2).</summary>
 public sealed class FeatureNotInPlanException : Exception
 {
+    public FeatureNotInPlanException(Feature feature)
+        : base($"«{LicensingTitles.Of(feature)}» در بسته\u200Cی اشتراک این فروشگاه نیست") => Feature = feature;
+
     public Feature Feature { get; }
 }
 
 /// <summary>Thrown for writes past the subscription's paid period (licensing.md §7).</summary>
 public sealed class SubscriptionExpiredException : Exception
 {
+    public SubscriptionExpiredException(Feature feature)
+        : base($"اشتراک تمام شده است و «{LicensingTitles.Of(feature)}» فقط قابل مشاهده است؛ برای ادامه اشتراک را تمدید کنید") => Feature = feature;
+
     public Feature Feature { get; }
 }
 
 /// <summary>Backstop for a saved record that would exceed a plan's numeric cap (licensing.md §6.2).</summary>
 public sealed class PlanLimitReachedException : Exception
 {
+    public PlanLimitReachedException(Limit limit, int max)
+        : base($"سقف «{LicensingTitles.Of(limit)}» در بسته\u200Cی اشتراک این فروشگاه {max} است")
+    {
+        Limit = limit;
+        Max = max;
+    }
+
     public Limit Limit { get; }
     public int Max { get; }
 }

@@ -1,5 +1,3 @@
-using ElsaNix.Web.Domain.Entities.Financial;
-
 namespace ElsaNix.Web.Domain.Payments;
 
 /// <summary>درگاه شروع‌شده — Authority و آدرس ورود یا خطا.</summary>

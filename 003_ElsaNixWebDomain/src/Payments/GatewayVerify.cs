@@ -160,6 +160,9 @@ public sealed class ZarinpalOptions
 
     /// <summary>Use the gateway's sandbox instead of real payments.</summary>
     public bool Sandbox { get; set; }
+
+    /// <summary>Another gateway address (e.g. a local stand-in); empty means the live or sandbox host.</summary>
+    public string? BaseUrl { get; set; }
 }
 
 /// <summary>One subscription purchase, from the moment its gateway request is

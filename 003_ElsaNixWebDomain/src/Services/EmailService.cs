@@ -7,6 +7,7 @@ using ElsaNix.Web.Domain.Models.Common;
 using ElsaNix.Web.Domain.Repositories.Org;
 using ElsaNix.Web.Domain.Repositories.Security;
 using ElsaNix.Web.Domain.Services.Interfaces;
+using ElsaNix.Web.Domain.Time;
 using Microsoft.Extensions.Logging;
 
 namespace ElsaNix.Web.Domain.Services;
@@ -337,6 +338,42 @@ public class EmailService : IEmailService
                 catch (Exception ex) when (ex is not OperationCanceledException)
                 {
                     _logger.LogWarning(ex, "Email: the backup email for user {UserId} failed", r.UserId);
+                    await KeepErrorAsync(seller, ex, ct);
+                }
+            }
+        }
+    }
+
+    /// <inheritdoc />
+    public async Task RunDigestsAsync(DateTime nowUtc, Func<EmailRecipient, Task<DigestAccess>> access, CancellationToken ct = default)
+    {
+        var nowLocal = BusinessClock.ToLocal(nowUtc);
+        foreach (var seller in (await ActiveSellersAsync(ct)).Where(s => Target(s) != null))
+        {
+            var target = Target(seller)!;
+            foreach (var r in await _emails.GetRecipientsAsync(seller.Id, ct))
+            {
+                // Each person once a day, at or after the branch's hour.
+                if (!r.DigestEnabled || !EmailPlan.DigestDue(nowLocal, seller.EmailDigestHour, r.LastDigestDate)) continue;
+                // The day is kept before the send, so a failing relay is not retried every minute.
+                await _emails.SetLastDigestAsync(r.UserId, nowLocal.Date, ct);
+                try
+                {
+                    // What the digest shows is what the person may see now: their roles decide.
+                    var allowed = await access(r);
+                    var content = new DigestContent
+                    {
+                        ShopName = seller.Name,
+                        PersonName = string.IsNullOrWhiteSpace(r.DisplayName) ? r.UserName : r.DisplayName,
+                        Today = nowLocal.Date,
+                        Yesterday = allowed.Sales ? await _saleReports.GetDailyAsync(nowLocal.Date.AddDays(-1), allowed.Scope, ct) : null,
+                        Alerts = await _alerts.GetAsync(r.UserId, allowed.Alerts, allowed.Scope, ct),
+                    };
+                    await _sender.SendAsync(target, r.Address, EmailPlan.Digest(content, Unsubscribe(seller, r)), Unsubscribe(seller, r), ct);
+                }
+                catch (Exception ex) when (ex is not OperationCanceledException)
+                {
+                    _logger.LogWarning(ex, "Email: the daily summary for user {UserId} failed", r.UserId);
                     await KeepErrorAsync(seller, ex, ct);
                 }
             }

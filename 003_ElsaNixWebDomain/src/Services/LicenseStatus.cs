@@ -128,7 +128,7 @@ public class LicenseService : ILicenseService
         // Uses the clock-corrected time when one is known, so a rolled-back clock cannot revive an
         // expired license.
         var clockUtc = _state.Clock?.Now(DateTime.UtcNow) ?? DateTime.UtcNow;
-        var check = LicenseFile.Verify(text, _trust.Keys, _server.ServerId, clockUtc, activity: true);
+        var check = LicenseFile.Verify(text, _trust.Keys, _server.ServerId, clockUtc, rejectExpired: true);
 
         if (!check.IsValid)
         {
@@ -168,7 +168,7 @@ public class LicenseService : ILicenseService
         var normalized = Activation.Normalize(code)
             ?? throw new DomainValidationException("کد فعال‌سازی ۲۰ حرف و رقم است (مثل ABCDE-FGHJK-MNPQR-STVWX)؛ آن را از «حساب من» در سایت فروش‌آرا کپی کنید");
 
-        var reply = await _activation.FetchAsync(normalized, _server.ServerId, fresh: true, ct);
+        var reply = await _activation.FetchAsync(normalized, _server.ServerId, activate: true, ct);
 
         // Recorded before the outcome check, so failed attempts are kept too.
         _state.SetLastTry(new ActivationTry(DateTime.UtcNow, reply.Outcome, reply.Message));
@@ -197,7 +197,7 @@ public class LicenseService : ILicenseService
             return null;
         }
 
-        var reply = await _activation.FetchAsync(code, _server.ServerId, fresh: false, ct);
+        var reply = await _activation.FetchAsync(code, _server.ServerId, activate: false, ct);
         var attempt = new ActivationTry(DateTime.UtcNow, reply.Outcome, reply.Message);
         _state.SetLastTry(attempt);
 
@@ -247,7 +247,7 @@ public class LicenseService : ILicenseService
 
     private async Task StoreAsync(string text, string code, int? userId, CancellationToken ct)
     {
-        var check = LicenseFile.Verify(text, _trust.Keys, _server.ServerId, DateTime.UtcNow, activity: false);
+        var check = LicenseFile.Verify(text, _trust.Keys, _server.ServerId, DateTime.UtcNow, rejectExpired: false);
 
         if (!check.IsValid)
         {
@@ -280,7 +280,7 @@ public class LicenseService : ILicenseService
 
     private LicenseCheck Check(License stored)
     {
-        var check = LicenseFile.Verify(stored.Content, _trust.Keys, _server.ServerId, DateTime.UtcNow, activity: false);
+        var check = LicenseFile.Verify(stored.Content, _trust.Keys, _server.ServerId, DateTime.UtcNow, rejectExpired: false);
 
         // A stopped license reports Stopped only when it would otherwise pass; an already failing
         // check keeps its own error.

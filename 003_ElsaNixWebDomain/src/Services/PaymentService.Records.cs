@@ -10,4 +10,4 @@ public sealed record StorePurchaseStart(string PaymentId, string ProductId);
 /// <summary>
 /// A Status can come without a Payment record.
 /// </summary>
-public sealed record PaymentOutcome(string Status, Payments.PaymentRecord? Payment);
+public sealed record PaymentOutcome(string Status, Payments.PaymentRecord? Payment = null);

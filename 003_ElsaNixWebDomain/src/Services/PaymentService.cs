@@ -73,7 +73,7 @@ public sealed class PaymentService : IPaymentService
 		var now = DateTime.UtcNow;
 		var opts = this.options.CurrentValue;
 		var offers = opts.Prices()
-			.Select(p => new PaymentOffer(p.Plan, p.Months, p.AmountRial, RenewalTerms.For(current, p.Plan, p.Months, now)))
+			.Select(p => new PaymentOffer(p.Plan, p.Months, p.Amount, RenewalTerms.For(current, p.Plan, p.Months, now)))
 			.ToList();
 		var stores = opts.Stores();
 

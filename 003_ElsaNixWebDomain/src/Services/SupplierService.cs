@@ -245,7 +245,7 @@ public class SupplierService : ISupplierService
         // دوبار وصول/برگشت همزمان ممکن نباشد)
         if (status is not ChequeStatus.Cleared and not ChequeStatus.Bounced)
             throw new DomainValidationException("وضعیت جدید چک باید «وصول‌شده» یا «برگشتی» باشد");
-        if (source is not ChequeSource.Purchase and not ChequeSource.Payment)
+        if (source is not ChequeSource.Purchase and not ChequeSource.SupplierPayment)
             throw new DomainValidationException("نوع چک نامعتبر است");
 
         await _uow.BeginTransactionAsync(ct);

@@ -40,13 +40,13 @@ public static class BusinessClock
     /// A local wall-clock time as its UTC equivalent. Unspecified is read as local
     /// time — a date typed into a form is not UTC and must never be stored as it.
     /// </summary>
-    public static DateTime ToUtc(DateTime local) =>
+    public static DateTime ToUtc(this DateTime local) =>
         local.Kind == DateTimeKind.Utc
             ? local
             : TimeZoneInfo.ConvertTimeToUtc(DateTime.SpecifyKind(local, DateTimeKind.Unspecified), Zone);
 
     /// <summary>A UTC instant read as business-local time, for display.</summary>
-    public static DateTime ToLocal(DateTime utc)
+    public static DateTime ToLocal(this DateTime utc)
     {
         if (utc.Kind == DateTimeKind.Local) utc = utc.ToUniversalTime();
         return TimeZoneInfo.ConvertTimeFromUtc(DateTime.SpecifyKind(utc, DateTimeKind.Utc), Zone);
@@ -127,6 +127,6 @@ public static class PersianDate
     /// A stored UTC instant as Persian text, converted to business time first — the
     /// seam every reader reaches for, so the orders listing, the person modal and the
     /// exports cannot stamp the same instant different dates.
-    public static string FromUtc(DateTime utc, bool withTime = true) =>
+    public static string FromUtc(this DateTime utc, bool withTime = true) =>
         Format(BusinessClock.ToLocal(utc), withTime);
 }

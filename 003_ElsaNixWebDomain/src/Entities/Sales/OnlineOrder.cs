@@ -12,7 +12,12 @@ public enum OnlineOrderStatus
     Delivered = 4,
     Cancelled = 5,
     Expired = 6,
-    Refunded = 7
+    Refunded = 7,
+    // Payment states of the gateway workflow (OnlineOrderWorkflow).
+    PaidUnverified = 8,
+    PaymentMismatch = 9,
+    RefundPending = 10,
+    Resolved = 11
 }
 
 /// <summary>

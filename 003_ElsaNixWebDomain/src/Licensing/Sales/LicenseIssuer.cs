@@ -1,6 +1,5 @@
 using System.Globalization;
 using System.Security.Cryptography;
-using ElsaNix.Web.Domain.Licensing.Activation;
 using ElsaNix.Web.Domain.Licensing.Licenses;
 using ElsaNix.Web.Domain.Time;
 

@@ -1,7 +1,5 @@
 namespace ElsaNix.Web.Domain.Services.Interfaces;
 
-public enum AdminResetOutcome { Reset, NoAdmin, NotAnAdmin, Ambiguous }
-
 public interface IInitialAdminService
 {
     Task<InitialAdminResult> EnsureInitialAdminAsync(string userName, string password, CancellationToken ct = default);

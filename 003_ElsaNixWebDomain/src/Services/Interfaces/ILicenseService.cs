@@ -15,7 +15,7 @@ public interface ILicenseService
     bool CanActivate { get; }
 
     Task<LicenseStatus> ActivateAsync(string code, int? userId, CancellationToken ct = default);
-    Task<ActivationTry> RefreshAsync(CancellationToken ct = default);
+    Task<ActivationTry?> RefreshAsync(CancellationToken ct = default);
 
     /// <summary>
     /// The clock is passed in rather than read here, as in the other scheduled checks.

@@ -3,7 +3,7 @@ namespace ElsaNix.Web.Domain.Services.Interfaces
     /// <summary>
     /// Begin before saving, then end with exactly one of Commit or Rollback.
     /// </summary>
-    public interface IUnitOfWork
+    public partial interface IUnitOfWork
     {
         Task BeginTransactionAsync(CancellationToken ct = default);
         Task CommitAsync(CancellationToken ct = default);

@@ -11,7 +11,7 @@ namespace ElsaNix.Web.Domain.Services.Interfaces;
 /// One object exposing every repository, so changes made through any of them go through a single
 /// SaveChangeAsync; it is IDisposable and its owner must dispose it.
 /// </summary>
-public interface IUnitOfWork : IDisposable
+public partial interface IUnitOfWork : IDisposable
 {
     IProductRepository ProductRepository { get; }
     IUserRepository UserRepository { get; }

@@ -8,15 +8,19 @@ namespace ElsaNix.Web.Domain.Services.Interfaces;
 public enum AdminResetOutcome
 {
     /// <summary>پسورد ذخیره و OK.</summary>
-    Ok,
+    Reset,
     /// <summary>کاربر موجود نبود.</summary>
     UserNotFound,
     /// <summary>کاربر غیرادمین بود (ممیزی می‌شود).</summary>
-    NotAdmin,
+    NotAnAdmin,
     /// <summary>تنها ادمین فعال — Refused.</summary>
     LastActiveAdminRefused,
     /// <summary>کاربر غیرفعال.</summary>
     UserInactive,
+    /// <summary>No admin exists to reset.</summary>
+    NoAdmin,
+    /// <summary>No name was given and several admins exist, none with the default name.</summary>
+    Ambiguous,
 }
 
 /// <summary>نتیجهٔ کامل با فهرست ادمین‌های فعال (برای ممیزی و پیام‌رسانی).</summary>
@@ -34,6 +38,7 @@ public interface IUserService
     #region Query
     /// <summary>
     /// اعتبارسنجی و محدودسازی صفحه‌بندی.
+    /// The page and pageSize arguments select one slice of the search results.
     /// </summary>
     Task<PagedResult<UserListItemModel>> GetPagedAsync(string? search, int page,
         int pageSize, CancellationToken ct = default);
@@ -45,13 +50,18 @@ public interface IUserService
     #region Mutation
     /// <summary>ایجاد کاربر تازه (BM-023 تا 025؛ BM-028, BM-038).
     /// شعبه الزامی است، شعبه و فروشنده‌ی آن باید فعال باشند.</summary>
+    // Returns the new user's Id.
     public Task<int> CreateUserAsync(User user, string password, IEnumerable<string> roleNames,
         CancellationToken ct = default);
 
-    /// <summary>تخصیص مرکب نقش‌ها (BM-022).</summary>
+    /// <summary>تخصیص مرکب نقش‌ها (BM-022).
+    /// actorUserId is the user making the change and is kept apart from the target userId.
+    /// </summary>
     Task AssignRolesAsync(int actorUserId, int userId, IEnumerable<string> roleNames, CancellationToken ct = default);
 
-    /// <summary>فعال/غیرفعال (BM-022).</summary>
+    /// <summary>فعال/غیرفعال (BM-022).
+    /// Takes an actor like AssignRolesAsync; the setters below take only the target.
+    /// </summary>
     Task SetActiveAsync(int actorUserId, int userId, bool isActive, CancellationToken ct = default);
 
     /// <summary>تغییر شعبه (BM-028).</summary>
