@@ -53,7 +53,7 @@ namespace ElsaNix.Web.Application.Facades
             // Supplier sources go to the supplier service and every other value goes to the
             // customer service. The casts are not range-checked here.
             var src = (ChequeSource)source;
-            if (src == ChequeSource.SupplierReceived || src == ChequeSource.SupplierPaid)
+            if (src == ChequeSource.Purchase || src == ChequeSource.SupplierPayment)
                 return _suppliers.SetChequeStatusAsync(src, id, (ChequeStatus)dto.Status, scope, ct);
             return _customers.SetChequeStatusAsync(src, id, (ChequeStatus)dto.Status, scope, ct);
         }

@@ -2,7 +2,7 @@ using System.Reflection;
 using System.Globalization;
 using ElsaNix.Web.Application.Reporting.Interfaces;
 using ElsaNix.Web.Application.Storage;
-using static ElsaNix.Web.Application.Dtos.Sales;
+using ElsaNix.Web.Application.Dtos.Sales;
 using Microsoft.Extensions.Options;
 using QuestPDF.Fluent;
 using QuestPDF.Helpers;
@@ -58,7 +58,7 @@ public class ReceiptService : IReceiptService
         DateTime invoiceDate = TryGetNullableStruct<DateTime>(invoice, "InvoiceDate")
                              ?? TryGetNullableStruct<DateTime>(invoice, "CreatedAt")
                              ?? DateTime.UtcNow;
-        string invoiceDateText = Domain.Time.PersianDate.FromUtc(invoiceDate, includeTime: true);
+        string invoiceDateText = Domain.Time.PersianDate.FromUtc(invoiceDate, withTime: true);
 
         // Payable is interpolated with the current culture here, not with FormatAmount.
         string qrContent   = TryGetRef<string>(invoice, "QRContent")
@@ -194,7 +194,7 @@ public class ReceiptService : IReceiptService
                             if (!string.IsNullOrWhiteSpace(p.Reference))
                                 label += $" #{p.Reference}";
                             if (p.DueDate is { } due)
-                                label += $" ({Domain.Time.PersianDate.Format(due, includeTime: false)})";
+                                label += $" ({Domain.Time.PersianDate.Format(due, withTime: false)})";
 
                             sum.Item().Row(r =>
                             {
@@ -223,7 +223,7 @@ public class ReceiptService : IReceiptService
                 {
                     x.Span("Printed at ").FontSize(8);
                     // This is the time of generation, not the invoice date.
-                    x.Span(Domain.Time.PersianDate.FromUtc(DateTime.UtcNow, includeTime: true)).FontSize(8).SemiBold();
+                    x.Span(Domain.Time.PersianDate.FromUtc(DateTime.UtcNow, withTime: true)).FontSize(8).SemiBold();
                 });
             });
         });
