@@ -11,6 +11,7 @@ public static class FontManager
     /// <summary>Registers a TrueType font under the family name written in the font file.</summary>
     public static void RegisterFont(Stream stream)
     {
+        FontFiles.Init();
         byte[] data = ReadAll(stream);
         FontFiles.Register(new XGlyphTypeface(XFontSource.GetOrCreateFrom(data)).FamilyName, data);
     }

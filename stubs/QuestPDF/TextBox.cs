@@ -20,7 +20,7 @@ internal sealed partial class TextBox : Element
     public int MaxLines { get; set; } = int.MaxValue;
     public string Ellipsis { get; set; } = "";
 
-    [GeneratedRegex(@"\S+\s*|\s+")]
+    [GeneratedRegex(@"\S+|\s+")]
     private static partial Regex Words();
 
     public override XSize Measure(Canvas canvas, XSize space)
@@ -35,7 +35,8 @@ internal sealed partial class TextBox : Element
         double y = area.Y;
         foreach (List<Piece> line in Layout(canvas, area.Width))
         {
-            double x = area.X + (area.Width - LineWidth(line)) * (Alignment ?? (rightToLeft ? 1 : 0));
+            // The spaces ending a right-to-left line fall on its left, so the line starts that much sooner.
+            double x = area.X + (area.Width - LineWidth(line)) * (Alignment ?? (rightToLeft ? 1 : 0)) - (rightToLeft ? TrailingSpace(line) : 0);
             double baseline = y + line.Max(piece => piece.Font.GetHeight() * piece.Font.CellAscent / piece.Font.CellSpace);
             foreach (Piece piece in VisualOrder(line, rightToLeft))
             {
@@ -51,12 +52,8 @@ internal sealed partial class TextBox : Element
 
     private static double LineHeight(List<Piece> line) => line.Max(piece => piece.Font.GetHeight());
 
-    private static double TrailingSpace(List<Piece> line)
-    {
-        Piece last = line[^1];
-        string trimmed = last.Text.TrimEnd();
-        return trimmed.Length == last.Text.Length ? 0 : last.Width * (last.Text.Length - trimmed.Length) / last.Text.Length;
-    }
+    private static double TrailingSpace(List<Piece> line) =>
+        line.AsEnumerable().Reverse().TakeWhile(piece => string.IsNullOrWhiteSpace(piece.Text)).Sum(piece => piece.Width);
 
     private List<List<Piece>> Layout(Canvas canvas, double width)
     {
@@ -70,58 +67,63 @@ internal sealed partial class TextBox : Element
             foreach (Match match in Words().Matches(text))
             {
                 string word = match.Value;
-                while (word.Length > 0)
+                double wordWidth = canvas.Graphics.MeasureString(word, font).Width;
+                // Spaces hang at the end of a line; a word that does not fit starts the next one.
+                if (used > 0 && used + wordWidth > width && !string.IsNullOrWhiteSpace(word))
                 {
-                    double wordWidth = canvas.Graphics.MeasureString(word.TrimEnd(), font).Width;
-                    if (used > 0 && used + wordWidth > width)
-                    {
-                        lines.Add([]);
-                        used = 0;
-                    }
-                    // A word wider than a whole line is cut after as many letters as fit (at least one).
-                    string part = word;
-                    while (part.Length > 1 && canvas.Graphics.MeasureString(part.TrimEnd(), font).Width > width) part = part[..^1];
-                    double partWidth = canvas.Graphics.MeasureString(part, font).Width;
-                    lines[^1].Add(new Piece(part, font, color, partWidth));
-                    used += partWidth;
-                    word = word[part.Length..];
+                    lines.Add([]);
+                    used = 0;
                 }
+                // A word wider than a whole line is cut after as many letters as fit (at least one).
+                while (used == 0 && wordWidth > width && word.Length > 1 && !string.IsNullOrWhiteSpace(word))
+                {
+                    int cut = word.Length - 1;
+                    while (cut > 1 && canvas.Graphics.MeasureString(word[..cut], font).Width > width) cut--;
+                    lines[^1].Add(new Piece(word[..cut], font, color, canvas.Graphics.MeasureString(word[..cut], font).Width));
+                    lines.Add([]);
+                    word = word[cut..];
+                    wordWidth = canvas.Graphics.MeasureString(word, font).Width;
+                }
+                lines[^1].Add(new Piece(word, font, color, wordWidth));
+                used += wordWidth;
             }
         }
         lines.RemoveAll(line => line.Count == 0);
         if (lines.Count <= MaxLines) return lines;
 
-        // Clamped: the last kept line loses letters until the ellipsis fits after it.
+        // Clamped: the last kept line loses letters, and the spaces it ends with, until the ellipsis fits after it.
         lines.RemoveRange(MaxLines, lines.Count - MaxLines);
         List<Piece> lastLine = lines[^1];
-        Piece tail = lastLine[^1];
-        double ellipsisWidth = canvas.Graphics.MeasureString(Ellipsis, tail.Font).Width;
-        while (lastLine.Count > 0 && LineWidth(lastLine) + ellipsisWidth > width)
+        Piece last = lastLine[^1];
+        double ellipsisWidth = canvas.Graphics.MeasureString(Ellipsis, last.Font).Width;
+        while (lastLine.Count > 0 && (LineWidth(lastLine) + ellipsisWidth > width || string.IsNullOrWhiteSpace(lastLine[^1].Text)))
         {
-            Piece piece = lastLine[^1];
-            string shorter = piece.Text[..^1];
+            last = lastLine[^1];
             lastLine.RemoveAt(lastLine.Count - 1);
-            if (shorter.Length > 0) lastLine.Add(piece with { Text = shorter, Width = canvas.Graphics.MeasureString(shorter, piece.Font).Width });
+            if (last.Text.Length > 1) lastLine.Add(last with { Text = last.Text[..^1], Width = canvas.Graphics.MeasureString(last.Text[..^1], last.Font).Width });
         }
-        string end = lastLine.Count > 0 ? lastLine[^1].Text.TrimEnd() + Ellipsis : Ellipsis;
+        Piece end = lastLine.Count > 0 ? lastLine[^1] : last with { Text = "" };
         if (lastLine.Count > 0) lastLine.RemoveAt(lastLine.Count - 1);
-        lastLine.Add(tail with { Text = end, Width = canvas.Graphics.MeasureString(end, tail.Font).Width });
+        lastLine.Add(end with { Text = end.Text + Ellipsis, Width = canvas.Graphics.MeasureString(end.Text + Ellipsis, end.Font).Width });
         return lines;
     }
 
     /// <summary>
-    /// Words in runs of one direction (a word without letters or digits takes the paragraph's); a right-to-left
-    /// run is read from its end, and in a right-to-left paragraph the order of the runs is reversed too.
+    /// Words in runs of one direction; spaces and signs between two words of one direction take it, others
+    /// the paragraph's. A right-to-left run is read from its end, and in a right-to-left paragraph so is the
+    /// order of the runs.
     /// </summary>
     private static IEnumerable<Piece> VisualOrder(List<Piece> line, bool rightToLeft)
     {
+        bool?[] strong = line.Select(piece => piece.Text.FirstOrDefault(char.IsLetterOrDigit) is var c && c != default ? IsRtl(c) : (bool?)null).ToArray();
         var runs = new List<(bool Rtl, List<Piece> Pieces)>();
-        foreach (Piece piece in line)
+        for (int i = 0; i < line.Count; i++)
         {
-            char strong = piece.Text.FirstOrDefault(char.IsLetterOrDigit);
-            bool rtl = strong == default ? rightToLeft : IsRtl(strong);
+            bool before = strong.Take(i).LastOrDefault(d => d.HasValue) ?? rightToLeft;
+            bool after = strong.Skip(i + 1).FirstOrDefault(d => d.HasValue) ?? rightToLeft;
+            bool rtl = strong[i] ?? (before == after ? before : rightToLeft);
             if (runs.Count == 0 || runs[^1].Rtl != rtl) runs.Add((rtl, []));
-            runs[^1].Pieces.Add(piece);
+            runs[^1].Pieces.Add(line[i]);
         }
         foreach ((bool rtl, List<Piece> pieces) in runs.Where(run => run.Rtl)) pieces.Reverse();
         if (rightToLeft) runs.Reverse();
