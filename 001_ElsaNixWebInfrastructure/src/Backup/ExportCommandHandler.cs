@@ -1,9 +1,10 @@
 using ElsaNix.Web.Domain.Backup;
+using ElsaNix.Web.Infrastructure.DbContexts;
 using MediatR;
 using Microsoft.EntityFrameworkCore;
 using System.Data.Common;
 namespace ElsaNix.Web.Infrastructure.Backup{
-public class ExportCommandHandler(ElsaNixContext dbContext, DatabaseBackupService databaseBackupService)
+public class ExportCommandHandler(ApplicationDbContext dbContext, DatabaseBackupService databaseBackupService)
 : IRequestHandler<ExportCommand, BackupExportDto>
 {
 public async Task<BackupExportDto> Handle(ExportCommand request, CancellationToken cancellationToken)

@@ -1,12 +1,13 @@
 using ElsaNix.Web.Domain.Backup;
 using ElsaNix.Web.Infrastructure.Backup;
+using ElsaNix.Web.Infrastructure.DbContexts;
 using MediatR;
 using Microsoft.EntityFrameworkCore;
 
 namespace ElsaNix.Web.Infrastructure.Backup;
 
 public class RestoreCommandHandler(
-    ElsaNixContext dbContext,
+    ApplicationDbContext dbContext,
     DatabaseBackupService backupService)
     : IRequestHandler<RestoreCommand, RestoredVersion>
 {

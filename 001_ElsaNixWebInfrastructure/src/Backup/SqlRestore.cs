@@ -227,7 +227,7 @@ public static class SqlRestore
         if (applied.Count == 0) return RestoredVersion.NotElsaNix;
         var known = db.Database.GetMigrations().ToHashSet(StringComparer.Ordinal);
         // Any applied migration this build does not know means the backup came from a newer build.
-        return applied.All(known.Contains) ? RestoredVersion.Compatible : RestoredVersion.Newer;
+        return applied.All(known.Contains) ? RestoredVersion.Ok : RestoredVersion.Newer;
     }
 
     /// <summary>

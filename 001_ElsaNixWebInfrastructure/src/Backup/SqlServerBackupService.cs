@@ -436,6 +436,57 @@ public sealed partial class SqlServerBackupService : IDatabaseBackupService
     }
   }
 
+  /// <summary>
+  /// Brings the copy folder in line with the backup folder: every backup it lacks is copied, and
+  /// the automatic copies past keepCount are dropped as Prune drops them at home. A failure is kept
+  /// for the status and retried by RetryCopies. Caller owns the gate.
+  /// </summary>
+  private void SyncCopies(int keepCount, DateTime nowUtc)
+  {
+    var copyFolder = CopyFolder;
+    if (copyFolder is null)
+    {
+      return;
+    }
+
+    try
+    {
+      Directory.CreateDirectory(copyFolder);
+      foreach (var file in ListFolder(Folder))
+      {
+        var target = Path.Combine(copyFolder, file.Name);
+        if (!File.Exists(target))
+        {
+          // Written under another name first, so a half-made copy never counts as made; the copy
+          // keeps the backup's time, which is what ListFolder and Expired order by.
+          File.Copy(Path.Combine(Folder, file.Name), target + ".part", true);
+          File.SetLastWriteTimeUtc(target + ".part", file.CreatedAtUtc);
+          File.Move(target + ".part", target);
+        }
+      }
+
+      foreach (var file in BackupPlan.Expired(ListFolder(copyFolder), keepCount))
+      {
+        File.Delete(Path.Combine(copyFolder, file.Name));
+      }
+
+      lock (S.Lock)
+      {
+        S.LastCopyError = null;
+        S.LastCopyErrorUtc = null;
+      }
+    }
+    catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+    {
+      _logger.LogWarning(ex, "Backup: copying to {Directory} failed", copyFolder);
+      lock (S.Lock)
+      {
+        S.LastCopyError = $"کپی بکاپ در پوشه‌ی «{copyFolder}» ممکن نشد؛ مسیر و اجازه‌ی نوشتن برنامه (API) را بررسی کنید";
+        S.LastCopyErrorUtc = nowUtc;
+      }
+    }
+  }
+
   /// Resolved from the full path and checked against the backup folder so a crafted name cannot escape it.
   public string GetFilePath(string fileName)
   {
@@ -492,7 +543,7 @@ public sealed partial class SqlServerBackupService : IDatabaseBackupService
     try
     {
       var dir = EnsureFolder();
-      path = NewFilePath(dir, BackupKind.Uploaded);
+      path = NewFilePath(dir, BackupKind.Upload);
       try
       {
         // CreateNew never overwrites an existing file, and FileShare.None keeps other readers out
@@ -511,10 +562,10 @@ public sealed partial class SqlServerBackupService : IDatabaseBackupService
       // Throws for a file with no backup set or with a non-full backup, which discards the upload.
       // A null result, when the header is unreadable with this login, still keeps the file.
       var header = await ReadHeaderAsync(path, ct);
-      var file = Describe(path, BackupKind.Uploaded);
+      var file = Describe(path, BackupKind.Upload);
       await AuditAsync(AuditEvents.BackupFile("Backup", file.Name, new()
       {
-        ["Kind"] = BackupKind.Uploaded.ToString(),
+        ["Kind"] = BackupKind.Upload.ToString(),
         ["SizeBytes"] = file.SizeBytes,
         ["SourceDatabase"] = header?.DatabaseName
       }));

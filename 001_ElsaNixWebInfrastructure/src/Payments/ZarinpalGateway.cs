@@ -29,7 +29,8 @@ public sealed class ZarinpalGateway : IPaymentGateway
     /// Read on every call, so changing the Sandbox option switches hosts without a restart. The
     /// StartPay link uses the same host.
     /// </summary>
-    private string Base => Settings.Sandbox ? SandboxBase : LiveBase;
+    private string Base => !string.IsNullOrWhiteSpace(Settings.BaseUrl)
+        ? Settings.BaseUrl.TrimEnd('/') : Settings.Sandbox ? SandboxBase : LiveBase;
 
     public async Task<GatewayStart> RequestAsync(
         long amountRial, string callbackUrl, string description, CancellationToken ct = default)

@@ -73,7 +73,7 @@ public class AuditLogInterceptor : SaveChangesInterceptor
         [typeof(Invoice)] = new(static e => ((Invoice) e).InvoiceNo, [nameof(Invoice.ClientInvoiceId), nameof(Invoice.CreatedAt)]),
         [typeof(SaleReturn)] = new(static e => ((SaleReturn) e).ReturnNo, [nameof(SaleReturn.CreatedAt)]),
         [typeof(CustomerTransaction)] = new(
-            static e => ((CustomerTransaction) e).Kind == CustomerTransactionKind.Received ? "دریافت از مشتری" : "پرداخت به مشتری",
+            static e => ((CustomerTransaction) e).Kind == CustomerTransactionKind.Receipt ? "دریافت از مشتری" : "پرداخت به مشتری",
             [nameof(CustomerTransaction.CreatedAt)]
         ),
         [typeof(InvoicePayment)] = new(
@@ -87,7 +87,7 @@ public class AuditLogInterceptor : SaveChangesInterceptor
             [nameof(PurchaseInvoice.CreatedAt)]
         ),
         [typeof(SupplierTransaction)] = new(
-            static e => ((SupplierTransaction) e).Kind == SupplierTransactionKind.Paid ? "پرداخت به تأمین‌کننده" : "دریافت از تأمین‌کننده",
+            static e => ((SupplierTransaction) e).Kind == SupplierTransactionKind.Payment ? "پرداخت به تأمین‌کننده" : "دریافت از تأمین‌کننده",
             [nameof(SupplierTransaction.CreatedAt)]
         ),
         [typeof(PurchaseReturn)] = new(static e => "برگشت از خرید " + ((PurchaseReturn) e).ReturnNo, [nameof(PurchaseReturn.CreatedAt)]),
@@ -100,7 +100,7 @@ public class AuditLogInterceptor : SaveChangesInterceptor
             static e => ((InventoryTransaction) e).Product?.Name,
             [nameof(InventoryTransaction.OccurredAt)],
             Skip: static e =>
-                ((InventoryTransaction) e).Reason == InventoryTransactionReason.Adjustment
+                ((InventoryTransaction) e).Reason == InventoryTransactionReason.ManualAdjust
                 || ((InventoryTransaction) e).Reason is InventoryTransactionReason.TransferOut or InventoryTransactionReason.TransferIn
         ),
     };

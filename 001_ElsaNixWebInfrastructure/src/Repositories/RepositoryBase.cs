@@ -3,7 +3,6 @@ using System.Text;
 using ElsaNix.Web.Domain.Entities;
 using ElsaNix.Web.Domain.Repositories;
 using ElsaNix.Web.Infrastructure.DbContexts;
-using ElsaNix.Web.Infrastructure.Extensions;
 using Microsoft.EntityFrameworkCore;
 
 namespace ElsaNix.Web.Infrastructure.Repositories;

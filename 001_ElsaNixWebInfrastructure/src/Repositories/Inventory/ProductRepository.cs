@@ -10,7 +10,7 @@ namespace ElsaNix.Web.Infrastructure.Repositories.Inventory;
 /// Stock and average-cost changes run as single raw SQL batches, so each read-modify-write happens
 /// under the batch's own locks rather than through tracked entities.
 /// </summary>
-public class ProductRepository : RepositoryBase<Product>, IProductRepository
+public class ProductRepository : RepositoryBase<Product>, IProductRepository, IStockRepository, IBarcodeRepository
 {
     public ProductRepository(ApplicationDbContext context) : base(context) { }
 

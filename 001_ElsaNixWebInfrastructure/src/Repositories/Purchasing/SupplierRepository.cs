@@ -41,7 +41,7 @@ public class SupplierRepository(ApplicationDbContext context)
         // Due-cheque payments are summed per invoice, so each invoice gives one credit line
         // however many payments it has.
         var invoiceEntries = await DbContext.PurchasePayments.AsNoTracking()
-            .Where(p => p.Method == PaymentMethod.DueCheque
+            .Where(p => p.Method == PaymentMethod.Credit
                         && p.PurchaseInvoice.SupplierId == supplierId)
             .GroupBy(p => new
             {
@@ -49,8 +49,8 @@ public class SupplierRepository(ApplicationDbContext context)
             })
             .Select(g => new SupplierAccountEntryModel
             {
-                Date = g.Key.CreatedAt, Type = SupplierAccountEntryType.PurchaseInvoice,
-                PurchaseId = g.Key.PurchaseInvoiceId, Method = PaymentMethod.DueCheque,
+                Date = g.Key.CreatedAt, Type = SupplierAccountEntryType.CreditPurchase,
+                PurchaseId = g.Key.PurchaseInvoiceId, Method = PaymentMethod.Credit,
                 Reference = g.Key.SupplierInvoiceNo, Credit = g.Sum(p => p.Amount)
             })
             .ToListAsync(ct);
@@ -69,7 +69,7 @@ public class SupplierRepository(ApplicationDbContext context)
                         && p.PurchaseInvoice.SupplierId == supplierId)
             .Select(p => new SupplierAccountEntryModel
             {
-                Date = p.ChequeStatusAt ?? p.PurchaseInvoice.CreatedAt, Type = SupplierAccountEntryType.SupplierPayment,
+                Date = p.ChequeStatusAt ?? p.PurchaseInvoice.CreatedAt, Type = SupplierAccountEntryType.BouncedCheque,
                 PurchaseId = p.PurchaseInvoiceId, Method = PaymentMethod.Cheque,
                 Reference = p.Reference, Credit = p.Amount
             })
@@ -82,11 +82,11 @@ public class SupplierRepository(ApplicationDbContext context)
 
         var returnEntries = await DbContext.PurchaseReturns.AsNoTracking()
             .Where(r => r.SupplierId == supplierId
-                        && r.RefundMethod == PaymentMethod.DueCheque)
+                        && r.RefundMethod == PaymentMethod.Credit)
             .Select(r => new SupplierAccountEntryModel
             {
                 Date = r.CreatedAt, Type = SupplierAccountEntryType.PurchaseReturn,
-                DocumentNo = r.ReturnNo, PurchaseId = r.PurchaseInvoiceId, Method = PaymentMethod.DueCheque,
+                DocumentNo = r.ReturnNo, PurchaseId = r.PurchaseInvoiceId, Method = PaymentMethod.Credit,
                 Reference = r.PurchaseInvoice.SupplierInvoiceNo, Note = r.Reason, Debit = r.Amount
             })
             .ToListAsync(ct);
@@ -98,15 +98,15 @@ public class SupplierRepository(ApplicationDbContext context)
         var entries = invoiceEntries.Concat(paymentEntries).Concat(returnEntries).ToList();
         foreach (var t in transactions)
         {
-            // A Debit-kind transaction lowers what is owed. It is shown as a SupplierCredit entry
+            // A Payment-kind transaction lowers what is owed. It is shown as a Payment entry
             // with the amount in the Debit column, matching the subtraction in GetBalancesAsync.
-            var credit = t.Kind == SupplierTransactionKind.Debit;
+            var credit = t.Kind == SupplierTransactionKind.Payment;
             entries.Add(new SupplierAccountEntryModel
             {
                 Date = t.CreatedAt,
                 Type = credit
-                    ? SupplierAccountEntryType.SupplierCredit
-                    : SupplierAccountEntryType.SupplierDebit,
+                    ? SupplierAccountEntryType.Payment
+                    : SupplierAccountEntryType.Receipt,
                 DocumentNo = t.DocumentNo,
                 TransactionId = t.Id,
                 Method = t.Method,
@@ -123,7 +123,7 @@ public class SupplierRepository(ApplicationDbContext context)
                 entries.Add(new SupplierAccountEntryModel
                 {
                     Date = t.ChequeStatusAt ?? t.CreatedAt,
-                    Type = SupplierAccountEntryType.SupplierPayment,
+                    Type = SupplierAccountEntryType.BouncedCheque,
                     DocumentNo = t.DocumentNo,
                     TransactionId = t.Id,
                     Method = PaymentMethod.Cheque,
@@ -139,19 +139,19 @@ public class SupplierRepository(ApplicationDbContext context)
 
     /// <summary>
     /// A positive balance means money owed to the supplier. For example, 1000 in due cheques, a 200
-    /// return and a 300 Debit-kind payment give 500. A supplier with no matching rows gets no key
+    /// return and a 300 Payment-kind payment give 500. A supplier with no matching rows gets no key
     /// at all. A null supplierId covers every supplier.
     /// </summary>
     public async Task<Dictionary<int, decimal>> GetBalancesAsync(int? supplierId = null,
         CancellationToken ct = default)
     {
         IQueryable<PurchasePayment> paymentQuery = DbContext.PurchasePayments.AsNoTracking()
-            .Where(p => p.Method == PaymentMethod.DueCheque
+            .Where(p => p.Method == PaymentMethod.Credit
                         || (p.Method == PaymentMethod.Cheque && p.ChequeStatus == ChequeStatus.Bounced));
         IQueryable<SupplierTransaction> transactionQuery =
             DbContext.SupplierTransactions.AsNoTracking();
         IQueryable<PurchaseReturn> returnQuery = DbContext.PurchaseReturns.AsNoTracking()
-            .Where(r => r.RefundMethod == PaymentMethod.DueCheque); // lowers the owed
+            .Where(r => r.RefundMethod == PaymentMethod.Credit); // lowers the owed
 
         if (supplierId.HasValue)
         {
@@ -171,7 +171,7 @@ public class SupplierRepository(ApplicationDbContext context)
             .Select(g => new
             {
                 SupplierId = g.Key,
-                Amount = g.Sum(t => t.Kind == SupplierTransactionKind.Debit
+                Amount = g.Sum(t => t.Kind == SupplierTransactionKind.Payment
                         ? -t.Amount
                         : t.Amount) +
                          g.Sum(t => t.ChequeStatus == ChequeStatus.Bounced ? t.Amount : 0)
@@ -228,12 +228,12 @@ public class SupplierRepository(ApplicationDbContext context)
             paymentQuery = paymentQuery.Where(p => p.PurchaseInvoice.BranchId == scope.BranchId);
         }
 
-        // A cheque with no recorded status is reported as Held.
+        // A cheque with no recorded status is reported as Pending.
         var credits = await paymentQuery
             .Select(p => new ChequeModel
             {
-                Source = ChequeSource.PurchasePayment,
-                Direction = ChequeDirection.Out,
+                Source = ChequeSource.Purchase,
+                Direction = ChequeDirection.Paid,
                 Id = p.Id,
                 SupplierId = p.PurchaseInvoice.SupplierId,
                 SupplierName = p.PurchaseInvoice.Supplier.Name,
@@ -243,7 +243,7 @@ public class SupplierRepository(ApplicationDbContext context)
                 Reference = p.Reference,
                 BankName = p.BankName,
                 DueDate = p.DueDate,
-                Status = p.ChequeStatus ?? ChequeStatus.Held,
+                Status = p.ChequeStatus ?? ChequeStatus.Pending,
                 StatusAt = p.ChequeStatusAt,
                 ReceivedAt = p.PurchaseInvoice.CreatedAt
             })
@@ -282,8 +282,8 @@ public class SupplierRepository(ApplicationDbContext context)
         // sources, so Source is needed to tell rows apart.
         return credits.Concat(debits.Select(t => new ChequeModel
         {
-            Source = ChequeSource.SupplierTransaction,
-            Direction = ChequeDirection.Out,
+            Source = ChequeSource.SupplierPayment,
+            Direction = ChequeDirection.Paid,
             Id = t.Id,
             SupplierId = t.SupplierId,
             SupplierName = t.Name,
@@ -293,7 +293,7 @@ public class SupplierRepository(ApplicationDbContext context)
             Reference = t.Reference,
             BankName = t.BankName,
             DueDate = t.DueDate,
-            Status = t.ChequeStatus ?? ChequeStatus.Held,
+            Status = t.ChequeStatus ?? ChequeStatus.Pending,
             StatusAt = t.ChequeStatusAt,
             ReceivedAt = t.CreatedAt
         })).ToList();

@@ -93,7 +93,7 @@ namespace ElsaNix.Web.Infrastructure.Repositories.Reports
         {
             var invDisc = await db.Invoices.WhereScoped(scope)
                 .Where(x => x.CreatedAt >= start && x.CreatedAt < end)
-                .SumAsync(x => x.Discount, ct) ?? 0;
+                .SumAsync(x => (decimal?)x.Discount, ct) ?? 0;
             // The gap between a return line's priced total (price × qty − line discount + tax +
             // duty) and its Amount is taken as its share of the invoice discount, e.g. 100×2 − 10
             // + 9 − 180 = 19. Subtracting it stops discount on returned goods from still lowering

@@ -41,7 +41,7 @@ public class PurchaseReportRepository : IPurchaseReportRepository
         // Ranges are half-open [from, to), so consecutive days or months never count a transaction
         // twice.
         var trx = _db.InventoryTransactions.AsNoTracking()
-            .Where(t => (t.Reason == TransactionReason.Purchase || t.Reason == TransactionReason.PurchaseReturn)
+            .Where(t => (t.Reason == InventoryTransactionReason.Purchase || t.Reason == InventoryTransactionReason.PurchaseReturn)
                         && t.OccurredAt >= from && t.OccurredAt < to);
 
         // A zero id means no filter; the seller and branch filters can apply together.
@@ -54,7 +54,7 @@ public class PurchaseReportRepository : IPurchaseReportRepository
         {
             From = from,
             To = to,
-            TotalReceipts = await trx.Where(t => t.Reason == TransactionReason.Purchase)
+            TotalReceipts = await trx.Where(t => t.Reason == InventoryTransactionReason.Purchase)
                 .Select(t => t.RefId).Distinct().CountAsync(ct),
             TotalItemsQty = await trx.SumAsync(t => (int?)t.Qty, ct) ?? 0,
         };
@@ -103,7 +103,7 @@ public class PurchaseReportRepository : IPurchaseReportRepository
         (from, to) = BusinessClock.RangeUtc(from, to);
         // IgnoreQueryFilters makes this query include rows the summary query excludes.
         var trx = _db.InventoryTransactions.AsNoTracking().IgnoreQueryFilters()
-            .Where(t => (t.Reason == TransactionReason.Purchase || t.Reason == TransactionReason.PurchaseReturn)
+            .Where(t => (t.Reason == InventoryTransactionReason.Purchase || t.Reason == InventoryTransactionReason.PurchaseReturn)
                         && t.OccurredAt >= from && t.OccurredAt < to);
 
 

@@ -12,13 +12,13 @@ namespace ElsaNix.Web.Infrastructure.Repositories.Reports
     {
         /// <summary>
         /// Fills AccountTotals and CustomerTransactionsTotals on the passed summary in place;
-        /// transactions whose Kind is neither Receipt nor Expense are counted in neither.
+        /// transactions whose Kind is neither Receipt nor Payment are counted in neither.
         /// </summary>
         public async Task GetCustomerTransactionsSummary(SalesSummaryModel summary, RequestScopeModel scope, CancellationToken ct)
         {
             // From is inclusive and To exclusive, so back-to-back periods never count a
             // transaction twice.
-            var q = _context.CustomerTransactions.AsNoTracking()
+            var q = _db.CustomerTransactions.AsNoTracking()
                 .Where(t => t.CreatedAt >= summary.From && t.CreatedAt < summary.To);
 
             // A zero SellerId or BranchId means no filter on that field.
@@ -42,7 +42,7 @@ namespace ElsaNix.Web.Infrastructure.Repositories.Reports
                 {
                     Method = (int)g.Key,
                     Received = g.Where(r => r.Kind == CustomerTransactionKind.Receipt).Sum(r => r.Amount),
-                    Paid = g.Where(r => r.Kind == CustomerTransactionKind.Expense).Sum(r => r.Amount),
+                    Paid = g.Where(r => r.Kind == CustomerTransactionKind.Payment).Sum(r => r.Amount),
                 })
                 .ToList();
 
@@ -51,7 +51,7 @@ namespace ElsaNix.Web.Infrastructure.Repositories.Reports
                 x.Net = x.Received - x.Paid;
 
             var received = rows.Where(r => r.Kind == CustomerTransactionKind.Receipt).Select(r => new { r.Method, r.Amount }).ToList();
-            var refunded = rows.Where(r => r.Kind == CustomerTransactionKind.Expense).Select(r => new { r.Method, r.Amount }).ToList();
+            var refunded = rows.Where(r => r.Kind == CustomerTransactionKind.Payment).Select(r => new { r.Method, r.Amount }).ToList();
 
             // Lists every PaymentMethod, even those with no rows, which total 0; AccountTotals
             // only has methods that have rows.

@@ -2,7 +2,6 @@ using ElsaNix.Web.Domain.Entities.Sales;
 using ElsaNix.Web.Domain.Models.Common;
 using ElsaNix.Web.Domain.Models.Report;
 using ElsaNix.Web.Domain.Repositories.Reports;
-using ElsaNix.Web.Infrastructure.Data;
 using Microsoft.EntityFrameworkCore;
 
 namespace ElsaNix.Web.Infrastructure.Repositories.Reports;
@@ -11,7 +10,7 @@ public partial class SaleReportRepository : ISaleReportRepository
 {
     private async Task FillPaymentTotalsAsync(IQueryable<int> invoiceIds, SalesSummaryModel summary, RequestScopeModel scope, CancellationToken ct)
     {
-        var payments = _context.InvoicePayments.AsNoTracking();
+        var payments = _db.InvoicePayments.AsNoTracking();
         // Payments are limited only by the given invoice set, not by the summary period; the id
         // query runs inside this query rather than being loaded first.
         var received = await payments
@@ -24,7 +23,7 @@ public partial class SaleReportRepository : ISaleReportRepository
             })
             .ToListAsync(ct);
         // Half-open period: a return at exactly To belongs to the next period.
-        var saleReturns = _context.SaleReturns.AsNoTracking()
+        var saleReturns = _db.SaleReturns.AsNoTracking()
             .Where(r => r.CreatedAt >= summary.From && r.CreatedAt < summary.To);
         // Zero means no seller filter.
         if (scope.SellerId != 0)
@@ -44,7 +43,7 @@ public partial class SaleReportRepository : ISaleReportRepository
         summary.PaymentTotals = Enum.GetValues<PaymentMethod>()
             .Select(m => new PaymentMethodTotalModel
             {
-                Method = m,
+                Method = (int)m,
                 Received = received.Where(x => x.Method == m).Sum(x => x.Amount),
                 Refunded = refunded.Where(x => x.Method == m).Sum(x => x.Amount)
             })

@@ -1,4 +1,3 @@
-using ElsaNix.Web.Domain.Enums.Sales;
 using ElsaNix.Web.Domain.Models.Common;
 using ElsaNix.Web.Domain.Models.Report;
 using ElsaNix.Web.Domain.Repositories.Reports;
@@ -15,11 +14,11 @@ namespace ElsaNix.Web.Infrastructure.Repositories.Reports
             CancellationToken ct)
         {
             var range = BusinessClock.DayRangeUtc(day);
-            var from = range.fromUtc;
-            var to = range.toUtc;
+            var from = range.FromUtc;
+            var to = range.ToUtc;
 
             // The range is half-open, so an invoice stamped exactly at to counts for the next day.
-            var invoicesQuery = pr.Invoices
+            var invoicesQuery = _db.Invoices
                 .AsNoTracking()
                 .Where(i => i.CreatedAt >= from && i.CreatedAt < to);
 
@@ -34,7 +33,7 @@ namespace ElsaNix.Web.Infrastructure.Repositories.Reports
             // same day, seller and branch filters.
             var invoiceIds = invoicesQuery.Select(i => i.Id);
 
-            var itemsQuery = pr.InvoiceItems
+            var itemsQuery = _db.InvoiceItems
                 .AsNoTracking()
                 .Where(it => invoiceIds.Contains(it.InvoiceId));
 

@@ -14,7 +14,7 @@ public partial class SaleReportRepository : ISaleReportRepository
         // This stays a query, so it runs as a subquery instead of loading the ids.
         var invoiceIds = invoices.Select(i => i.Id);
 
-        var profitQuery = pr.InvoiceItems
+        var profitQuery = _db.InvoiceItems
             .AsNoTracking()
             .Where(it => invoiceIds.Contains(it.InvoiceId))
             .GroupBy(it => it.ProductId)
@@ -49,7 +49,7 @@ public partial class SaleReportRepository : ISaleReportRepository
         // negative quantities.
         var productIds = profitResult.Select(x => x.ProductId).Union(returnResult.Select(x => x.ProductId)).ToList();
         // Query filters are ignored so products that those filters would hide still resolve here.
-        var products = await pr.Products
+        var products = await _db.Products
             .AsNoTracking()
             .IgnoreQueryFilters()
             .Where(p => productIds.Contains(p.Id))
@@ -63,14 +63,15 @@ public partial class SaleReportRepository : ISaleReportRepository
             ProductId = pid,
             ProductName = products[pid].Name,
             Barcode = products[pid].Barcode,
-            Qty = (soldBy.GetValueOrDefault(pid)?.Qty ?? 0) - (backBy.GetValueOrDefault(pid)?.Qty ?? 0),
+            QtySold = soldBy.GetValueOrDefault(pid)?.Qty ?? 0,
+            QtyReturned = backBy.GetValueOrDefault(pid)?.Qty ?? 0,
             Sales = (soldBy.GetValueOrDefault(pid)?.Sales ?? 0) - (backBy.GetValueOrDefault(pid)?.Sales ?? 0),
             Cost = (soldBy.GetValueOrDefault(pid)?.Cost ?? 0) - (backBy.GetValueOrDefault(pid)?.Cost ?? 0),
         }).ToList();
 
         // Invoice discounts net of the share given back with returns. The ?? 0 covers a range with
         // no invoices.
-        decimal invoiceDiscount = (await invoices.SumAsync(i => i.Discount, ct) ?? 0) - returnResult.Sum(x => x.InvoiceDiscount);
+        decimal invoiceDiscount = (await invoices.SumAsync(i => (decimal?)i.Discount, ct) ?? 0) - returnResult.Sum(x => x.InvoiceDiscount);
 
         var totalProfit = items.Sum(x => x.Profit);
 

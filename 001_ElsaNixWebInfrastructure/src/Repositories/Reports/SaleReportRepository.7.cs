@@ -6,13 +6,13 @@ using Microsoft.EntityFrameworkCore;
 
 namespace ElsaNix.Web.Infrastructure.Repositories.Reports
 {
-    public partial class SaleReportRepository(ApplicationDbContext dbContext) : ISaleReportRepository
+    public partial class SaleReportRepository : ISaleReportRepository
     {
         public async Task<SalesSummaryModel> GetSalesSummaryAsync(DateTime from, DateTime to, RequestScopeModel scope, CancellationToken ct = default)
         {
             // Half-open range: invoices created exactly at to are excluded, so adjacent ranges
             // don't double count.
-            var invoicesQuery = dbContext.Invoices
+            var invoicesQuery = _db.Invoices
                 .AsNoTracking()
                 .Where(i => i.CreatedAt >= from && i.CreatedAt < to);
 
@@ -29,7 +29,7 @@ namespace ElsaNix.Web.Infrastructure.Repositories.Reports
             // Left as a query so item and payment lookups run it as a database subquery.
             var invoiceIds = invoicesQuery.Select(i => i.Id);
 
-            var itemsQuery = dbContext.InvoiceItems
+            var itemsQuery = _db.InvoiceItems
                 .AsNoTracking()
                 .Where(it => invoiceIds.Contains(it.InvoiceId));
 

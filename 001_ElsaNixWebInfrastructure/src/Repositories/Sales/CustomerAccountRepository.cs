@@ -48,7 +48,7 @@ public class CustomerAccountRepository : ICustomerAccountRepository
 	public async Task<List<CustomerAccountEntryModel>> GetEntriesAsync(int customerId, CancellationToken ct = default(CancellationToken))
 	{
 		IQueryable<InvoicePayment> onAccountPayments = Queryable.Where(EntityFrameworkQueryableExtensions.AsNoTracking<InvoicePayment>((IQueryable<InvoicePayment>)_db.InvoicePayments),
-			(InvoicePayment p) => p.Method == PaymentMethod.OnAccount && p.Invoice.CustomerId == (int?)customerId);
+			(InvoicePayment p) => p.Method == PaymentMethod.Credit && p.Invoice.CustomerId == (int?)customerId);
 		// Grouping per invoice turns several on-account payments on one invoice into one debit
 		// row. Two payments of 30 and 20 give a single debit of 50.
 		List<CustomerAccountEntryModel> list = await EntityFrameworkQueryableExtensions.ToListAsync<CustomerAccountEntryModel>(Queryable.Select(
@@ -56,31 +56,31 @@ public class CustomerAccountRepository : ICustomerAccountRepository
 			g => new CustomerAccountEntryModel
 			{
 				Date = g.Key.CreatedAt,
-				Type = CustomerAccountEntryType.Invoice,
+				Type = CustomerAccountEntryType.CreditSale,
 				DocumentNo = g.Key.InvoiceNo,
 				InvoiceId = g.Key.InvoiceId,
-				Method = PaymentMethod.OnAccount,
+				Method = PaymentMethod.Credit,
 				Debit = g.Sum((InvoicePayment p) => p.Amount)
 			}), ct);
 		IQueryable<SaleReturn> baseQuery4 = EntityFrameworkQueryableExtensions.AsNoTracking<SaleReturn>((IQueryable<SaleReturn>)_db.SaleReturns);
-		List<CustomerAccountEntryModel> list2 = await EntityFrameworkQueryableExtensions.ToListAsync<CustomerAccountEntryModel>((IQueryable<CustomerAccountEntryModel>)Queryable.Select(Queryable.Where(baseQuery4, (System.Linq.Expressions.Expression<Func<SaleReturn, bool>>)((SaleReturn r) => r.RefundMethod == PaymentMethod.OnAccount && r.Invoice.CustomerId == (int?)customerId)), (System.Linq.Expressions.Expression<Func<SaleReturn, CustomerAccountEntryModel>>)((SaleReturn r) => new CustomerAccountEntryModel
+		List<CustomerAccountEntryModel> list2 = await EntityFrameworkQueryableExtensions.ToListAsync<CustomerAccountEntryModel>((IQueryable<CustomerAccountEntryModel>)Queryable.Select(Queryable.Where(baseQuery4, (System.Linq.Expressions.Expression<Func<SaleReturn, bool>>)((SaleReturn r) => r.RefundMethod == PaymentMethod.Credit && r.Invoice.CustomerId == (int?)customerId)), (System.Linq.Expressions.Expression<Func<SaleReturn, CustomerAccountEntryModel>>)((SaleReturn r) => new CustomerAccountEntryModel
 		{
 			Date = r.CreatedAt,
-			Type = CustomerAccountEntryType.Refund,
+			Type = CustomerAccountEntryType.CreditRefund,
 			DocumentNo = r.ReturnNo,
 			InvoiceId = r.InvoiceId,
-			Method = PaymentMethod.OnAccount,
+			Method = PaymentMethod.Credit,
 			Note = r.Reason,
 			Credit = r.Amount
 		})), ct);
 		IQueryable<InvoicePayment> returnedCheques = Queryable.Where(EntityFrameworkQueryableExtensions.AsNoTracking<InvoicePayment>((IQueryable<InvoicePayment>)_db.InvoicePayments),
-			(InvoicePayment p) => p.Method == PaymentMethod.Cheque && p.ChequeStatus == ChequeStatus.Returned && p.Invoice.CustomerId == (int?)customerId);
+			(InvoicePayment p) => p.Method == PaymentMethod.Cheque && p.ChequeStatus == ChequeStatus.Bounced && p.Invoice.CustomerId == (int?)customerId);
 		// Dated when the cheque status changed, or at the invoice date when no status date was
 		// recorded.
 		List<CustomerAccountEntryModel> list3 = await EntityFrameworkQueryableExtensions.ToListAsync<CustomerAccountEntryModel>(Queryable.Select(returnedCheques, (InvoicePayment p) => new CustomerAccountEntryModel
 		{
 			Date = p.ChequeStatusAt ?? p.Invoice.CreatedAt,
-			Type = CustomerAccountEntryType.ChequeReturned,
+			Type = CustomerAccountEntryType.BouncedCheque,
 			DocumentNo = p.Invoice.InvoiceNo,
 			InvoiceId = p.InvoiceId,
 			Method = PaymentMethod.Cheque,
@@ -91,8 +91,8 @@ public class CustomerAccountRepository : ICustomerAccountRepository
 		List<CustomerAccountEntryModel> entries = Enumerable.ToList<CustomerAccountEntryModel>(Enumerable.Concat<CustomerAccountEntryModel>(Enumerable.Concat<CustomerAccountEntryModel>(list, list2), list3));
 		foreach (CustomerTransaction t2 in transactions)
 		{
-			// Any kind other than CustomerReceipt is shown as a Payment debit.
-			bool isReceipt = t2.Kind == CustomerTransactionKind.CustomerReceipt;
+			// Any kind other than Receipt is shown as a Payment debit.
+			bool isReceipt = t2.Kind == CustomerTransactionKind.Receipt;
 			entries.Add(new CustomerAccountEntryModel
 			{
 				Date = t2.CreatedAt,
@@ -107,12 +107,12 @@ public class CustomerAccountRepository : ICustomerAccountRepository
 			});
 			// A returned cheque keeps its original receipt credit and adds a matching debit, so
 			// the two cancel. Without a status date it falls back to the transaction date.
-			if (t2.ChequeStatus == ChequeStatus.Returned)
+			if (t2.ChequeStatus == ChequeStatus.Bounced)
 			{
 				entries.Add(new CustomerAccountEntryModel
 				{
 					Date = ((DateTime?)t2.ChequeStatusAt).GetValueOrDefault(t2.CreatedAt),
-					Type = CustomerAccountEntryType.ChequeReturned,
+					Type = CustomerAccountEntryType.BouncedCheque,
 					DocumentNo = t2.DocumentNo,
 					TransactionId = t2.Id,
 					Method = PaymentMethod.Cheque,
@@ -135,8 +135,8 @@ public class CustomerAccountRepository : ICustomerAccountRepository
 		// The CustomerId null check lets the grouping below read CustomerId.Value. Returned
 		// cheques count for any invoice payment, not only on-account ones.
 		IQueryable<InvoicePayment> payments = Queryable.Where(EntityFrameworkQueryableExtensions.AsNoTracking<InvoicePayment>((IQueryable<InvoicePayment>)_db.InvoicePayments),
-			(InvoicePayment p) => p.Invoice.CustomerId != null && (p.Method == PaymentMethod.OnAccount || (p.Method == PaymentMethod.Cheque && p.ChequeStatus == ChequeStatus.Returned)));
-		IQueryable<SaleReturn> saleReturns = Queryable.Where(EntityFrameworkQueryableExtensions.AsNoTracking<SaleReturn>((IQueryable<SaleReturn>)_db.SaleReturns), (System.Linq.Expressions.Expression<Func<SaleReturn, bool>>)((SaleReturn r) => r.RefundMethod == PaymentMethod.OnAccount && r.Invoice.CustomerId != null));
+			(InvoicePayment p) => p.Invoice.CustomerId != null && (p.Method == PaymentMethod.Credit || (p.Method == PaymentMethod.Cheque && p.ChequeStatus == ChequeStatus.Bounced)));
+		IQueryable<SaleReturn> saleReturns = Queryable.Where(EntityFrameworkQueryableExtensions.AsNoTracking<SaleReturn>((IQueryable<SaleReturn>)_db.SaleReturns), (System.Linq.Expressions.Expression<Func<SaleReturn, bool>>)((SaleReturn r) => r.RefundMethod == PaymentMethod.Credit && r.Invoice.CustomerId != null));
 		IQueryable<CustomerTransaction> transactions = EntityFrameworkQueryableExtensions.AsNoTracking<CustomerTransaction>((IQueryable<CustomerTransaction>)_db.CustomerTransactions);
 		if (customerId.HasValue)
 		{
@@ -149,11 +149,11 @@ public class CustomerAccountRepository : ICustomerAccountRepository
 			(IGrouping<int, InvoicePayment> g) => new { CustomerId = g.Key, Amount = g.Sum((InvoicePayment p) => p.Amount) }), ct);
 		var refunds = await EntityFrameworkQueryableExtensions.ToListAsync(Queryable.Select(Queryable.GroupBy(saleReturns, (SaleReturn r) => r.Invoice.CustomerId.Value),
 			(IGrouping<int, SaleReturn> g) => new { CustomerId = g.Key, Amount = g.Sum((SaleReturn r) => r.Amount) }), ct);
-		// Transactions net per customer: CustomerPayment adds its amount and every other kind
+		// Transactions net per customer: Payment adds its amount and every other kind
 		// subtracts it, then any transaction whose cheque was Returned adds its amount back. A 100
 		// receipt by cheque later returned nets −100 + 100 = 0.
 		var net = await EntityFrameworkQueryableExtensions.ToListAsync(Queryable.Select(Queryable.GroupBy(transactions, (CustomerTransaction t) => t.CustomerId),
-			(IGrouping<int, CustomerTransaction> g) => new { CustomerId = g.Key, Amount = g.Sum((CustomerTransaction t) => (t.Kind == CustomerTransactionKind.CustomerPayment) ? t.Amount : (-t.Amount)) + g.Sum((CustomerTransaction t) => (t.ChequeStatus == ChequeStatus.Returned) ? t.Amount : 0m) }), ct);
+			(IGrouping<int, CustomerTransaction> g) => new { CustomerId = g.Key, Amount = g.Sum((CustomerTransaction t) => (t.Kind == CustomerTransactionKind.Payment) ? t.Amount : (-t.Amount)) + g.Sum((CustomerTransaction t) => (t.ChequeStatus == ChequeStatus.Bounced) ? t.Amount : 0m) }), ct);
 		// The three sets can name different customers, so each loop starts an unseen key at 0
 		// through GetValueOrDefault.
 		Dictionary<int, decimal> balances = new Dictionary<int, decimal>();

@@ -8,7 +8,7 @@ using Microsoft.EntityFrameworkCore;
 
 namespace ElsaNix.Web.Infrastructure.Repositories.Sales;
 
-public class InvoiceRepository : RepositoryBase<Invoice>, IInvoiceRepository
+public class InvoiceRepository : RepositoryBase<Invoice>, IInvoiceRepository, IReturnRepository, ICounterRepository, IInvoiceChangeRepository
 {
     public InvoiceRepository(ApplicationDbContext ctx) : base(ctx) { }
 

@@ -75,5 +75,13 @@ namespace ElsaNix.Web.Infrastructure.Repositories.Security
                 LastDigestDate = r.LastDigestDate,
             }).ToList();
         }
+
+        /// <summary>
+        /// Written at once, without SaveChanges, so the day stays kept even if the send fails.
+        /// </summary>
+        public Task SetLastDigestAsync(int userId, DateTime localDate, CancellationToken ct = default)
+            => _db.UserEmails
+                .Where(x => x.UserId == userId)
+                .ExecuteUpdateAsync(s => s.SetProperty(x => x.LastDigestDate, localDate), ct);
     }
 }
