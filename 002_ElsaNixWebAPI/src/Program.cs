@@ -917,7 +917,7 @@ public class Program
 
             // A single-shop install prepares its database before serving.
 
-            await InstallSetup.InitializeAsync(app.Services, app.Configuration);
+            await InstallSetup.InitializeAsync(app.Services, app.Configuration, initialAdmin: true);
 
         }
 
@@ -1323,16 +1323,9 @@ public class Program
 
         {
 
-            // Whether or not a correlation header arrives, it is logged only at Debug.
-            options.LogLevelOptions = new CorrelationIdLogLevelOptions
-
-            {
-
-                FoundCorrelationIdHeader = LogLevel.Debug,
-
-                MissingCorrelationIdHeader = LogLevel.Debug
-
-            };
+            // Whether or not a correlation header arrives, it is not logged: CorrelationId 3.0.1 logs
+            // both at Information and has no option for their level, so SerilogSetup holds its
+            // category back to Warning.
 
         };
 
@@ -1378,7 +1371,7 @@ public class Program
             >= 500 => "خطای داخلی سرور رخ داد. در صورت تکرار، شناسه پیگیری را به پشتیبانی اعلام کنید",
             _ => "درخواست نامعتبر است"
         };
-        return ApiProblem.WriteAsync(httpContext, statusCode, message, cancellationToken: httpContext.RequestAborted);
+        return ApiProblem.WriteAsync(httpContext, statusCode, message, ct: httpContext.RequestAborted);
     }
 
     /// <summary>

@@ -11,6 +11,8 @@ namespace ElsaNix.Web.API.Admin;
 public sealed record AdminCredentials(string UserName, string Password, string TotpKey,
     string TotpUri, IReadOnlyList<string> BackupCodes);
 
+public enum AdminSignInStatus { Ok, BadCredentials, Locked }
+
 public sealed record AdminSignInResult(AdminSignInStatus Status, AdminAccount? Account = null,
     DateTime? LockedUntilUtc = null, bool UsedBackupCode = false, int BackupCodesLeft = 0);
 

@@ -122,8 +122,8 @@ public sealed class AdminOverview
                 // shown when the database does not answer.
                 shops.Add(new AdminShop(
                     id, address, settings.Disabled, database,
-                    SellerName: null, PlanCode: null, PlanTitle: null, Source: null, IsTrial: false,
-                    Phase: null, AccessExpiresUtc: null, DaysLeft: null,
+                    Name: null, PlanCode: null, PlanTitle: null, Source: null, IsTrial: false,
+                    Phase: null, ExpiresUtc: null, DaysLeft: null,
                     PaidUntilUtc: paid?.ExpiresUtc, LastPayment: last,
                     Problem: "دیتابیس این فروشگاه جواب نداد"));
             }

@@ -1,7 +1,6 @@
 using System.Security.Cryptography;
 using ElsaNix.Web.API.Platform;
 using ElsaNix.Web.API.Tenancy;
-using ElsaNix.Web.Application.Seed;
 using ElsaNix.Web.Domain.Email;
 using ElsaNix.Web.Domain.Entities;
 using ElsaNix.Web.Domain.Licensing;
@@ -124,7 +123,7 @@ public sealed partial class PlatformJobs(
         // Two creations at once would leave the shop created twice.
         await _signups.WaitAsync(ct);
         // Assigned inside the lock and used after it is released, for the log and audit.
-        string shop;
+        string shop, email;
         CreatedTenant created;
         try
         {
@@ -137,10 +136,9 @@ public sealed partial class PlatformJobs(
             if (signup.Status == "created")
                 throw new TenantProvisioningException("این ثبت\u200Cنام قبلاً فرآوری شده است");
             shop = signup.Shop;
-            created = await services.GetRequiredService<TenantProvisioner>().CreateAsync(new(
-                shop, signup.Name, signup.Email, signup.AdminPassword, signup.AdminUserName,
-                signup.Attractions,
-                FreePreview: platform.CurrentValue.FreePreview && signup.Plan == null), ct);
+            email = signup.Email;
+            created = await ActivatorUtilities.CreateInstance<TenantProvisioner>(services).CreateAsync(new(
+                shop, signup.ShopName, AdminUserName: signup.AdminUserName, PlatformSignupId: signup.Id), ct);
             var now = DateTime.UtcNow;
             Change(signupId, x =>
             {
@@ -178,6 +176,11 @@ public sealed partial class PlatformJobs(
         finally { _signups.Release(); }
         log.LogInformation("[Platform] Shop {Shop} created from sign-up {Id}", shop, signupId);
         audit.Write(by, null, "signup.create", shop, true, null);
+        // The owner hears that the shop is open: the way in by mail, a short text to a verified mobile.
+        if (Options.EmailReady && created.AdminPassword is not null)
+            data.Enqueue(email, PlatformEmails.ShopReady(created.ShopName ?? shop, created.Address,
+                created.AdminUserName, created.AdminPassword, created.TrialEndsUtc));
+        data.QueueShopReadySms(email, shop, Options.Sms, DateTime.UtcNow);
         return created;
     }
 
@@ -217,7 +220,7 @@ public sealed partial class PlatformJobs(
             one.DoneBy = by;
             return one.Shop;
         });
-        audit.Write(by, null, "signup.reject", shop, success: true);
+        audit.Write(by, null, "signup.reject", shop, ok: true);
     }
 
     // ------------------------------------------------------------------
@@ -269,7 +272,7 @@ public sealed partial class PlatformJobs(
             });
             if (issueFailed)
             {
-                audit.Write(by, null, "order.issue", order.Id, success: false, detail: problem);
+                audit.Write(by, null, "order.issue", order.Id, ok: false, detail: problem);
                 Notify("صدور لایسنس خریداری\u200Cشده ناموفق بود",
                     $"سفارش {order.Id}، سرور {order.ServerId}، پیگیری {order.RefId}\nخطا: {problem}\n" +
                     "بعد از رفع: پنل ← لایسنس\u200Cها ← سفارش\u200Cها ← «صدور».");
@@ -292,10 +295,34 @@ public sealed partial class PlatformJobs(
             data.Enqueue(order.Email, PlatformEmails.LicenseReady(
                 order.Name, view.PlanTitle, order.Months, view.LastDay,
                 $"{Options.Site}/buy/?o={order.Id}&k={order.Key}"));
-        audit.Write(by, null, "order.issue", order.Id, success: true, detail: view.LicenseId);
+        audit.Write(by, null, "order.issue", order.Id, ok: true, detail: view.LicenseId);
         Notify($"لایسنس فروخته شد: {view.PlanTitle} {order.Months} ماهه",
             $"{order.Name}، سرور {order.ServerId}\nمبلغ {order.AmountRial:N0} ریال، پیگیری {order.RefId}\nلایسنس {view.LicenseId} تا {view.LastDay}");
         // Null when the order disappeared between issuing and recording.
+        return done;
+    }
+
+    /// <summary>
+    /// A paid order for a local install: the code takes the plan (a new code is made when the order
+    /// had none) and is signed anew on the next activations pass; the buyer is mailed the code.
+    /// </summary>
+    private LicenseOrder IssueActivation(LicenseOrder order, string by)
+    {
+        var (activation, newCode) = activations.ApplyPaid(order, DateTime.UtcNow);
+        var lastDay = PlatformActivations.LastDay(activation);
+        var done = Change(order.Id, o =>
+        {
+            o.Status = "issued";
+            o.Problem = null;
+            o.IssuedUtc = DateTime.UtcNow;
+            o.ActivationId = activation.Id;
+            o.LastDay = lastDay;
+            return o;
+        });
+        if (order.Email is not null)
+            data.Enqueue(order.Email, PlatformEmails.InstallPaid(order.Name, PlanCatalog.Find(order.Plan)?.Title ?? order.Plan,
+                order.Months, lastDay, newCode, Options.Site + "/account/"));
+        audit.Write(by, null, "order.issue", order.Id, ok: true, detail: activation.Id);
         return done;
     }
 

@@ -16,12 +16,12 @@ using System.Threading.Tasks;
 namespace ElsaNix.Web.API.Controllers
 {
     /// <summary>
-    /// Every action needs the CashboxSafeCheques feature and the BranchScoped policy. SaveSettings
+    /// Every action needs the Notifications feature and the BranchScoped policy. SaveSettings
     /// also requires RequireAdmin.
     /// </summary>
     [Route("api/Alerts")]
     [ApiController]
-    [RequiresFeature(Feature.CashboxSafeCheques)]
+    [RequiresFeature(Feature.Notifications)]
     [Authorize(Policy = "BranchScoped")]
     public class AlertsController : ControllerBase
     {

@@ -45,7 +45,7 @@ public class BackupController : ControllerBase
     /// زمان‌بندی بکاپ خودکار روزانه (ساعت محلی HH:mm) و تعداد نگهداری
     /// </summary>
     [HttpPut("settings")]
-    [RequiresFeature(Domain.Licensing.Feature.AutoBackup)]
+    [RequiresFeature(Domain.Licensing.Feature.ScheduledBackup)]
     [SwaggerOperation(Summary = "زمان‌بندی بکاپ خودکار روزانه (ساعت محلی HH:mm) و تعداد نگهداری")]
     public async Task<IActionResult> SaveSettings([FromBody] BackupSettingsDto dto, CancellationToken ct)
     {

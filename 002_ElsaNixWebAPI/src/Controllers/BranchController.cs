@@ -11,12 +11,12 @@ using Swashbuckle.AspNetCore.Annotations;
 namespace ElsaNix.Web.API.Controllers;
 
 /// <summary>
-/// Both the Branches feature and the admin policy apply to every action. Add also requires
+/// Both the Settings feature and the admin policy apply to every action. Add also requires
 /// MultiBranch.
 /// </summary>
 [Route("api/Org/Branch")]
 [ApiController]
-[RequiresFeature(Domain.Licensing.Feature.Branches)]
+[RequiresFeature(Domain.Licensing.Feature.Settings)]
 [Authorize(Policy = "RequireAdmin")]
 public class BranchController : ControllerBase
 {
@@ -57,7 +57,7 @@ public class BranchController : ControllerBase
     }
 
     /// <summary>
-    /// The class-level Branches check still applies, so the license must include both Branches and
+    /// The class-level Settings check still applies, so the license must include both Settings and
     /// MultiBranch.
     /// </summary>
     [HttpPost("add")]

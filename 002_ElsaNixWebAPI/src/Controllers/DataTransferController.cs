@@ -15,7 +15,7 @@ namespace ElsaNix.Web.API.Controllers;
 /// <summary>انتقال اطلاعات با فایل اکسل: خروجی/ورودی/فایل نمونه کالا و مشتری</summary>
 [Route("api/Excel")]
 [ApiController]
-[RequiresFeature(Feature.ExcelTransfer)]
+[RequiresFeature(Feature.Excel)]
 [Authorize(Policy = "SellerScoped")]
 public class DataTransferController : ControllerBase
 {

@@ -25,7 +25,7 @@ namespace ElsaNix.Web.API.Controllers
     /// </summary>
     [Route("api/Email")]
     [ApiController]
-    [RequiresFeature(Feature.Email)]
+    [RequiresFeature(Feature.Notifications)]
     [Authorize(Policy = "BranchScoped")]
     public class EmailController : ControllerBase
     {
@@ -136,7 +136,7 @@ namespace ElsaNix.Web.API.Controllers
             // action unchanged. The page policy's form-action 'self' allows exactly this
             // same-origin target.
             return Html(EmailPlan.UnsubscribePage($"{Request.PathBase}{Request.Path}{Request.QueryString}",
-                done: false, changed: changed));
+                done: false, valid: changed));
         }
 
         [HttpPost("unsubscribe")]
@@ -149,7 +149,7 @@ namespace ElsaNix.Web.API.Controllers
         {
             var changed = await _facade.UnsubscribeAsync(u, t ?? "", apply: true, ct);
             // The target is null because the page shown after applying has nothing left to submit.
-            return Html(EmailPlan.UnsubscribePage(null, done: true, changed: changed));
+            return Html(EmailPlan.UnsubscribePage(null, done: true, valid: changed));
         }
 
         // CSP سخت؛ فقط روی این صفحه (بقیهٔ API بدون تغییر).

@@ -23,7 +23,7 @@ namespace ElsaNix.Web.API.Controllers
     /// </summary>
     [Route("api/finance")]
     [ApiController]
-    [RequiresFeature(Feature.Accounting)]
+    [RequiresFeature(Feature.AdvancedReports)]
     [Authorize(Policy = "SellerScoped")]
     [Authorize(Policy = "ViewSalesReports")]
     public class FinanceReportsController : ControllerBase

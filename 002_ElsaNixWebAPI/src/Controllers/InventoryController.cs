@@ -16,12 +16,12 @@ using System.Threading.Tasks;
 namespace ElsaNix.Web.API.Controllers
 {
     /// <summary>
-    /// Every action needs the StockManagement feature and must pass both BranchScoped and
-    /// ManageInventory. The transfer actions also declare BranchStockTransfer.
+    /// Every action needs the Inventory feature and must pass both BranchScoped and
+    /// ManageInventory. The transfer actions also declare MultiBranch.
     /// </summary>
     [Route("api/Inventory")]
     [ApiController]
-    [RequiresFeature(Feature.StockManagement)]
+    [RequiresFeature(Feature.Inventory)]
     [Authorize(Policy = "BranchScoped")]
     [Authorize(Policy = "ManageInventory")]
     public class InventoryController : ControllerBase
@@ -123,7 +123,7 @@ namespace ElsaNix.Web.API.Controllers
         }
 
         [HttpPost("transfer")]
-        [RequiresFeature(Feature.BranchStockTransfer)]
+        [RequiresFeature(Feature.MultiBranch)]
         [SwaggerOperation(Summary = "انتقال موجودی از یک شعبه به شعبه\u200Cی دیگر همان فروشنده (کاربر شعبه: فقط از شعبه\u200Cی خودش؛ ادمین: fromBranchId یا شعبه\u200Cی خودش)")]
         public async Task<IActionResult> Transfer(StockTransferRequestDto dto, CancellationToken ct)
         {
@@ -151,7 +151,7 @@ namespace ElsaNix.Web.API.Controllers
         }
 
         [HttpGet("transfer/branches")]
-        [RequiresFeature(Feature.BranchStockTransfer)]
+        [RequiresFeature(Feature.MultiBranch)]
         [SwaggerOperation(Summary = "شعبه\u200Cهای فروشنده\u200Cی کاربر برای انتخاب مبدأ/مقصد انتقال موجودی")]
         public async Task<IActionResult> TransferBranches(CancellationToken ct)
         {

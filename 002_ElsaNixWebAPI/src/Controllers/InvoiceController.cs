@@ -125,7 +125,7 @@ namespace ElsaNix.Web.API.Controllers
         /// برگشت از فروش (همه یا بخشی از اقلام فاکتور)
         /// </summary>
         [HttpPost("{id:int}/return")]
-        [RequiresFeature(Feature.SalesReturn)]
+        [RequiresFeature(Feature.Returns)]
         [Authorize(Policy = "ReturnSales")]
         [SwaggerOperation(Summary = "برگشت از فروش (همه یا بخشی از اقلام فاکتور)")]
         public async Task<IActionResult> Return(int id, SaleReturnRequestDto dto, CancellationToken ct)
@@ -156,7 +156,7 @@ namespace ElsaNix.Web.API.Controllers
         /// ابطال فاکتور (برگشت همه‌ی اقلام باقی‌مانده)
         /// </summary>
         [HttpPost("{id:int}/void")]
-        [RequiresFeature(Feature.SalesReturn)]
+        [RequiresFeature(Feature.Returns)]
         [Authorize(Policy = "ReturnSales")]
         [SwaggerOperation(Summary = "ابطال فاکتور (برگشت همه\u200Cی اقلام باقی\u200Cمانده)")]
         public async Task<IActionResult> Void(int id, InvoiceVoidRequestDto dto, CancellationToken ct)

@@ -15,7 +15,7 @@ namespace ElsaNix.Web.API.Controllers;
 /// </summary>
 [ApiController]
 [Route("api/POS/online-orders")]
-[RequiresFeature(Domain.Licensing.Feature.Storefront)]
+[RequiresFeature(Domain.Licensing.Feature.Sales)]
 [Authorize(Policy = "BranchScoped")]
 [Authorize(Policy = "ManageOnlineOrders")]
 [ResponseCache(NoStore = true, Location = ResponseCacheLocation.None)]
@@ -104,15 +104,15 @@ public sealed class OnlineOrderRequestsController(
             return NotFound();
         }
 
-        // The id must belong to this site's case and be Completed or Delivering. Otherwise the
+        // The id must belong to this site's case and be Delivered or Shipped. Otherwise the
         // response is 404, the same as a missing order.
         var order = await db.Set<Domain.Entities.Sales.OnlineOrderRequest>()
             .AsNoTracking()
             .SingleOrDefaultAsync(
                 x => x.Id == id &&
                      x.CaseId == site.CaseId &&
-                     (x.Status == Domain.Entities.Sales.OnlineOrderStatus.Completed ||
-                      x.Status == Domain.Entities.Sales.OnlineOrderStatus.Delivering),
+                     (x.Status == Domain.Entities.Sales.OnlineOrderStatus.Delivered ||
+                      x.Status == Domain.Entities.Sales.OnlineOrderStatus.Shipped),
                 ct);
 
         return order == null
@@ -292,11 +292,11 @@ public sealed class OnlineOrderRequestsController(
         }
 
         // Enum.TryParse also accepts numeric strings, so IsDefined rejects values like "999".
-        // PendingApproval and AwaitingReceipt are never accepted from a request.
+        // Requested and Reserved are never accepted from a request.
         if (!Enum.TryParse(action.Status, true, out
                 Domain.Entities.Sales.OnlineOrderStatus status)
-            || status == Domain.Entities.Sales.OnlineOrderStatus.PendingApproval
-            || status == Domain.Entities.Sales.OnlineOrderStatus.AwaitingReceipt
+            || status == Domain.Entities.Sales.OnlineOrderStatus.Requested
+            || status == Domain.Entities.Sales.OnlineOrderStatus.Reserved
             || !Enum.IsDefined(status))
         {
             return BadRequest();
@@ -312,7 +312,7 @@ public sealed class OnlineOrderRequestsController(
 
         // Both the site-level manual payment approval and the per-request bank confirmation are
         // needed. Either one alone yields 400.
-        if (status is Domain.Entities.Sales.OnlineOrderStatus.Fulfilled or Domain.Entities.Sales.OnlineOrderStatus.PaymentConfirmed)
+        if (status is Domain.Entities.Sales.OnlineOrderStatus.Delivered or Domain.Entities.Sales.OnlineOrderStatus.Paid)
         {
             if (!site.OrderPilotManualPaymentApproved || !action.BankConfirmed)
             {

@@ -12,7 +12,7 @@ namespace ElsaNix.Web.API.Controllers;
 // صندوق فروشگاه: تنظیمات صفحه ی فروش و ثبت فاکتور فروش با یک درخواست
 [Route("api/POS")]
 [ApiController]
-[RequiresFeature(Feature.SalesEngine)]
+[RequiresFeature(Feature.Sales)]
 [Authorize(Policy = "BranchScoped")]
 [Authorize(Policy = "Sell")]
 public class POSController : ControllerBase

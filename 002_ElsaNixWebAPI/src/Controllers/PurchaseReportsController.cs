@@ -1,7 +1,6 @@
 using ElsaNix.Web.API.Structure;
 using ElsaNix.Web.Application.Dtos.Reports;
 using ElsaNix.Web.Application.Facades.Interfaces;
-using ElsaNix.Web.Common.Models;
 using ElsaNix.Web.Common.Public;
 using ElsaNix.Web.Domain.Exceptions;
 using ElsaNix.Web.Domain.Licensing;

@@ -12,7 +12,7 @@ namespace ElsaNix.Web.API.Controllers
     /// <summary>خروجی اکسل گزارش\u200Cهای جدولی — هر گزارش جدول را POST می\u200Cکند و فایل می\u200Cگیرد</summary>
     [Route("api/Reports/Excel")]
     [ApiController]
-    [RequiresFeature(Feature.ExcelExport)]
+    [RequiresFeature(Feature.Excel)]
     [Authorize(Policy = "ViewPurchaseReports")]
     public class ReportExportController : ControllerBase
     {

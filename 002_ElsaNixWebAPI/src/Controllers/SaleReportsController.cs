@@ -1,7 +1,6 @@
 using ElsaNix.Web.API.Structure;
 using ElsaNix.Web.Application.Dtos.Reports;
 using ElsaNix.Web.Application.Facades.Interfaces;
-using ElsaNix.Web.Common.Models;
 using ElsaNix.Web.Common.Public;
 using ElsaNix.Web.Domain.Exceptions;
 using ElsaNix.Web.Domain.Licensing;
@@ -147,7 +146,7 @@ namespace ElsaNix.Web.API.Controllers
 
         /// <summary>سود هر کالا در بازه</summary>
         [HttpGet("product-profit")]
-        [RequiresFeature(Feature.DailySaleProfit)]
+        [RequiresFeature(Feature.AdvancedReports)]
         [SwaggerOperation(Summary = "سود هر کالا در بازه",
             Description = "from/to تاریخ محلی، to انحصاری؛ sort = profit|sales|qty|margin|loss؛ برگشتی\u200Cهای بازه کم می\u200Cشوند؛ تخفیف کل فاکتور جدا (invoiceDiscount)")]
         public async Task<IActionResult> ProductProfit(

@@ -13,17 +13,17 @@ namespace ElsaNix.Web.API.Controllers
 {
     /// <summary>
     /// مدیریت فروشنده‌های فروشگاه — مختص ادمین.
-    /// همه اکشن‌ها به API_Access وابسته‌اند (کلاس + RequiresFeature).
+    /// همه اکشن‌ها به Settings وابسته‌اند (کلاس + RequiresFeature).
     /// </summary>
     [Route("api/Org/Seller")]
     [ApiController]
-    [RequiresFeature(Feature.API_Access)]
+    [RequiresFeature(Feature.Settings)]
     [Authorize(Policy = "RequireAdmin")]
     public class SellerController : ControllerBase
     {
         /// <summary>
-        /// The class attributes make every action need API_Access and the RequireAdmin policy. Only
-        /// Add also needs Seller_Management, so status and sale-settings changes work without it.
+        /// The class attributes make every action need Settings and the RequireAdmin policy. Only
+        /// Add also needs MultiBranch, so status and sale-settings changes work without it.
         /// </summary>
         private readonly ISellerFacade sellerFacade;
 
@@ -77,7 +77,7 @@ namespace ElsaNix.Web.API.Controllers
         /// افزودن فروشنده.
         /// </summary>
         [HttpPost("add")]
-        [RequiresFeature(Feature.Seller_Management)]
+        [RequiresFeature(Feature.MultiBranch)]
         [SwaggerOperation(Summary = "افزودن فروشنده")]
         public async Task<IActionResult> Add([FromBody] SellerRequestDto dto, CancellationToken ct)
         {

@@ -17,7 +17,7 @@ namespace ElsaNix.Web.API.Controllers
     /// </summary>
     [Route("api/Shop")]
     [ApiController]
-    [RequiresFeature(Feature.API_Access)]
+    [RequiresFeature(Feature.Settings)]
     public class ShopController : ControllerBase
     {
         private readonly ISellerFacade sellerFacade;

@@ -1,3 +1,4 @@
+using ElsaNix.Web.API.Structure;
 using ElsaNix.Web.Application.Facades.Interfaces;
 using ElsaNix.Web.Common.Public;
 using ElsaNix.Web.Domain.Licensing;
@@ -11,18 +12,18 @@ namespace ElsaNix.Web.API.Controllers
 {
     /// <summary>
     /// گزارش‌های انبار. همه GET/فقط‌خواندنی و با
-    /// Inventory_Management.
+    /// Inventory.
     /// </summary>
     [Route("api/Reports/Stock")]
     [ApiController]
-    [RequiresFeature(Feature.Inventory_Management)]
+    [RequiresFeature(Feature.Inventory)]
     [Authorize(Policy = "BranchScoped")]
     [Authorize(Policy = "ViewPurchaseReports")]
     public class StockReportsController : ControllerBase
     {
         /// <summary>
         /// The two Authorize attributes on the class combine, so a caller must satisfy both
-        /// BranchScoped and ViewPurchaseReports, besides having the Inventory_Management feature.
+        /// BranchScoped and ViewPurchaseReports, besides having the Inventory feature.
         /// </summary>
         private readonly IStockReportFacade stockReportFacade;
 

@@ -15,11 +15,11 @@ namespace ElsaNix.Web.API.Controllers
     /// <summary>
     /// تأمین‌کنندگان و صورت‌حساب آن‌ها، پرداخت و دریافت از تأمین‌کننده.
     /// خواندن با ViewSuppliers، ثبت/ویرایش با ManageInventory، حذف فقط ادمین،
-    /// پرداخت و دریافت با ManageSupplierAccounts (پلن Purchase_Management).
+    /// پرداخت و دریافت با ManageSupplierAccounts (پلن Purchases).
     /// </summary>
     [Route("api/Supplier")]
     [ApiController]
-    [RequiresFeature(Feature.Purchase_Management)]
+    [RequiresFeature(Feature.Purchases)]
     [Authorize(Policy = "SellerScoped")]
     public class SupplierController : ControllerBase
     {

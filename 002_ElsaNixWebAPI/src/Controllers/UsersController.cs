@@ -14,12 +14,12 @@ using System.Security.Claims;
 namespace ElsaNix.Web.API.Controllers
 {
     /// <summary>
-    /// Every action requires both the UsersAndRoles feature and the RequireAdmin policy, because
+    /// Every action requires both the Settings feature and the RequireAdmin policy, because
     /// class-level attributes apply to all members.
     /// </summary>
     [Route("api/Users")]
     [ApiController]
-    [RequiresFeature(Feature.UsersAndRoles)]
+    [RequiresFeature(Feature.Settings)]
     [Authorize(Policy = "RequireAdmin")]
     public class UsersController : ControllerBase
     {

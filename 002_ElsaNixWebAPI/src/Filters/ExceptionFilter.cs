@@ -108,7 +108,7 @@ public class ExceptionFilter : IExceptionFilter
 
                 log.Error(context.Exception, "❌ Exception in {Action}. CorrelationId: {CorrelationId}", action, correlationId);
 
-                context.Result = ApiProblem.Result(http, StatusCodes.Status500InternalServerError, InternalErrorMessage, traceId: correlationId); break;
+                context.Result = ApiProblem.Result(http, StatusCodes.Status500InternalServerError, InternalErrorMessage, correlationId); break;
         }
 
         // Every branch sets a Result, so the exception is always marked handled and never

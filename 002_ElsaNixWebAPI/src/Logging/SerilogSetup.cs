@@ -44,6 +44,8 @@ public static class SerilogSetup
             .MinimumLevel.Override("Microsoft", LogEventLevel.Warning)
             .MinimumLevel.Override("Microsoft.AspNetCore", LogEventLevel.Warning)
             .MinimumLevel.Override("System", LogEventLevel.Warning)
+            // The correlation-id middleware's per-request "header found/missing" lines.
+            .MinimumLevel.Override("CorrelationId", LogEventLevel.Warning)
             .Enrich.FromLogContext()
             .Destructure.With<SensitiveDataDestructuringPolicy>()
             .WriteTo.File(

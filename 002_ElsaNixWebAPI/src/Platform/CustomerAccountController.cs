@@ -379,12 +379,12 @@ namespace ElsaNix.Web.API.Platform
                 result = await initial.ResetAdminPasswordAsync(signup.AdminUserName, password,
                     $"account {AccountId.Show(email)}", ct);
                 // The signup's user may have been renamed since: fall back to the only admin.
-                if (result.Outcome == AdminResetOutcome.NotFound)
+                if (result.Outcome == AdminResetOutcome.NotAnAdmin)
                     result = await initial.ResetAdminPasswordAsync(null, password, $"account {AccountId.Show(email)}", ct);
             }
-            // Anything but Applied, including a second NotFound, ends here without touching the
+            // Anything but Reset, including a second NotAnAdmin, ends here without touching the
             // stored signup.
-            if (result.Outcome != AdminResetOutcome.Applied)
+            if (result.Outcome != AdminResetOutcome.Reset)
                 return Problem(409, "این فروشگاه چند ادمین دارد یا ادمینی ندارد؛ با پشتیبانی تماس بگیرید");
 
             // The stored password is stale once the hash changed; the response carries the new one.

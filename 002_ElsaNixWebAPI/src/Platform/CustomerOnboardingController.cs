@@ -71,7 +71,7 @@ public sealed class CustomerOnboardingController(
         if (input.UpdateDelivery && input.FixedDeliveryCharge is decimal charge &&
             (charge < 0 || charge > 100_000_000 || charge != decimal.Truncate(charge)))
             return Problem(400, "هزینهٔ ارسال را به ریال و به‌صورت عدد صحیح وارد کنید.");
-        return data.Onboarding(cases => {
+        return data.Onboarding<IActionResult>(cases => {
             OnboardingCase? found = cases.SingleOrDefault(c =>
                 c.Id == item!.Id && c.Channel == "web");
             if (found == null) return Missing();

@@ -4,6 +4,14 @@ using System.Net.Http;
 using System.Text.Json;
 using Microsoft.Extensions.Options;
 
+/// <summary>Sends a text made from a template the provider approved; a failure is an SmsProblem.</summary>
+public interface ISmsSender
+{
+    bool Configured { get; }
+
+    Task SendAsync(string to, string template, IReadOnlyDictionary<string, string> tokens, CancellationToken ct);
+}
+
 /// <summary>
 /// Sends SMS through Kavenegar's Lookup endpoint. The message itself - the OTP - is composed on
 /// Kavenegar's side from a pattern the admin approved, so everything else is templated the same way.

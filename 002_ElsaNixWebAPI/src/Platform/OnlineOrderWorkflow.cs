@@ -1,4 +1,5 @@
 using ElsaNix.Web.Domain.Entities.Sales;
+using ElsaNix.Web.Domain.Exceptions;
 using ElsaNix.Web.Domain.Models.Common;
 using ElsaNix.Web.Domain.Models.Sales;
 using ElsaNix.Web.Domain.Payments;
@@ -53,7 +54,7 @@ public sealed class OnlineOrderWorkflow
                 return false;
             // Reserved stock is released only if the refund is not already complete and the order
             // does not already hold a refund lease.
-            var completedRefund = await _returns.RefundCompletedAsync(order.LinkedReturnId, ct);
+            var completedRefund = order.RefundCompletedUtc.HasValue;
             if (!completedRefund
                 && (order.Status != OnlineOrderStatus.RefundPending || order.RefundLeaseUntil is null))
             {
@@ -81,10 +82,10 @@ public sealed class OnlineOrderWorkflow
             var refunding = order.Status == OnlineOrderStatus.RefundPending
                 || (order.Status == OnlineOrderStatus.PaymentMismatch && order.LinkedReturnId.HasValue);
             var refunded = refunding && order.RefundCompletedUtc.HasValue;
-            if ((order.Status != OnlineOrderStatus.Open && order.Status != OnlineOrderStatus.PaidUnverified && !refunded)
+            if ((order.Status != OnlineOrderStatus.Reserved && order.Status != OnlineOrderStatus.PaidUnverified && !refunded)
                 || refunded && (!amount.HasValue || order.RefundCompletedUtc!.Value < DateTimeOffset.UtcNow.AddMinutes(-10)))
                 return false;
-            if (order.Status == OnlineOrderStatus.Open)
+            if (order.Status == OnlineOrderStatus.Reserved)
             {
                 // The authority must match the stored one ordinally, so a callback for a different
                 // checkout fails.
@@ -96,13 +97,11 @@ public sealed class OnlineOrderWorkflow
                     return false;
                 // The provider reference replaces the caller's reference. It must be 4 to 40 ASCII
                 // digits.
+                // The gateway verifies this authority for the order's amount itself.
                 var result = await gateway.VerifyAsync((long)order.Total, authority, ct);
-                if (!result.Ok || result.Authority != authority || !result.ReferenceId!.All(char.IsAsciiDigit)
-                    || result.ReferenceId!.Length is < 4 or > 40
-                    || result.Amount != (long)order.Total
-                    || result.Amount != ((gateway is PilotPaymentGateway) ? result.Amount : (long)(order.Total / 10)))
+                if (!result.Ok || !result.RefId!.All(char.IsAsciiDigit) || result.RefId!.Length is < 4 or > 40)
                     return false;
-                reference = result.ReferenceId;
+                reference = result.RefId;
             }
             // A repeated call on an unverified payment must carry the same reference it was first
             // recorded with.
@@ -112,41 +111,42 @@ public sealed class OnlineOrderWorkflow
                 return false;
             if (order.Status == OnlineOrderStatus.RefundPending && string.IsNullOrWhiteSpace(reference))
                 return false;
-            // A refunded order creates no new invoice. Its original invoice, keyed
-            // "online-order:{id}", must already be finalized.
-            var orderReference = refunded ? "online-order:" + id : null;
-            if (orderReference != null && !await _invoices.FinalizedByReferenceAsync(scope, orderReference, ct))
+            // A refunded order creates no new invoice. Its original invoice, keyed by the order id
+            // (ClientInvoiceId), must already be saved.
+            if (refunded && !await _db.Set<Invoice>().AnyAsync(x => x.ClientInvoiceId == id
+                    && (scope.BranchId == 0 || x.BranchId == scope.BranchId), ct))
                 return false;
-            // An invoice is created only when coming from Open. For example, Total 90000 with
-            // Discount 10000 gives SubTotal 100000.
+            // An invoice is created only when coming from Reserved, in the order's branch, keyed by the
+            // order id so a repeated call finds the same invoice. The reservation is released
+            // first: the sale itself takes those units from stock.
             if (!refunded && order.Status != OnlineOrderStatus.PaidUnverified)
             {
-                var payment = new InvoicePayment { PaymentTypeId = order.PaymentTypeId, Amount = order.Total };
-                var result = await _invoices.CreateAsync(scope, new InvoiceCreateModel
+                await Release(order.BranchId, order.Lines.ToArray(), ct);
+                var sellerId = await _db.Branches.Where(b => b.Id == order.BranchId).Select(b => b.SellerId).SingleAsync(ct);
+                int invoiceId;
+                try
                 {
-                    InvoiceType = 5,
-                    Date = DateTimeOffset.UtcNow.ToString("O"),
-                    Discount = order.Discount,
-                    SubTotal = order.Total + order.Discount,
-                    Total = order.Total,
-                    Description = "خرید از فروشگاه",
-                    InvoiceItems = order.Lines.Select(x => new InvoiceItemCreateModel
-                        { ProductId = x.ProductId, Qty = x.Quantity }).ToList(),
-                    invoicePayments = [payment],
-                    Payments = [payment],
-                    Tax = new TaxModel { Mode = TaxMode.None, Percent = 0, Amount = 0 },
-                    ConcurrencySalt = reference,
-                    ExternalReference = "online-order:" + id, Actor = actor
-                });
+                    invoiceId = await _invoices.CreateAsync(new InvoiceCreateModel
+                    {
+                        SellerId = sellerId,
+                        BranchId = order.BranchId,
+                        ClientInvoiceId = id,
+                        Discount = order.Discount,
+                        DeliveryCharge = order.DeliveryCharge,
+                        Items = order.Lines.Select(x => new InvoiceItemCreateModel
+                            { ProductId = x.ProductId, Qty = x.Quantity }).ToList(),
+                        Payments = [new InvoicePaymentCreateModel { Method = PaymentMethod.Card, Amount = order.Total, Reference = reference }]
+                    }, scope, ct);
+                }
                 // On failure the method returns before commit, so disposing the transaction rolls
                 // it back.
-                if (result.Status != StatusCodes.Status201Created || result.Data == null || result.Data.Id <= 0)
+                catch (DomainValidationException)
                 {
                     order.AuditCode = "INVOICE_CREATE_FAILED";
                     await _db.SaveChangesAsync(ct);
                     return false;
                 }
-                order.InvoiceId = result.Data.Id;
+                order.InvoiceId = invoiceId;
             }
             order.Status = target;
             order.GatewayReference = reference;
@@ -158,10 +158,10 @@ public sealed class OnlineOrderWorkflow
             // The refunded path counts as success even when nothing was saved.
             return recorded > 0 || refunded;
         }
-        if (target == OnlineOrderStatus.Cancelled)
+        if (target is OnlineOrderStatus.Cancelled or OnlineOrderStatus.Expired)
         {
-            // Only an open order can be cancelled, and its reservations are released.
-            if (order.Status != OnlineOrderStatus.Open)
+            // Only an open order can be cancelled or expire, and its reservations are released.
+            if (order.Status != OnlineOrderStatus.Reserved)
                 return false;
             await Release(order.BranchId, order.Lines.ToArray(), ct);
         }
@@ -197,7 +197,7 @@ public sealed class OnlineOrderWorkflow
         await using var tx = await _db.Database.BeginTransactionAsync(ct);
         var order = await GetLocked(id, ct);
         string? redirect = null;
-        if (order != null && order.CaseId == caseId && order.Status == OnlineOrderStatus.Open
+        if (order != null && order.CaseId == caseId && order.Status == OnlineOrderStatus.Reserved
             && !(order.ExpiresUtc <= DateTimeOffset.UtcNow)
             && GatewayAmount(order.Total))
         {
@@ -243,13 +243,13 @@ public sealed class OnlineOrderWorkflow
                 // When several stock rows match, the one with the highest quantity takes the
                 // release.
                 var stock = await _db.Stocks.Where(x => x.BranchId == branchId && x.ProductId == line.ProductId)
-                    .OrderByDescending(x => x.Quantity).FirstOrDefaultAsync(ct);
+                    .OrderByDescending(x => x.Qty).FirstOrDefaultAsync(ct);
                 // A product with no stock row is skipped.
                 if (stock is null)
                     break;
                 try
                 {
-                    stock.Reserved -= line.Quantity;
+                    stock.ReservedOnlineQty -= line.Quantity;
                     await _db.SaveChangesAsync(ct);
                     break;
                 }

@@ -17,6 +17,7 @@ internal sealed class PilotPaymentGateway : IPaymentGateway
 
     public Task<GatewayVerify> VerifyAsync(long amountRial, string authority, CancellationToken ct = default)
         => Task.FromResult(authority.StartsWith(Prefix, StringComparison.Ordinal)
-            ? new GatewayVerify(true, authority, null, null)
+            // The reference is digits, as a bank's is, and the same for every verify of one authority.
+            ? new GatewayVerify(true, string.Concat(authority[Prefix.Length..].Take(20).Select(c => c % 10)), null, null)
             : new GatewayVerify(false, null, null, "درخواست آزمایشی نیست."));
 }

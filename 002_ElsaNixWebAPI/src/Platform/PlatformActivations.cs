@@ -11,6 +11,9 @@ namespace ElsaNix.Web.API.Platform
     /// «🔑 لایسنس» on an install, and the installation fetches its licence file from the sales site.
     /// A code is bound to one computer at a time and may be moved between computers.
     /// </summary>
+    /// <summary>What a fetch came to: the licence, still waiting for its signature, moved or turned off, or refused.</summary>
+    public enum FetchResult { Ok, Pending, Stopped, Refused }
+
     public sealed class PlatformActivations(PlatformData data)
     {
         /// <summary>the email's codes, first first</summary>

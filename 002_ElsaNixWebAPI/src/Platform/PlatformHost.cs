@@ -39,7 +39,7 @@ public static class PlatformHost
         // replacing its last segment.
         services.AddHttpClient<TapinShipping>(client =>
             {
-                client.BaseAddress = new Uri("https://api.tapin.ir/api/v2/public/order/post/");
+                client.BaseAddress = new Uri(configuration["Storefront:TapinBase"] ?? "https://api.tapin.ir/api/v2/public/order/post/");
                 client.Timeout = TimeSpan.FromSeconds(20);
             })
             .ConfigurePrimaryHttpMessageHandler(() => new HttpClientHandler { AllowAutoRedirect = false });

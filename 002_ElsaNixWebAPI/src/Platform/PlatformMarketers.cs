@@ -1,7 +1,6 @@
 using System.Security.Claims;
 using System.Text.RegularExpressions;
 using Microsoft.AspNetCore.Http;
-using ElsaNix.Web.Domain.ClientManagement;
 using ElsaNix.Web.Domain.Email;
 using ElsaNix.Web.Domain.Exceptions;
 
@@ -21,7 +20,7 @@ public sealed partial class PlatformMarketers
     /// instead of nothing.</summary>
     public MarketerSettings Settings() => _d.Marketers<MarketerSettings, MarketerSettings>(
         "marketer-settings.json",
-        l => l.FirstOrDefault() ?? new MarketerSettings(), writes: false);
+        l => l.FirstOrDefault() ?? new MarketerSettings(), write: false);
 
     public MarketerSettings SaveSettings(decimal defaultPercent, Dictionary<string, decimal> fees, int payoutDays)
     {
@@ -46,13 +45,13 @@ public sealed partial class PlatformMarketers
                 l.Clear();
                 l.Add(settings);
                 return true;
-            }, writes: true);
+            }, write: true);
         return settings;
     }
 
-    public List<Marketer> List() => _d.Marketers<Marketer, List<Marketer>>("marketers.json", l => l, writes: false);
-    public List<Referral> Referrals() => _d.Marketers<Referral, List<Referral>>("referrals.json", l => l, writes: false);
-    public List<CommissionEntry> Entries() => _d.Marketers<CommissionEntry, List<CommissionEntry>>("commissions.json", l => l, writes: false);
+    public List<Marketer> List() => _d.Marketers<Marketer, List<Marketer>>("marketers.json", l => l, write: false);
+    public List<Referral> Referrals() => _d.Marketers<Referral, List<Referral>>("referrals.json", l => l, write: false);
+    public List<CommissionEntry> Entries() => _d.Marketers<CommissionEntry, List<CommissionEntry>>("commissions.json", l => l, write: false);
 
     public Marketer? ByCode(string? code)
     {
@@ -124,7 +123,7 @@ public sealed partial class PlatformMarketers
             m.Active = input.Active;
             m.Note = string.IsNullOrEmpty(note) ? null : note;
             return m;
-        }, writes: true);
+        }, write: true);
     }
 
     public const int MaxNote = 300;
@@ -145,7 +144,7 @@ public sealed partial class PlatformMarketers
             if (list.Any(r => r.Kind == kind && r.Target == target)) return false;
             list.Add(new() { Kind = kind, Target = target, MarketerId = m.Id, AtUtc = nowUtc, By = by });
             return true;
-        }, writes: true);
+        }, write: true);
     }
 
     /// <summary>Assign a marketer by hand, or clear a wrong one (<paramref name="marketerId"/> null).
@@ -166,7 +165,7 @@ public sealed partial class PlatformMarketers
             if (marketerId is not null) list.Add(new Referral
                 { Kind = kind, Target = target, MarketerId = marketerId, AtUtc = nowUtc, By = by });
             return true;
-        }, writes: true);
+        }, write: true);
     }
 
     /// <summary>Records the commissions the <paramref name="sales"/> deserve — each paid
@@ -238,7 +237,7 @@ public sealed partial class PlatformMarketers
                 added++;
             }
             return added;
-        }, writes: true);
+        }, write: true);
     }
 
     /// <summary>The referral on the sale's target, then the sale's own link code, then the
@@ -299,7 +298,7 @@ public sealed partial class PlatformMarketers
         {
             list.Add(entry);
             return true;
-        }, writes: true);
+        }, write: true);
         return entry;
     }
 
@@ -313,7 +312,7 @@ public sealed partial class PlatformMarketers
                 throw new DomainValidationException("ردیف فروش حذف نمی‌شود؛ برای اصلاح، یک ردیف دستی منفی بزنید");
             list.Remove(e);
             return e;
-        }, writes: true);
+        }, write: true);
 
     /// <summary>Per marketer: what is owed and what has been paid, the links, the sales, and
     /// whether a new payout is due — the balance is positive and the last settlement is

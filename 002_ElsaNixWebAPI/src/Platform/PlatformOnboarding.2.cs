@@ -222,7 +222,7 @@ public sealed class PlatformOnboarding(
     /// <summary>
     /// A null with returns every case. Results are newest update first.
     /// </summary>
-    public OnboardingCase[] Queue(string with)
+    public OnboardingCase[] Queue(string with = null)
         => [.. data.Onboarding().Where(x => with is null || x.Services.Values.Any(s => s.With == with))
             .OrderByDescending(x => x.UpdatedUtc)];
     public bool Review(string id, string service, OnboardingReview input, string admin, DateTime now)

@@ -1,7 +1,5 @@
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using ElsaNix.Web.Domain.ClientManagement;
-using ElsaNix.Web.Application.Email;
 using ElsaNix.Web.Domain.Email;
 using ElsaNix.Web.Domain.Exceptions;
 using Microsoft.AspNetCore.Http;

@@ -123,7 +123,7 @@ public sealed partial class PlatformSales(PlatformData data, PlatformWake wake,
 
         // Only the normalized length is checked; the order keeps this trimmed, upper-cased,
         // Latin-digit form.
-        var serverId = (request.ServerId ?? "").Trim().ToUpperInvariant().ToLatinDigits();
+        var serverId = EmailPlan.ToLatinDigits((request.ServerId ?? "").Trim().ToUpperInvariant());
         if (ServerIdentity.Normalize(serverId).Length != 16)
             throw new PlatformProblem(400, "شناسه‌ی سرور ۱۶ حرف و رقم است (مثل ABCD-EFGH-JKMN-PQRS)؛ در برنامه: تنظیمات ← لایسنس");
 
@@ -293,7 +293,7 @@ public sealed partial class PlatformSales(PlatformData data, PlatformWake wake,
     {
         // Persian digits become Latin, and spaces and hyphens are removed. For example, "+98
         // 912-345-6789" becomes "09123456789".
-        var value = (text ?? "").ToLatinDigits().Replace(" ", "").Replace("-", "");
+        var value = EmailPlan.ToLatinDigits(text ?? "").Replace(" ", "").Replace("-", "");
         if (value.StartsWith("+98")) value = "0" + value[3..];
         else if (value.StartsWith("0098")) value = "0" + value[4..];
         return MobilePattern().IsMatch(value) ? value : null;

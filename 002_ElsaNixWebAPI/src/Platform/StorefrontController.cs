@@ -350,16 +350,16 @@ public sealed class StorefrontController(StorefrontSettings settings, ElsaNix.We
     /// configured charge lies between 0 and 100,000,000, and walk-in is always free.
     /// </summary>
     static decimal? DeliveryCharge(StorefrontSite site, OnlineOrderDelivery delivery) => delivery switch {
-        OnlineOrderDelivery.Walk => 0,
+        OnlineOrderDelivery.Pickup => 0,
         OnlineOrderDelivery.Courier when site.OrderPilotCourierCharge is >= 0 and <= 100_000_000
             => site.OrderPilotCourierCharge,
-        OnlineOrderDelivery.Post when site.OrderPilotFixedDeliveryCharge is >= 0 and <= 100_000_000
+        OnlineOrderDelivery.FixedRate when site.OrderPilotFixedDeliveryCharge is >= 0 and <= 100_000_000
             => site.OrderPilotFixedDeliveryCharge,
         _ => null
     };
     static string DeliveryName(OnlineOrderDelivery delivery) => delivery switch {
         OnlineOrderDelivery.Courier => "پیک",
-        OnlineOrderDelivery.Post => "ارسال با نرخ ثابت",
+        OnlineOrderDelivery.FixedRate => "ارسال با نرخ ثابت",
         _ => "تحویل حضوری"
     };
     /// <summary>
@@ -459,7 +459,7 @@ public sealed class StorefrontController(StorefrontSettings settings, ElsaNix.We
     }
     [HttpGet("cart")]
     public Task<IActionResult> Cart(CancellationToken ct,
-        OnlineOrderDelivery delivery = OnlineOrderDelivery.Walk) =>
+        OnlineOrderDelivery delivery = OnlineOrderDelivery.Pickup) =>
         OrderSite() is not { } site ? Task.FromResult<IActionResult>(NotFound())
         : RenderCart(site, ReadCart(site), "", ct, delivery);
     /// <summary>
@@ -496,7 +496,7 @@ public sealed class StorefrontController(StorefrontSettings settings, ElsaNix.We
         return invoice.Payable;
     }
     async Task<IActionResult> RenderCart(StorefrontSite site, PilotCart cart, string message, CancellationToken ct,
-        OnlineOrderDelivery delivery = OnlineOrderDelivery.Walk) {
+        OnlineOrderDelivery delivery = OnlineOrderDelivery.Pickup) {
         var items = await Quote(site, cart, ct);
         if (items.Count != cart.Quantities.Count && message.Length == 0) message = "بعضی کالاها دیگر در ویترین موجود نیستند. آن‌ها را از سبد حذف کنید.";
         string token = FormToken(), editUrl = E(Link("/cart"));
@@ -512,12 +512,12 @@ public sealed class StorefrontController(StorefrontSettings settings, ElsaNix.We
                 """;
         }));
         // An unavailable delivery choice falls back to walk-in at zero charge.
-        var charge = DeliveryCharge(site, delivery); if (charge is null) { delivery = OnlineOrderDelivery.Walk; charge = 0; }
+        var charge = DeliveryCharge(site, delivery); if (charge is null) { delivery = OnlineOrderDelivery.Pickup; charge = 0; }
         // An empty cart, or a null from Payable, leaves due null, which hides the order form.
         decimal? due = items.Count == 0 ? null : await Payable(site, items, ct) + charge;
         string methods = string.Concat(Enum.GetValues<OnlineOrderDelivery>().Where(method => DeliveryCharge(site, method).HasValue)
             .Select(method => $"<option value='{method}'{(delivery == method ? " selected" : "")}>{DeliveryName(method)} · {Price(DeliveryCharge(site, method)!.Value)}</option>"));
-        string delivery_form = delivery == OnlineOrderDelivery.Walk ? "" : "<label>نشانی تحویل <input name='address' autocomplete='street-address' maxlength='500' required></label><label>شماره تماس <input name='phone' type='tel' autocomplete='tel' maxlength='20' required></label>";
+        string delivery_form = delivery == OnlineOrderDelivery.Pickup ? "" : "<label>نشانی تحویل <input name='address' autocomplete='street-address' maxlength='500' required></label><label>شماره تماس <input name='phone' type='tel' autocomplete='tel' maxlength='20' required></label>";
         string title = site.Published ? "سبد خرید" : "سبد خرید آزمایشی", submit = site.Published ? "ثبت درخواست خرید" : "ثبت درخواست آزمایشی";
         // The order form appears only when every cart line is still available and a total could be
         // computed, so stale lines must be removed first.
@@ -585,13 +585,13 @@ public sealed class StorefrontController(StorefrontSettings settings, ElsaNix.We
         address = address?.Trim(); phone = phone?.Trim();
         // Walk-in needs no contact details. Otherwise the address must be 1 to 500 characters and
         // the phone 7 to 20 characters of digits, spaces, plus signs and hyphens.
-        if (delivery != OnlineOrderDelivery.Walk && (address is not { Length: > 0 and <= 500 } || phone is not { Length: >= 7 and <= 20 } || !phone.All(c => char.IsDigit(c) || c is ' ' or '+' or '-')))
+        if (delivery != OnlineOrderDelivery.Pickup && (address is not { Length: > 0 and <= 500 } || phone is not { Length: >= 7 and <= 20 } || !phone.All(c => char.IsDigit(c) || c is ' ' or '+' or '-')))
             return await RenderCart(site, cart, "نشانی و شمارهٔ تماس معتبر وارد کنید.", ct, delivery);
         Db.Set<OnlineOrderRequest>().Add(new OnlineOrderRequest {
             Id = cart.Id, CaseId = site.CaseId, BranchId = site.OrderPilotBranchId,
             CreatedUtc = DateTimeOffset.UtcNow, Total = due.Value, Delivery = delivery,
             DeliveryCharge = charge.Value,
-            DeliveryAddress = delivery == OnlineOrderDelivery.Walk ? null : address, BuyerPhone = delivery == OnlineOrderDelivery.Walk ? null : phone,
+            DeliveryAddress = delivery == OnlineOrderDelivery.Pickup ? null : address, BuyerPhone = delivery == OnlineOrderDelivery.Pickup ? null : phone,
             ItemsJson = JsonSerializer.Serialize(items),
             HistoryJson = JsonSerializer.Serialize(new[] {
                 new OnlineOrderEvent(OnlineOrderStatus.Requested, DateTimeOffset.UtcNow) })
@@ -612,21 +612,21 @@ public sealed class StorefrontController(StorefrontSettings settings, ElsaNix.We
             .SingleOrDefaultAsync(x => x.Id == id && x.CaseId == site.CaseId, ct);
         if (request is null) return NotFound();
         string message = request.Status switch {
-            OnlineOrderStatus.InventoryReserved => "موجودی برای این درخواست رزرو شد",
-            OnlineOrderStatus.PaymentRecorded => "وصول پرداخت تأیید شد",
-            OnlineOrderStatus.Delivering => "درخواست ارسال شد",
-            OnlineOrderStatus.Completed => "درخواست تحویل شد",
+            OnlineOrderStatus.Reserved => "موجودی برای این درخواست رزرو شد",
+            OnlineOrderStatus.Paid => "وصول پرداخت تأیید شد",
+            OnlineOrderStatus.Shipped => "درخواست ارسال شد",
+            OnlineOrderStatus.Delivered => "درخواست تحویل شد",
             OnlineOrderStatus.Cancelled => "درخواست لغو شد",
             OnlineOrderStatus.Expired => "مهلت رزرو به پایان رسید",
             OnlineOrderStatus.Refunded => "بازپرداخت ثبت شد",
             _ => "درخواست خرید ثبت شد"
         };
-        // -1 covers cancelled, expired and refunded orders, which show no step list. Completed
+        // -1 covers cancelled, expired and refunded orders, which show no step list. Delivered
         // shares the last step with delivering.
         int progress = request.Status switch { OnlineOrderStatus.Requested => 0,
-            OnlineOrderStatus.InventoryReserved => 1, OnlineOrderStatus.PaymentRecorded => 2,
-            OnlineOrderStatus.Delivering or OnlineOrderStatus.Completed => 3, _ => -1 };
-        var steps = new[] { "ثبت درخواست", "رزرو موجودی", "پرداخت", request.Delivery == OnlineOrderDelivery.Walk ? "تحویل حضوری" : "ارسال و تحویل" };
+            OnlineOrderStatus.Reserved => 1, OnlineOrderStatus.Paid => 2,
+            OnlineOrderStatus.Shipped or OnlineOrderStatus.Delivered => 3, _ => -1 };
+        var steps = new[] { "ثبت درخواست", "رزرو موجودی", "پرداخت", request.Delivery == OnlineOrderDelivery.Pickup ? "تحویل حضوری" : "ارسال و تحویل" };
         string progressHtml = progress < 0 ? "" : "<ol class='order-steps' aria-label='مراحل سفارش'>" + string.Concat(steps.Select((step, index) => $"<li{(index == progress ? " aria-current='step'" : index < progress ? " class='complete'" : "")}><span aria-hidden='true'>{(index < progress ? "✓" : "○")}</span>{step}</li>")) + "</ol>";
         // Shown at a fixed +03:30 offset (210 minutes). The datetime attribute keeps the original
         // UTC value.
@@ -634,7 +634,7 @@ public sealed class StorefrontController(StorefrontSettings settings, ElsaNix.We
         string tracking = request.TrackingCode is { Length: > 0 } code ? "<p>کد رهگیری <bdi>" + E(code) + "</bdi></p>" : "";
         // Payment is offered only for a reserved order still within its deadline. A null
         // ExpiresUtc makes the comparison false.
-        bool payable = PaymentsOpen(site) && request.Status == OnlineOrderStatus.InventoryReserved && request.ExpiresUtc > DateTimeOffset.UtcNow;
+        bool payable = PaymentsOpen(site) && request.Status == OnlineOrderStatus.Reserved && request.ExpiresUtc > DateTimeOffset.UtcNow;
         string pay = payable && site.OrderPilotManualPaymentApproved &&
                      !string.IsNullOrWhiteSpace(site.OrderPilotPaymentInstructions)
             ? "<p class='notice description'>" + E(site.OrderPilotPaymentInstructions) + "</p>" : "";
@@ -649,7 +649,7 @@ public sealed class StorefrontController(StorefrontSettings settings, ElsaNix.We
             string outcomes = payable
                 ? "<button name=\"outcome\" value=\"cancel\">بازگشت ناموفق آزمایشی</button>" +
                   "<button name=\"outcome\" value=\"success\">پرداخت موفق آزمایشی</button>"
-                : request.Status == OnlineOrderStatus.PaymentRecorded &&
+                : request.Status == OnlineOrderStatus.Paid &&
                   request.GatewayAuthority?.StartsWith("TEST-", StringComparison.Ordinal) == true
                     ? "<button name=\"outcome\" value=\"success\">تکرار برگشت موفق آزمایشی</button>"
                     : "";
@@ -673,7 +673,7 @@ public sealed class StorefrontController(StorefrontSettings settings, ElsaNix.We
         // A clean simulation can be authorized only by the committed gateway marker.
         // A real gateway may never be exchanged for that marker, and success remains
         // idempotent for safe delayed/repeated visits.
-        if (request.Status == OnlineOrderStatus.PaymentRecorded &&
+        if (request.Status == OnlineOrderStatus.Paid &&
             request.GatewayAuthority?.StartsWith("TEST-", StringComparison.Ordinal) == true)
             return Redirect(statusUrl);
         if (request.GatewayAuthority is not null &&
@@ -693,7 +693,7 @@ public sealed class StorefrontController(StorefrontSettings settings, ElsaNix.We
         // Publish the just-read marker, not `authority`: a losing writer can
         // observe the original marker while its freshly generated string was
         // discarded by the winner.
-        await workflow.Transition(id, site.CaseId, new RequestScopeModel(), OnlineOrderStatus.PaymentRecorded, "simulation", null, null, ct,
+        await workflow.Transition(id, site.CaseId, new RequestScopeModel(), OnlineOrderStatus.Paid, "simulation", null, null, ct,
             committed, gateway);
         return Redirect(statusUrl);
     }
@@ -734,7 +734,7 @@ public sealed class StorefrontController(StorefrontSettings settings, ElsaNix.We
         if (status == "OK" && authority is { Length: > 0 and <= 100 }
             && services.GetRequiredService<StorefrontGateway>().For(Shop, site) is { } gateway)
             await services.GetRequiredService<OnlineOrderWorkflow>().Transition(id, site.CaseId, new RequestScopeModel(),
-                OnlineOrderStatus.PaymentRecorded, "gateway", null, null, ct, authority, gateway);
+                OnlineOrderStatus.Paid, "gateway", null, null, ct, authority, gateway);
         return Redirect(StatusLink(site, id));
     }
 

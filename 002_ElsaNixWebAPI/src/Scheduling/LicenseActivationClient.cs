@@ -50,7 +50,7 @@ public sealed class LicenseActivationClient(
                 using var response = await http.SendAsync(request, ct);
                 var body = await Read(response, ct);
 
-                // A 202 after the deadline falls through and ends as NoServer with the
+                // A 202 after the deadline falls through and ends as Unreachable with the
                 // still-preparing message.
                 if (response.StatusCode == HttpStatusCode.Accepted && DateTime.UtcNow < until)
                 {
@@ -58,31 +58,31 @@ public sealed class LicenseActivationClient(
                     continue;
                 }
 
-                // A 200 without a non-empty "license" string is not a 4xx, so it ends as NoServer.
+                // A 200 without a non-empty "license" string is not a 4xx, so it ends as Unreachable.
                 if (response.StatusCode == HttpStatusCode.OK &&
                     body.ValueKind == JsonValueKind.Object &&
                     body.TryGetProperty("license", out var license) &&
                     license.GetString() is { Length: > 0 } content)
                 {
-                    return new ActivationReply(ActivationOutcome.Activated, content, null);
+                    return new ActivationReply(ActivationOutcome.Ok, content, null);
                 }
 
                 var message = Message(body);
                 // 409 means the code is already tied to another server.
                 if (response.StatusCode == HttpStatusCode.Conflict)
                 {
-                    return new ActivationReply(ActivationOutcome.Taken, null, message);
+                    return new ActivationReply(ActivationOutcome.Stopped, null, message);
                 }
-                // 408 and 429 count as transient, so they end as NoServer and not as Rejected. So
+                // 408 and 429 count as transient, so they end as Unreachable and not as Refused. So
                 // does every 5xx.
                 if ((int)response.StatusCode is >= 400 and < 500
                     and not (408 or 429))
                 {
-                    return new ActivationReply(ActivationOutcome.Rejected, null, message);
+                    return new ActivationReply(ActivationOutcome.Refused, null, message);
                 }
 
                 log.LogWarning("[License] elsanix.example answered {Status} to the activation", (int)response.StatusCode);
-                return new ActivationReply(ActivationOutcome.NoServer, null,
+                return new ActivationReply(ActivationOutcome.Unreachable, null,
                     response.StatusCode == HttpStatusCode.Accepted
                         ? "لایسنس در حال آماده شدن است؛ یک دقیقه‌ی دیگر دوباره بزنید"
                         : message ?? "سایت فروش‌آرا الان جواب نمی‌دهد؛ کمی بعد دوباره امتحان کنید");
@@ -90,7 +90,7 @@ public sealed class LicenseActivationClient(
             catch (Exception ex) when ((ex is HttpRequestException or TaskCanceledException) && !ct.IsCancellationRequested)
             {
                 log.LogInformation("[License] elsanix.example unreachable for the activation: {Error}", ex.Message);
-                return new ActivationReply(ActivationOutcome.NoServer, null,
+                return new ActivationReply(ActivationOutcome.Unreachable, null,
                     "سایت فروش‌آرا جواب نداد؛ اتصال اینترنت این کامپیوتر را بررسی کنید و دوباره بزنید");
             }
         }

@@ -39,7 +39,7 @@ public sealed class OnlineOrderExpiryService : BackgroundService
             {
                 try
                 {
-                    List<Guid> expired;
+                    List<OnlineOrderRequest> expired;
                     using (var scope = _scopes.CreateScope())
                     {
                         var ctx = scope.ServiceProvider.GetRequiredService<ApplicationDbContext>();
@@ -47,24 +47,23 @@ public sealed class OnlineOrderExpiryService : BackgroundService
                         // The cutoff is taken once, so every draft in the batch is compared to the
                         // same instant; anything beyond 100 waits for the next minute.
                         expired = await ctx.Set<OnlineOrderRequest>().AsNoTracking()
-                            .Where(x => x.Status == OnlineOrderStatus.Draft && x.ExpiresUtc <= now)
+                            .Where(x => x.Status == OnlineOrderStatus.Reserved && x.ExpiresUtc <= now)
                             .OrderBy(x => x.ExpiresUtc)  // most lapsed first: a capped batch drains the backlog one to a pass
-                            .Select(x => x.Id)
                             .Take(100)
                             .ToListAsync(ct);
                     }
 
-                    foreach (var id in expired)
+                    foreach (var order in expired)
                     {
                         // Each transition gets its own scope and context, apart from the query's.
                         // An exception stops the rest of this shop's batch for the pass; those
-                        // drafts, if still Draft, come up again next minute.
+                        // orders, if still Reserved, come up again next minute.
                         using var orderScope = _scopes.CreateScope();
                         var orders = orderScope.ServiceProvider.GetRequiredService<OnlineOrderWorkflow>();
                         // No actor and a default request scope, since no user request stands
                         // behind this pass.
-                        await orders.Transition(id, actor: null, new RequestScopeModel(),
-                            target: OnlineOrderStatus.Abandoned, ct: ct);
+                        await orders.Transition(order.Id, order.CaseId, new RequestScopeModel(),
+                            OnlineOrderStatus.Expired, actor: null, reference: null, amount: null, ct);
                     }
                 }
                 catch (Exception e) when (e is not OperationCanceledException)

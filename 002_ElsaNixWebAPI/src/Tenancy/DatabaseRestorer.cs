@@ -159,8 +159,8 @@ public sealed class DatabaseRestorer
         {
             return await SqlRestore.CheckVersionAsync(scope.ServiceProvider.GetRequiredService<ApplicationDbContext>(), ct) switch
             {
-                RestoredVersion.NotAElsanix => "این فایل بکاپ دیتابیس فروش آرا نیست",
-                RestoredVersion.TooNew => "این بکاپ با نسخه‌ی جدیدتر فروش آرا ساخته شده؛ اول برنامه‌ی همین سرور را به آخرین نسخه آپدیت کنید، بعد دوباره بازیابی کنید",
+                RestoredVersion.NotElsaNix => "این فایل بکاپ دیتابیس فروش آرا نیست",
+                RestoredVersion.Newer => "این بکاپ با نسخه‌ی جدیدتر فروش آرا ساخته شده؛ اول برنامه‌ی همین سرور را به آخرین نسخه آپدیت کنید، بعد دوباره بازیابی کنید",
                 _ => null,
             };
         }

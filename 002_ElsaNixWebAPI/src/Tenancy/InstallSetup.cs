@@ -80,15 +80,15 @@ public static class InstallSetup
 			switch (await initialAdmin.EnsureInitialAdminAsync(configuration["InitialAdmin:UserName"],
 				configuration["InitialAdmin:Password"], default))
 			{
-				case InitialAdminResult.CreatedFromSettings:
+				case InitialAdminResult.Created:
 					Serilog.Log.Warning("Initial admin user was created from InitialAdmin settings; it must change its password " +
 						"on first login. Remove InitialAdmin settings now");
 					break;
-				case InitialAdminResult.NoAdminConfigured:
+				case InitialAdminResult.NotConfigured:
 					Serilog.Log.Warning("No admin user exists and InitialAdmin:Password is not set; nobody can log in until the " +
 						"initial admin is configured");
 					break;
-				case InitialAdminResult.UserNameAlreadyTaken:
+				case InitialAdminResult.UserNameTaken:
 					Serilog.Log.Error("No admin user exists but InitialAdmin:UserName belongs to an existing user; the initial admin " +
 						"was not created");
 					break;

@@ -1,7 +1,6 @@
 using System.Globalization;
 using System.Text;
 using System.Text.Json;
-using ElsaNix.Web.Application.Backup;
 using ElsaNix.Web.Domain.Licensing;
 using ElsaNix.Web.Domain.Services.Interfaces;
 using ElsaNix.Web.Domain.Tenancy;
@@ -289,7 +288,7 @@ public static class TenantCommand
 
                     if (created.TrialEndsUtc is { } ends)
                     {
-                        output.WriteLine($"  پایان دوره‌ی آزمایشی: {ends.FromUtc(plusTime: false)} ({ends:yyyy-MM-dd})");
+                        output.WriteLine($"  پایان دوره‌ی آزمایشی: {ends.FromUtc(withTime: false)} ({ends:yyyy-MM-dd})");
                     }
 
                     if (created.AdminPassword is not null)
@@ -306,7 +305,7 @@ public static class TenantCommand
 
                 case "restore":
                     var restored = await provisioner.RestoreAsync(parsed.Id!, parsed.File!,
-                        safetyBackup: !parsed.Options.ContainsKey("no-backup"));
+                        backup: !parsed.Options.ContainsKey("no-backup"));
                     output.WriteLine($"فروشگاه «{restored.Id}» از بکاپ بازیابی شد (دیتابیس {restored.Database}).");
                     if (restored.SafetyBackupPath is not null)
                     {
@@ -354,7 +353,7 @@ public static class TenantCommand
                     return await MigrateAsync(services.GetRequiredService<TenantMaintenance>(), parsed, output);
 
                 case "status":
-                    var status = await services.GetRequiredService<TenantMaintenance>().StatusAsync(includeDisabled: true);
+                    var status = await services.GetRequiredService<TenantMaintenance>().StatusAsync(checkDatabase: true);
                     return WriteStatus(status, output);
 
                 default:
@@ -485,7 +484,7 @@ public static class TenantCommand
                     return await MigrateLocalAsync(services, parsed, database, output);
 
                 case "status":
-                    var status = await services.GetRequiredService<TenantMaintenance>().StatusAsync(includeDisabled: true);
+                    var status = await services.GetRequiredService<TenantMaintenance>().StatusAsync(checkDatabase: true);
                     return WriteStatus(status, output);
 
                 case "reset-admin":
@@ -573,7 +572,7 @@ public static class TenantCommand
             ? await BackupBeforeUpdateAsync(services)
             : null;
 
-        await InstallSetup.InitializeAsync(services, services.GetRequiredService<IConfiguration>());
+        await InstallSetup.InitializeAsync(services, services.GetRequiredService<IConfiguration>(), initialAdmin: false);
 
         output.WriteLine(!existed
             ? $"دیتابیس {database} ساخته شد."
@@ -642,7 +641,7 @@ public static class TenantCommand
                     output.WriteLine("رمز موقت فقط همین یک بار نشان داده می‌شود؛ ادمین در اولین ورود باید آن را عوض کند.");
                     break;
 
-                case InitialAdminResult.NotAdmin:
+                case InitialAdminResult.UserNameTaken:
                     throw new TenantProvisioningException(
                         $"کاربر «{admin}» هست ولی ادمین نیست؛ با --admin= نام دیگری بدهید");
 
@@ -693,7 +692,7 @@ public static class TenantCommand
             ? null
             : await BackupBeforeUpdateAsync(services);
 
-        await InstallSetup.InitializeAsync(services, services.GetRequiredService<IConfiguration>());
+        await InstallSetup.InitializeAsync(services, services.GetRequiredService<IConfiguration>(), initialAdmin: false);
         output.WriteLine($"دیتابیس {database} به‌روز شد ({pending.Count} Migration)"
             + (backupName is null ? "" : $"؛ بکاپ قبل از آپدیت: {backupName}"));
         return 0;
@@ -707,7 +706,7 @@ public static class TenantCommand
         try
         {
             var backup = await services.GetRequiredService<IDatabaseBackupService>()
-                .CreateAsync(Domain.Backup.BackupKind.BeforeUpdate);
+                .CreateAsync(Domain.Backup.BackupKind.PreUpdate);
             return backup.Name;
         }
         catch (Domain.Exceptions.DomainValidationException ex)
@@ -742,7 +741,7 @@ public static class TenantCommand
             var backups = services.GetRequiredService<IDatabaseBackupService>();
             try
             {
-                var backup = await backups.CreateAsync(Domain.Backup.BackupKind.BeforeRestore);
+                var backup = await backups.CreateAsync(Domain.Backup.BackupKind.PreRestore);
                 safetyPath = backups.GetFilePath(backup.Name);
             }
             catch (Domain.Exceptions.DomainValidationException ex)
@@ -885,7 +884,7 @@ public static class TenantCommand
             // An empty id is the single database of a local install.
             var name = shop.Id.Length == 0 ? "(نصب محلی)" : shop.Id;
             var state = shop.Disabled ? "غیرفعال" : "فعال";
-            var last = shop.Backup?.LastBackupUtc?.FromUtc(plusTime: true) ?? "ندارد";
+            var last = shop.Backup?.LastBackupUtc?.FromUtc(withTime: true) ?? "ندارد";
             output.WriteLine($"{name}\t{state}\tآخرین بکاپ: {last}\t" + (shop.Problems.Count == 0
                 ? "درست"
                 : string.Join("؛ ", shop.Problems.Select(p => ProblemTexts.GetValueOrDefault(p, p)))));

@@ -172,6 +172,9 @@ public sealed class TenantInitializer
     }
 }
 
+/// <summary>What one shop's migration came to.</summary>
+public enum MigrateOutcome { UpToDate, Pending, Updated, Failed }
+
 public sealed record MigrateResult(string Id, bool Disabled, MigrateOutcome Outcome, IReadOnlyList<string> Migrations, string? BackupName = null, string? Error = null);
 
 /// <summary>Room left on the drive that holds the database and backups.</summary>

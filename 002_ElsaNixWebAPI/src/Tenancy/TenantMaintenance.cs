@@ -1,7 +1,6 @@
 using System.IO;
 using ElsaNix.Web.Domain;
 using ElsaNix.Web.Domain.Backup;
-using ElsaNix.Web.Domain.Entities.Settings.Account;
 using ElsaNix.Web.Domain.Exceptions;
 using ElsaNix.Web.Domain.Services.Interfaces;
 using ElsaNix.Web.Domain.Tenancy;
@@ -109,10 +108,10 @@ public sealed class TenantMaintenance
             {
                 // If this throws, backupName stays null, and the catch block reports that the
                 // update was skipped because the backup failed.
-                backupName = (await backups.CreateAsync(BackupKind.PreMigration, ct)).Name;
+                backupName = (await backups.CreateAsync(BackupKind.PreUpdate, ct)).Name;
             }
 
-            await InstallSetup.InitializeAsync(services, configuration, ensureDatabase: false, ct);
+            await InstallSetup.InitializeAsync(services, configuration, initialAdmin: false, ct);
             logger.LogInformation("Tenancy: shop {Tenant} updated ({Count} migrations)", id, pending.Count);
             return new MigrateResult(id, settings.Disabled, MigrateOutcome.Updated, pending, backupName, null);
         }

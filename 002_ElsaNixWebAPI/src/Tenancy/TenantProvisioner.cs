@@ -367,7 +367,7 @@ public async Task<CreatedTenant> CreateAsync(TenantCreateRequest request, Cancel
                 try
                 {
                     // This path is handed to the restorer along with the backup file.
-                    safetyPath = backups.GetFilePath((await backups.CreateAsync(BackupKind.BeforeRestore, ct)).Name);
+                    safetyPath = backups.GetFilePath((await backups.CreateAsync(BackupKind.PreRestore, ct)).Name);
                 }
                 catch (Exception e) when (e is DomainValidationException || e is SqlException)
                 {

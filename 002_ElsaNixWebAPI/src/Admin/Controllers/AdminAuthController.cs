@@ -38,7 +38,7 @@ public sealed class AdminAuthController : AdminControllerBase
 
         switch (result.Status)
         {
-            case AdminSignInStatus.Invalid:
+            case AdminSignInStatus.BadCredentials:
                 // There is no session yet, so the attempt is audited under the name as typed,
                 // trimmed and lowercased. A missing name is recorded as null.
                 Audit.Write(request.UserName?.Trim().ToLowerInvariant(), Ip, "login", null, false);
@@ -51,7 +51,7 @@ public sealed class AdminAuthController : AdminControllerBase
                 return Problem(423, $"به‌خاطر چند ورود ناموفق، حساب {minutes} دقیقه قفل است");
         }
 
-        // Only Invalid and Locked return above, so every other status reaches here.
+        // Only BadCredentials and Locked return above, so every other status reaches here.
         var start = sessions.Start(result.Account!.UserName);
         Response.Cookies.Append("__Host-fa-admin", start.Token, sessions.CookieOptions());
 

@@ -11,8 +11,18 @@ namespace ElsaNix.Web.API.Admin.Controllers;
 /// </summary>
 public sealed record AdminPage<T>(IReadOnlyList<T> Items, int Total, int Page, int Size);
 
+public sealed record AdminLoginRequest(
+    string UserName, string Password, string Code, long? ClientTime = null);
+
 public sealed record AdminPasswordRequest(
     string Current, string Code, string NewPassword, long? ClientTime = null);
+
+public sealed record AdminMarketerSettingsRequest(
+    decimal DefaultPercent, Dictionary<string, decimal> FeePercent, int PayoutDays);
+
+public sealed record AdminReferralRequest(string? Kind, string? Target, string? MarketerId);
+
+public sealed record AdminCommissionEntryRequest(string? Kind, long AmountRial, string? Note);
 
 public sealed record AdminShopCreateRequest(string Id, string Name, string Branch, string Admin);
 

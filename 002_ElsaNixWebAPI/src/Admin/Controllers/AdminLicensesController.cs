@@ -3,7 +3,6 @@ namespace ElsaNix.Web.API.Admin.Controllers;
 using ElsaNix.Web.Domain.Licensing;
 using ElsaNix.Web.Domain.Licensing.Sales;
 using ElsaNix.Web.Domain.Time;
-using ElsaNix.Web.Infrastructure.Security;
 using Microsoft.AspNetCore.Mvc;
 
 public sealed record AdminArchiveRequest(bool Archived);

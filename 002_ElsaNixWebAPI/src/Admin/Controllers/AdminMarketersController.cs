@@ -170,7 +170,7 @@ public sealed class AdminMarketersController(PlatformMarketers marketers, Platfo
         var signups = data.Signups().Where(s => s.Status == "created").GroupBy(s => s.Shop)
             .ToDictionary(g => g.Key, g => g.OrderByDescending(s => s.CreatedUtc).First());
         var sales = new List<MarketerSale>();
-        foreach (var p in overview.Payments(includePlatformLicenses: true).Where(p => p.Status == "paid"))
+        foreach (var p in overview.Payments(includeDeleted: true).Where(p => p.Status == "paid"))
         {
             var signup = signups.GetValueOrDefault(p.Shop);
             // Cloud ids carry the "cloud:" prefix and the shop name, so they cannot clash with the

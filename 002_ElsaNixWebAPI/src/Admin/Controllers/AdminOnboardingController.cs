@@ -107,7 +107,7 @@ public sealed class AdminOnboardingController : AdminControllerBase
         var file = onboarding.Ready ? onboarding.Download(id, documentId, Admin, DateTime.UtcNow) : null;
         // Sent as octet-stream under the stored name, so the document downloads rather than
         // opening inline.
-        return file is null ? Missing() : File(file.Value.File, "application/octet-stream", file.Value.Name);
+        return file is null ? Missing() : File(file.Value.bytes, "application/octet-stream", file.Value.name);
     }
 
     /// <summary>
