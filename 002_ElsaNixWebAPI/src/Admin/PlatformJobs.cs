@@ -123,7 +123,7 @@ public sealed partial class PlatformJobs(
         // Two creations at once would leave the shop created twice.
         await _signups.WaitAsync(ct);
         // Assigned inside the lock and used after it is released, for the log and audit.
-        string shop, email;
+        string shop, email, shopName;
         CreatedTenant created;
         try
         {
@@ -136,7 +136,7 @@ public sealed partial class PlatformJobs(
             if (signup.Status == "created")
                 throw new TenantProvisioningException("این ثبت\u200Cنام قبلاً فرآوری شده است");
             shop = signup.Shop;
-            email = signup.Email;
+            (email, shopName) = (signup.Email, signup.ShopName);
             created = await ActivatorUtilities.CreateInstance<TenantProvisioner>(services).CreateAsync(new(
                 shop, signup.ShopName, AdminUserName: signup.AdminUserName, PlatformSignupId: signup.Id), ct);
             var now = DateTime.UtcNow;
@@ -178,7 +178,7 @@ public sealed partial class PlatformJobs(
         audit.Write(by, null, "signup.create", shop, true, null);
         // The owner hears that the shop is open: the way in by mail, a short text to a verified mobile.
         if (Options.EmailReady && created.AdminPassword is not null)
-            data.Enqueue(email, PlatformEmails.ShopReady(created.ShopName ?? shop, created.Address,
+            data.Enqueue(email, PlatformEmails.ShopReady(shopName, created.Address,
                 created.AdminUserName, created.AdminPassword, created.TrialEndsUtc));
         data.QueueShopReadySms(email, shop, Options.Sms, DateTime.UtcNow);
         return created;
