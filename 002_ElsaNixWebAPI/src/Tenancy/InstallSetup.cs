@@ -1,4 +1,6 @@
 using ElsaNix.Web.Domain.Entities.Org;
+using ElsaNix.Web.Domain.Entities.Security;
+using ElsaNix.Web.Domain.Models.Security;
 using ElsaNix.Web.Domain.Services.Interfaces;
 using ElsaNix.Web.Infrastructure.DbContexts;
 using Microsoft.EntityFrameworkCore;
@@ -53,6 +55,16 @@ public static class InstallSetup
 			if (branches.Count == 0)
 			{
 				branchRepo.Add(new Branch { SellerId = defaultSeller.Id, Name = "Main Branch" });
+			}
+
+			// Every role of RoleNames exists, so staff accounts can be given the roles the policies name.
+			var roleRepo = scope.ServiceProvider.GetRequiredService<ElsaNix.Web.Domain.Repositories.Security.IRoleRepository>();
+			foreach (var roleName in RoleNames.Staff.Prepend(RoleNames.Admin))
+			{
+				if (await roleRepo.GetByNameAsync(roleName, ct) == null)
+				{
+					roleRepo.Add(new Role { Name = roleName });
+				}
 			}
 			await uow.SaveChangesAsync(ct);
 		}
