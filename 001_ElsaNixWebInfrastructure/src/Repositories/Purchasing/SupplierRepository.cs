@@ -38,7 +38,7 @@ public class SupplierRepository(ApplicationDbContext context)
     public async Task<List<SupplierAccountEntryModel>> GetEntriesAsync(int supplierId,
         CancellationToken ct = default)
     {
-        // Due-cheque payments are summed per invoice, so each invoice gives one credit line
+        // On-credit payments are summed per invoice, so each invoice gives one credit line
         // however many payments it has.
         var invoiceEntries = await DbContext.PurchasePayments.AsNoTracking()
             .Where(p => p.Method == PaymentMethod.Credit
@@ -138,7 +138,7 @@ public class SupplierRepository(ApplicationDbContext context)
     }
 
     /// <summary>
-    /// A positive balance means money owed to the supplier. For example, 1000 in due cheques, a 200
+    /// A positive balance means money owed to the supplier. For example, 1000 on credit, a 200
     /// return and a 300 Payment-kind payment give 500. A supplier with no matching rows gets no key
     /// at all. A null supplierId covers every supplier.
     /// </summary>

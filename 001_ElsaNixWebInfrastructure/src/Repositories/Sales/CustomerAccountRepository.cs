@@ -150,7 +150,7 @@ public class CustomerAccountRepository : ICustomerAccountRepository
 		var refunds = await EntityFrameworkQueryableExtensions.ToListAsync(Queryable.Select(Queryable.GroupBy(saleReturns, (SaleReturn r) => r.Invoice.CustomerId.Value),
 			(IGrouping<int, SaleReturn> g) => new { CustomerId = g.Key, Amount = g.Sum((SaleReturn r) => r.Amount) }), ct);
 		// Transactions net per customer: Payment adds its amount and every other kind
-		// subtracts it, then any transaction whose cheque was Returned adds its amount back. A 100
+		// subtracts it, then any transaction whose cheque Bounced adds its amount back. A 100
 		// receipt by cheque later returned nets −100 + 100 = 0.
 		var net = await EntityFrameworkQueryableExtensions.ToListAsync(Queryable.Select(Queryable.GroupBy(transactions, (CustomerTransaction t) => t.CustomerId),
 			(IGrouping<int, CustomerTransaction> g) => new { CustomerId = g.Key, Amount = g.Sum((CustomerTransaction t) => (t.Kind == CustomerTransactionKind.Payment) ? t.Amount : (-t.Amount)) + g.Sum((CustomerTransaction t) => (t.ChequeStatus == ChequeStatus.Bounced) ? t.Amount : 0m) }), ct);
