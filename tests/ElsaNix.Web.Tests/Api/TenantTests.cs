@@ -44,10 +44,10 @@ public class MultiShopHost(string tenantsFile) : ShopHost
     }
 
     /// <summary>Waits until the host has read the tenants file the command line wrote.</summary>
-    public async Task SeesAsync(string id, bool present = true, bool disabled = false)
+    public async Task SeesAsync(string id, bool disabled = false)
     {
         var tenants = Services.GetRequiredService<ITenantAccessor>();
-        for (var i = 0; i < 100 && (tenants.Settings(id) is { } s ? !present || s.Disabled != disabled : present); i++)
+        for (var i = 0; i < 100 && tenants.Settings(id)?.Disabled != disabled; i++)
             await Task.Delay(100);
     }
 }
@@ -69,6 +69,8 @@ public class TenantTests
         Assert.Equal(0, code);
         var admin = await host.AdminAsync(one, "admin", TemporaryPassword(output));
         Assert.Equal(0, (await host.RunAsync("create", two, "--admin=boss")).Code);
+        var login = $"SELECT principal_id FROM sys.server_principals WHERE name = N'fa_two_{tag}'";
+        Assert.NotNull(await BackupTests.OnServerAsync(login));
         (code, output) = await host.RunAsync("list");
         Assert.Contains($"{one}\tفعال\tElsaNix_{one}", output);
         Assert.Contains($"{two}\tفعال\tElsaNix_{two}", output);
@@ -100,6 +102,7 @@ public class TenantTests
         (code, output) = await host.RunAsync("delete", two, $"--confirm={two}");
         Assert.Equal(0, code);
         Assert.Null(await BackupTests.OnServerAsync($"SELECT DB_ID(N'ElsaNix_{two}')"));
+        Assert.Null(await BackupTests.OnServerAsync(login));
         Assert.DoesNotContain(two, (await host.RunAsync("list")).Output);
         Assert.Contains("elsanix-manual-", output);
     }
@@ -121,18 +124,17 @@ public class TenantTests
         Assert.True(initializer.IsReady(one) && initializer.IsReady(two));
 
         var admin = await host.AdminAsync(one, "admin", first);
-        Assert.Equal(HttpStatusCode.OK, (await admin.GetAsync("/api/Customer/all")).StatusCode);
-        var foreign = host.Shop(two);
-        foreign.DefaultRequestHeaders.Authorization = admin.DefaultRequestHeaders.Authorization;
-        Assert.Equal(HttpStatusCode.Unauthorized, (await foreign.GetAsync("/api/Customer/all")).StatusCode);
-        Assert.NotNull(await ShopHost.LoginAsync(host.Shop(two), "admin", second));
+        var other = await host.AdminAsync(two, "admin", second);
+        Assert.Equal(HttpStatusCode.OK, (await other.GetAsync("/api/Customer/all")).StatusCode);
+        other.DefaultRequestHeaders.Authorization = admin.DefaultRequestHeaders.Authorization;
+        Assert.Equal(HttpStatusCode.Unauthorized, (await other.GetAsync("/api/Customer/all")).StatusCode);
 
         var unknown = await host.Shop(Id("nobody")).GetAsync("/api/Customer/all");
         Assert.Equal(HttpStatusCode.NotFound, unknown.StatusCode);
         Assert.Contains("TENANT_NOT_FOUND", await unknown.Content.ReadAsStringAsync());
         await host.RunAsync("disable", two);
         await host.SeesAsync(two, disabled: true);
-        var disabled = await host.Shop(two).PostAsJsonAsync("/api/Auth/login", new { userName = "admin", password = second });
+        var disabled = await host.Shop(two).PostAsJsonAsync("/api/Auth/login", new { userName = "admin", password = ShopHost.AdminPassword });
         Assert.Equal(HttpStatusCode.Forbidden, disabled.StatusCode);
         Assert.Contains("TENANT_DISABLED", await disabled.Content.ReadAsStringAsync());
     }
