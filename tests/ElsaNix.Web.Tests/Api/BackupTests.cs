@@ -120,10 +120,10 @@ public class BackupTests
         return path;
     }
 
-    /// <summary>Runs a statement on the SQL Server's master as its administrator (sa), as an operator would.</summary>
-    public static async Task<object?> OnServerAsync(string sql)
+    /// <summary>Runs a statement on the SQL Server as its administrator (sa), as an operator would.</summary>
+    public static async Task<object?> OnServerAsync(string sql, string database = "master")
     {
-        await using var server = new SqlConnection("Server=127.0.0.1;Database=master;User ID=sa;Password=x;TrustServerCertificate=True");
+        await using var server = new SqlConnection($"Server=127.0.0.1;Database={database};User ID=sa;Password=x;TrustServerCertificate=True");
         await server.OpenAsync();
         var value = await new SqlCommand(sql, server).ExecuteScalarAsync();
         return value is DBNull ? null : value;

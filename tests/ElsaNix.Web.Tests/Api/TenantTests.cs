@@ -89,6 +89,11 @@ public class TenantTests
         (code, output) = await host.RunAsync("create", three, $"--from-backup={Path.Combine(folder, backup)}");
         Assert.Equal((0, true), (code, output.Contains("Demo Shop")));
         await host.SeesAsync(three);
+        Assert.Null(await BackupTests.OnServerAsync($"SELECT DATABASE_PRINCIPAL_ID(N'fa_one_{tag}')", $"ElsaNix_{three}"));
+        Assert.Equal(1, Convert.ToInt32(await BackupTests.OnServerAsync($"""
+            SELECT COUNT(*) FROM sys.database_role_members m JOIN sys.database_principals p ON p.principal_id = m.member_principal_id
+            WHERE p.name = N'fa_three_{tag}' AND m.role_principal_id = DATABASE_PRINCIPAL_ID(N'db_owner')
+            """, $"ElsaNix_{three}")));
         Assert.NotNull(await ShopHost.LoginAsync(host.Shop(three), "admin", ShopHost.AdminPassword));
 
         (code, output) = await host.RunAsync("migrate");
