@@ -310,9 +310,9 @@ public sealed class OnlineOrderRequestsController(
             return BadRequest();
         }
 
-        // Both the site-level manual payment approval and the per-request bank confirmation are
-        // needed. Either one alone yields 400.
-        if (status is Domain.Entities.Sales.OnlineOrderStatus.Delivered or Domain.Entities.Sales.OnlineOrderStatus.Paid)
+        // Paid, which fulfils the order into its invoice, needs both the site-level manual payment
+        // approval and the per-request bank confirmation. Either one alone yields 400.
+        if (status == Domain.Entities.Sales.OnlineOrderStatus.Paid)
         {
             if (!site.OrderPilotManualPaymentApproved || !action.BankConfirmed)
             {

@@ -22,6 +22,9 @@ public sealed class OnlineOrderWorkflow
         _returns = returns;
     }
 
+    /// <summary>How long a placed order holds its stock for payment.</summary>
+    public static readonly TimeSpan ReservationTime = TimeSpan.FromMinutes(30);
+
     private DbSet<OnlineOrderRequest> Orders => _db.Set<OnlineOrderRequest>();
 
     public Task<bool> ManagesInvoice(int invoiceId, RequestScopeModel scope, CancellationToken ct)
@@ -52,18 +55,10 @@ public sealed class OnlineOrderWorkflow
             // A live lease held by another actor blocks the request.
             if (order.RefundLeaseUntil > DateTimeOffset.UtcNow)
                 return false;
-            // Reserved stock is released only if the refund is not already complete and the order
-            // does not already hold a refund lease.
-            var completedRefund = order.RefundCompletedUtc.HasValue;
-            if (!completedRefund
-                && (order.Status != OnlineOrderStatus.RefundPending || order.RefundLeaseUntil is null))
-            {
-                // A payment mismatch that is already linked to a return and was resolved by this
-                // same actor has released its stock already.
-                if (order.Status != OnlineOrderStatus.PaymentMismatch || !order.LinkedReturnId.HasValue
-                    || order.ResolvedBy != actor)
-                    await Release(order.BranchId, order.Lines.ToArray(), ct);
-            }
+            // Reserved stock is released only while the order still holds it: once paid, its
+            // invoice has taken the reserved units from stock.
+            if (order.Status == OnlineOrderStatus.Reserved)
+                await Release(order.BranchId, order.Lines.ToArray(), ct);
 
             order.Status = OnlineOrderStatus.RefundPending;
             order.RefundAttemptBy = actor;
@@ -158,6 +153,30 @@ public sealed class OnlineOrderWorkflow
             // The refunded path counts as success even when nothing was saved.
             return recorded > 0 || refunded;
         }
+        if (target is OnlineOrderStatus.Reserved or OnlineOrderStatus.Shipped or OnlineOrderStatus.Delivered)
+        {
+            // A placed order reserves its lines in its branch until ExpiresUtc, and stays Requested
+            // when stock is short. A paid order ships with its tracking code (the courier's or the
+            // post's reference), and a paid or shipped one is delivered.
+            var allowed = target switch
+            {
+                OnlineOrderStatus.Reserved => order.Status == OnlineOrderStatus.Requested
+                    && await Reserve(order.BranchId, order.Lines, ct),
+                OnlineOrderStatus.Shipped => order.Status == OnlineOrderStatus.Paid && !string.IsNullOrWhiteSpace(reference),
+                _ => order.Status is OnlineOrderStatus.Paid or OnlineOrderStatus.Shipped
+            };
+            if (!allowed)
+                return false;
+            if (target == OnlineOrderStatus.Reserved)
+                order.ExpiresUtc = DateTimeOffset.UtcNow.Add(ReservationTime);
+            if (target == OnlineOrderStatus.Shipped)
+                order.TrackingCode = reference;
+            order.Status = target;
+            order.Version++;
+            await _db.SaveChangesAsync(ct);
+            await tx.CommitAsync(ct);
+            return true;
+        }
         if (target is OnlineOrderStatus.Cancelled or OnlineOrderStatus.Expired)
         {
             // Only an open order can be cancelled or expire, and its reservations are released.
@@ -233,6 +252,21 @@ public sealed class OnlineOrderWorkflow
     /// </summary>
     private static bool GatewayAmount(decimal amount)
         => amount >= 15000 && amount <= long.MaxValue && amount == decimal.Truncate(amount);
+
+    /// <summary>
+    /// Each line is reserved only while the branch's unreserved stock covers it, the rule sales keep
+    /// (ProductRepository.TryChangeStockAsync). On a short line it returns false, and the caller's
+    /// transaction, left uncommitted, undoes the lines before it.
+    /// </summary>
+    private async Task<bool> Reserve(int branchId, List<OnlineOrderItem> lines, CancellationToken ct)
+    {
+        foreach (var line in lines)
+            if (await _db.Database.ExecuteSqlInterpolatedAsync($@"
+UPDATE Inventory.Stocks SET ReservedOnlineQty = ReservedOnlineQty + {line.Quantity}
+WHERE ProductId = {line.ProductId} AND BranchId = {branchId} AND Qty - ReservedOnlineQty >= {line.Quantity};", ct) == 0)
+                return false;
+        return true;
+    }
 
     private async Task Release(int branchId, OnlineOrderItem[] lines, CancellationToken ct)
     {

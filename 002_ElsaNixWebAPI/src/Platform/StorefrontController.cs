@@ -278,8 +278,10 @@ public sealed class StorefrontController(StorefrontSettings settings, ElsaNix.We
         string robots = preview || filtered ? "<meta name='robots' content='noindex,nofollow'>" : $"<link rel='canonical' href='{E(canonical)}'><meta property='og:title' content='{E(title)}'><meta property='og:url' content='{E(canonical)}'>";
         if (preview || filtered) Response.Headers["X-Robots-Tag"] = "noindex, nofollow";
         // form-action also covers redirects after a form submit. The pay form's redirect to the
-        // gateway therefore needs the gateway hosts, but only on pages that show that form.
-        string formAction = gatewayForm ? " https://payment.zarinpal.com https://sandbox.zarinpal.com" : "";
+        // gateway therefore needs the gateway hosts, but only on pages that show that form; a
+        // Payments:Zarinpal:BaseUrl stands in for both.
+        string formAction = gatewayForm ? " https://payment.zarinpal.com https://sandbox.zarinpal.com"
+            + (services.GetRequiredService<IConfiguration>()["Payments:Zarinpal:BaseUrl"] is { Length: > 0 } gatewayBase ? " " + gatewayBase : "") : "";
         Response.Headers.ContentSecurityPolicy = "default-src 'none'; img-src 'self'; style-src 'unsafe-inline'; script-src 'self'; manifest-src 'self'; worker-src 'self'; form-action 'self'" + formAction + "; base-uri 'none'; frame-ancestors 'none'";
         return Content($$"""
             <!doctype html><html lang="fa" dir="rtl"><head><meta charset="utf-8">
@@ -599,7 +601,13 @@ public sealed class StorefrontController(StorefrontSettings settings, ElsaNix.We
         // Two concurrent submits of the same cart insert the same primary key. If the row exists
         // after the failure, the other request already stored the order and this one carries on to
         // the status page. Otherwise the error is rethrown.
-        try { await Db.SaveChangesAsync(ct); }
+        // The request that stored the order reserves its stock for the payment time; with stock
+        // short the order stays Requested.
+        try {
+            await Db.SaveChangesAsync(ct);
+            await services.GetRequiredService<OnlineOrderWorkflow>().Transition(id, site.CaseId, new RequestScopeModel(),
+                OnlineOrderStatus.Reserved, "storefront", null, null, ct);
+        }
         catch (DbUpdateException) { if (!await existing.AnyAsync(ct)) throw; }
         // The cart cookie is cleared only after the order exists.
         Response.Cookies.Delete(CartCookie, ReviewCookieOptions());
