@@ -181,8 +181,10 @@ public sealed class CustomerOnboardingController(
     private static string QuotePaymentUrl(PaymentOptions settings, string authority) =>
         settings.Relay is { } relay
             ? relay + "?a=" + Uri.EscapeDataString(authority)
-            : "https://" + (settings.Zarinpal.Sandbox ? "sandbox" : "payment") +
-              ".zarinpal.com/pg/StartPay/" + Uri.EscapeDataString(authority);
+            : (string.IsNullOrWhiteSpace(settings.Zarinpal.BaseUrl)
+                  ? "https://" + (settings.Zarinpal.Sandbox ? "sandbox" : "payment") + ".zarinpal.com"
+                  : settings.Zarinpal.BaseUrl.TrimEnd('/')) +
+              "/pg/StartPay/" + Uri.EscapeDataString(authority);
 
     [HttpGet]
     public IActionResult Shops() => ForAccount(account => Ok(onboarding.Shops(account)));
