@@ -20,7 +20,7 @@ public class LicenseTests
         await using var host = new ShopHost();
         var admin = await host.AdminAsync();
 
-        var status = await ResultAsync(await admin.GetAsync("/api/License"));
+        var status = await ShopHost.ResultAsync(await admin.GetAsync("/api/License"));
         Assert.Equal("none", (string)status["state"]!);
         Assert.Matches("^[0-9A-Z]{4}(-[0-9A-Z]{4}){3}$", (string)status["serverId"]!);
         Assert.True((bool)status["canActivate"]!);
@@ -32,8 +32,8 @@ public class LicenseTests
         var code = new { code = "abcde-fghjk-mnpqr-stvwx" };
         await AssertRefusedAsync(await admin.PostAsJsonAsync("/api/License/activate", code), "activates no code");
 
-        Assert.Equal("none", (string)(await ResultAsync(await admin.GetAsync("/api/License")))["state"]!);
-        var plan = await ResultAsync(await admin.GetAsync("/api/App/features"));
+        Assert.Equal("none", (string)(await ShopHost.ResultAsync(await admin.GetAsync("/api/License")))["state"]!);
+        var plan = await ShopHost.ResultAsync(await admin.GetAsync("/api/App/features"));
         Assert.True((bool)plan["isTrial"]!);
         Assert.Equal(PlanCatalog.BasicCode, (string)plan["plan"]!);
     }
@@ -77,7 +77,7 @@ public class LicenseTests
         await db.Entry(clock).ReloadAsync();
         Assert.Equal(started, clock.TrialStartedUtc);
         Assert.True(clock.LastSeenUtc > seen);
-        Assert.False((bool)(await ResultAsync(await admin.GetAsync("/api/App/features")))["clockBehind"]!);
+        Assert.False((bool)(await ShopHost.ResultAsync(await admin.GetAsync("/api/App/features")))["clockBehind"]!);
 
         // Last seen two days ahead of the machine, as after setting the machine clock back.
         var ahead = DateTime.UtcNow.AddDays(2);
@@ -87,7 +87,7 @@ public class LicenseTests
         await db.Entry(clock).ReloadAsync();
         Assert.True(clock.LastSeenUtc >= ahead);
         Assert.Equal(started, clock.TrialStartedUtc);
-        Assert.True((bool)(await ResultAsync(await admin.GetAsync("/api/App/features")))["clockBehind"]!);
+        Assert.True((bool)(await ShopHost.ResultAsync(await admin.GetAsync("/api/App/features")))["clockBehind"]!);
     }
 
     [Fact]
@@ -100,7 +100,7 @@ public class LicenseTests
         var licences = scope.ServiceProvider.GetRequiredService<ILicenseService>();
 
         Assert.False(licences.RefreshDue(DateTime.UtcNow));
-        var nothing = await ResultAsync(await admin.PostAsync("/api/License/refresh", null));
+        var nothing = await ShopHost.ResultAsync(await admin.PostAsync("/api/License/refresh", null));
         Assert.Null(nothing["activation"]);
 
         // A code whose licence was fetched before; its file does not verify in this build.
@@ -113,20 +113,15 @@ public class LicenseTests
         // LicenseRefreshService asks this every hour before it refreshes.
         Assert.True(licences.RefreshDue(DateTime.UtcNow));
 
-        var status = await ResultAsync(await admin.PostAsync("/api/License/refresh", null));
+        var status = await ShopHost.ResultAsync(await admin.PostAsync("/api/License/refresh", null));
         Assert.Equal("invalid", (string)status["state"]!);
         var activation = status["activation"]!;
         Assert.Equal("*****-*****-*****-STVWX", (string)activation["code"]!);
         Assert.Equal("refused", (string)activation["lastTryOutcome"]!);
         Assert.Contains("activates no code", (string)activation["lastTryMessage"]!);
-        Assert.True((bool)(await ResultAsync(await admin.GetAsync("/api/App/features")))["isTrial"]!);
+        Assert.True((bool)(await ShopHost.ResultAsync(await admin.GetAsync("/api/App/features")))["isTrial"]!);
     }
 
-    private static async Task<JsonNode> ResultAsync(HttpResponseMessage response)
-    {
-        Assert.Equal(HttpStatusCode.OK, response.StatusCode);
-        return (await ShopHost.Json(response))!["result"]!;
-    }
 
     private static async Task AssertRefusedAsync(HttpResponseMessage response, string message)
     {

@@ -53,7 +53,7 @@ public class PaymentTests(PaymentTests.CloudHost host) : IClassFixture<PaymentTe
     public async Task A_renewal_the_gateway_does_not_confirm_as_paid_changes_nothing()
     {
         var admin = await host.ShopAdminAsync();
-        var overview = await ResultAsync(await admin.GetAsync("/api/Payment"));
+        var overview = await ShopHost.ResultAsync(await admin.GetAsync("/api/Payment"));
         Assert.True((bool)overview["enabled"]! && (bool)overview["gateway"]!);
         Assert.Contains(overview["offers"]!.AsArray(), o => (string)o!["plan"]! == "Business" && (long)o["amountRial"]! == 120000000);
         Assert.Equal(HttpStatusCode.BadRequest, (await admin.PostAsJsonAsync("/api/Payment", new { plan = "Business", months = 2 })).StatusCode);
@@ -68,10 +68,10 @@ public class PaymentTests(PaymentTests.CloudHost host) : IClassFixture<PaymentTe
         Assert.Equal("failed", await ReturnAsync(admin, $"/api/Payment/callback?Authority={await StartAsync(admin)}&Status=OK"));
         Assert.Equal("unknown", await ReturnAsync(admin, "/api/Payment/callback?Authority=A0000000000000000000000000000000000&Status=OK"));
 
-        var after = await ResultAsync(await admin.GetAsync("/api/Payment"));
+        var after = await ShopHost.ResultAsync(await admin.GetAsync("/api/Payment"));
         Assert.Equal(["failed", "cancelled"], after["payments"]!.AsArray().Select(p => (string)p!["status"]!));
         Assert.True((bool)after["current"]!["isTrial"]!);
-        Assert.Equal("Basic", (string)(await ResultAsync(await admin.GetAsync("/api/App/features")))["plan"]!);
+        Assert.Equal("Basic", (string)(await ShopHost.ResultAsync(await admin.GetAsync("/api/App/features")))["plan"]!);
     }
 
     [Fact]
@@ -83,17 +83,17 @@ public class PaymentTests(PaymentTests.CloudHost host) : IClassFixture<PaymentTe
         var back = await Gateway.GetAsync($"{OutsideServices.Url}/pg/StartPay/{authority}");
         Assert.Equal("paid", await ReturnAsync(admin, back.Headers.Location!.PathAndQuery));
 
-        var plan = await ResultAsync(await admin.GetAsync("/api/App/features"));
+        var plan = await ShopHost.ResultAsync(await admin.GetAsync("/api/App/features"));
         Assert.Equal("Business", (string)plan["plan"]!);
         Assert.False((bool)plan["isTrial"]!);
         Assert.Contains("Excel", plan["features"]!.AsArray().Select(f => (string)f!));
-        var paid = (await ResultAsync(await admin.GetAsync("/api/Payment")))["payments"]![0]!;
+        var paid = (await ShopHost.ResultAsync(await admin.GetAsync("/api/Payment")))["payments"]![0]!;
         Assert.Equal("paid", (string)paid["status"]!);
         Assert.Equal((string)paid["paidUntilUtc"]!, (string)plan["expiresUtc"]!);
 
         // The gateway's return repeated does not extend the subscription again.
         Assert.Equal("paid", await ReturnAsync(admin, back.Headers.Location.PathAndQuery));
-        Assert.Equal((string)paid["paidUntilUtc"]!, (string)(await ResultAsync(await admin.GetAsync("/api/App/features")))["expiresUtc"]!);
+        Assert.Equal((string)paid["paidUntilUtc"]!, (string)(await ShopHost.ResultAsync(await admin.GetAsync("/api/App/features")))["expiresUtc"]!);
     }
 
     [Fact]
@@ -105,7 +105,7 @@ public class PaymentTests(PaymentTests.CloudHost host) : IClassFixture<PaymentTe
 
         foreach (var store in new[] { "bazaar", "myket" })
         {
-            var start = await ResultAsync(await admin.PostAsJsonAsync("/api/Payment/store", new { store, plan = "Business", months = 12 }));
+            var start = await ShopHost.ResultAsync(await admin.PostAsJsonAsync("/api/Payment/store", new { store, plan = "Business", months = 12 }));
             Assert.Equal("business_12", (string)start["productId"]!);
             var purchaseData = new JsonObject
             {
@@ -118,7 +118,7 @@ public class PaymentTests(PaymentTests.CloudHost host) : IClassFixture<PaymentTe
             Assert.Equal("رسید خرید معتبر نیست.", (string)(await ShopHost.Json(complete))!["message"]!);
         }
 
-        var overview = await ResultAsync(await admin.GetAsync("/api/Payment"));
+        var overview = await ShopHost.ResultAsync(await admin.GetAsync("/api/Payment"));
         Assert.All(overview["payments"]!.AsArray(), p => Assert.Equal("pending", (string)p!["status"]!));
         Assert.True((bool)overview["current"]!["isTrial"]!);
     }
@@ -128,7 +128,7 @@ public class PaymentTests(PaymentTests.CloudHost host) : IClassFixture<PaymentTe
     {
         await using var local = new ShopHost();
         var admin = await local.AdminAsync();
-        Assert.False((bool)(await ResultAsync(await admin.GetAsync("/api/Payment")))["enabled"]!);
+        Assert.False((bool)(await ShopHost.ResultAsync(await admin.GetAsync("/api/Payment")))["enabled"]!);
         var start = await admin.PostAsJsonAsync("/api/Payment", new { plan = "Business", months = 12 });
         Assert.Equal(HttpStatusCode.BadRequest, start.StatusCode);
         Assert.Contains("پرداخت آنلاین برای این فروشگاه فعال نیست", (string)(await ShopHost.Json(start))!["message"]!);
@@ -136,7 +136,7 @@ public class PaymentTests(PaymentTests.CloudHost host) : IClassFixture<PaymentTe
 
     private static async Task<string> StartAsync(HttpClient admin)
     {
-        var url = (string)(await ResultAsync(await admin.PostAsJsonAsync("/api/Payment", new { plan = "Business", months = 12 })))["redirectUrl"]!;
+        var url = (string)(await ShopHost.ResultAsync(await admin.PostAsJsonAsync("/api/Payment", new { plan = "Business", months = 12 })))["redirectUrl"]!;
         Assert.StartsWith(OutsideServices.Url + "/pg/StartPay/", url);
         return url[(url.LastIndexOf('/') + 1)..];
     }
@@ -151,9 +151,4 @@ public class PaymentTests(PaymentTests.CloudHost host) : IClassFixture<PaymentTe
         return location["/settings?tab=more&payment=".Length..^"#license".Length];
     }
 
-    private static async Task<JsonNode> ResultAsync(HttpResponseMessage response)
-    {
-        Assert.Equal(HttpStatusCode.OK, response.StatusCode);
-        return (await ShopHost.Json(response))!["result"]!;
-    }
 }

@@ -70,6 +70,13 @@ public class ShopHost : WebApplicationFactory<Program>
     public static void Authorize(HttpClient client, JsonNode login) =>
         client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", (string)login["token"]!);
 
+    /// <summary>The result of a call that must answer 200.</summary>
+    public static async Task<JsonNode> ResultAsync(HttpResponseMessage response)
+    {
+        Assert.Equal(System.Net.HttpStatusCode.OK, response.StatusCode);
+        return (await Json(response))!["result"]!;
+    }
+
     public static async Task<JsonNode?> Json(HttpResponseMessage response) =>
         JsonNode.Parse(await response.Content.ReadAsStringAsync());
 }
