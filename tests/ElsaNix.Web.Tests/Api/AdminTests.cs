@@ -204,6 +204,9 @@ public class AdminTests
         await panel.PutAsJsonAsync($"/api/admin/licenses/customers/{id}", new { name = "Sara Books Co", serverId = "ABCD-EFGH-JKMN-PQRS" });
         Assert.Equal("Sara Books Co", (string?)(await Result(panel.GetAsync($"/api/admin/licenses/customers/{id}")))["customer"]!["customer"]!["name"]);
         Assert.Equal(HttpStatusCode.BadRequest, await Status(panel.PostAsJsonAsync("/api/admin/licenses/customers", new { name = "" })));
+        // A refused e-mail changes nothing: no new customer, no new name.
+        Assert.Equal(HttpStatusCode.BadRequest, await Status(panel.PostAsJsonAsync("/api/admin/licenses/customers", new { name = "Ghost", email = "not-mail" })));
+        Assert.Equal(HttpStatusCode.BadRequest, await Status(panel.PutAsJsonAsync($"/api/admin/licenses/customers/{id}", new { name = "Renamed", email = "not-mail" })));
 
         var issue = await panel.PostAsJsonAsync("/api/admin/licenses", new { customerId = id, plan = "Business", months = 12 });
         Assert.Equal(HttpStatusCode.BadRequest, issue.StatusCode);
@@ -211,7 +214,8 @@ public class AdminTests
         Assert.Empty((await Result(panel.GetAsync($"/api/admin/licenses/customers/{id}")))["licenses"]!.AsArray());
 
         await panel.PostAsJsonAsync($"/api/admin/licenses/customers/{id}/archive", new { archived = true });
-        Assert.True((bool)(await Result(panel.GetAsync("/api/admin/licenses")))["customers"]![0]!["customer"]!["archived"]!);
+        var saved = Assert.Single(JsonNode.Parse(File.ReadAllText(Path.Combine(host.Folder, "licenses", "sales-book.json")))!["customers"]!.AsArray())!;
+        Assert.Equal(("Sara Books Co", true), ((string?)saved["name"], (bool)saved["archived"]!));
         Assert.Equal(["license.archive", "license.issue", "license.customer", "license.customer"],
             host.Services.GetRequiredService<AdminAudit>().Latest(4).Select(e => e.Action));
     }
@@ -346,6 +350,9 @@ public class AdminTests
         var settings = Path.Combine(host.Folder, "payments-settings.json");
         File.WriteAllText(settings, """{ "Payments": { "Zarinpal": { "MerchantId": "kept" } } }""");
         await panel.PutAsJsonAsync("/api/admin/prices", new { pricesRial = new { Business = new Dictionary<string, long> { ["1"] = 900_000, ["12"] = 9_000_000 } } });
+        var written = File.ReadAllText(settings);
+        Assert.Equal(HttpStatusCode.BadRequest, await Status(panel.PutAsJsonAsync("/api/admin/prices", new { priceRial = new { Business = new { } } })));
+        Assert.Equal(written, File.ReadAllText(settings));
         var saved = new ConfigurationBuilder().AddJsonFile(settings).Build().GetSection("Payments").Get<PaymentOptions>()!;
         Assert.Equal(("kept", 2, 9_000_000L), (saved.Zarinpal.MerchantId, saved.Prices().Count, saved.PriceOf("Business", 12)));
 

@@ -66,6 +66,8 @@ public sealed class AdminShopsController(AdminOverview overview, IServiceProvide
     {
         var path = payments.CurrentValue.SettingsFile;
         if (string.IsNullOrWhiteSpace(path)) return Problem(400, "Payments:SettingsFile روی این سرور تنظیم نشده است");
+        // A body without its prices (a mistyped field) would leave every shop host with no renewal on sale.
+        if (request.PricesRial is null) return Problem(400, "قیمت‌های تمدید (pricesRial) در درخواست نیست");
         path = Path.GetFullPath(path);
         var root = System.IO.File.Exists(path) ? JsonNode.Parse(System.IO.File.ReadAllText(path))!.AsObject() : new JsonObject();
         if (root["Payments"] is not JsonObject section) root["Payments"] = section = new JsonObject();

@@ -203,6 +203,11 @@ public sealed class SalesBook
             var serverId = Clean(input.ServerId) is { } sid
                 ? LicenseIssuer.NormalizeServerId(sid) : null;
 
+            // Normalized lowercased.
+            var email = Clean(input.Email)?.ToLowerInvariant();
+            if (email is not null && (email.Length > 200 || !EmailPattern.IsMatch(email)))
+                throw new ToolException("ایمیل مشتری نامعتبر است.");
+
             SalesCustomer customer;
             if (existingId is null)
             {
@@ -226,11 +231,6 @@ public sealed class SalesBook
 
             customer.Name = name;
             customer.Phone = Clean(input.Phone);
-
-            // Normalized lowercased.
-            var email = Clean(input.Email)?.ToLowerInvariant();
-            if (email is not null && (email.Length > 200 || !EmailPattern.IsMatch(email)))
-                throw new ToolException("ایمیل مشتری نامعتبر است.");
             customer.Email = email;
 
             customer.City = Clean(input.City);
