@@ -80,15 +80,17 @@ public sealed class OnlineOrderWorkflow
             if ((order.Status != OnlineOrderStatus.Reserved && order.Status != OnlineOrderStatus.PaidUnverified && !refunded)
                 || refunded && (!amount.HasValue || order.RefundCompletedUtc!.Value < DateTimeOffset.UtcNow.AddMinutes(-10)))
                 return false;
-            if (order.Status == OnlineOrderStatus.Reserved)
+            // Branch scope is checked before a provider round-trip. Without a gateway or authority,
+            // the shop marks the order paid by hand under its own reference, once its bank has
+            // confirmed the payment (OnlineOrderRequestsController).
+            if (order.Status == OnlineOrderStatus.Reserved && scope.BranchId != 0 && order.BranchId != scope.BranchId)
+                return false;
+            if (order.Status == OnlineOrderStatus.Reserved && (authority is not null || gateway is not null))
             {
                 // The authority must match the stored one ordinally, so a callback for a different
                 // checkout fails.
                 if (authority is null || order.GatewayAuthority is null
                     || !authority.Equals(order.GatewayAuthority, StringComparison.Ordinal) || gateway is null)
-                    return false;
-                // Branch scope checked before a provider round-trip
-                if (scope.BranchId != 0 && order.BranchId != scope.BranchId)
                     return false;
                 // The provider reference replaces the caller's reference. It must be 4 to 40 ASCII
                 // digits.
@@ -179,10 +181,13 @@ public sealed class OnlineOrderWorkflow
         }
         if (target is OnlineOrderStatus.Cancelled or OnlineOrderStatus.Expired)
         {
-            // Only an open order can be cancelled or expire, and its reservations are released.
-            if (order.Status != OnlineOrderStatus.Reserved)
+            // Only an open order can be cancelled or expire, and its reservations are released. An
+            // order left Requested holds none; the shop can still cancel it.
+            if (order.Status != OnlineOrderStatus.Reserved
+                && !(target == OnlineOrderStatus.Cancelled && order.Status == OnlineOrderStatus.Requested))
                 return false;
-            await Release(order.BranchId, order.Lines.ToArray(), ct);
+            if (order.Status == OnlineOrderStatus.Reserved)
+                await Release(order.BranchId, order.Lines.ToArray(), ct);
         }
         else if (target == OnlineOrderStatus.Resolved && actor == "admin"
             && order.Status == OnlineOrderStatus.PaymentMismatch)

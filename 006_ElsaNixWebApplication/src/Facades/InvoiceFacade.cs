@@ -3,6 +3,7 @@ using ElsaNix.Web.Application.Dtos;
 using ElsaNix.Web.Application.Dtos.Sales;
 using ElsaNix.Web.Application.Facades.Interfaces;
 using ElsaNix.Web.Application.Mappings;
+using ElsaNix.Web.Domain.Entities.Org;
 using ElsaNix.Web.Domain.Entities.Sales;
 using ElsaNix.Web.Domain.Models.Common;
 using ElsaNix.Web.Domain.Services.Interfaces;
@@ -15,9 +16,10 @@ namespace ElsaNix.Web.Application.Facades
     {
         private readonly IInvoiceService _service;
         private readonly ISaleReturnService _returnService;
+        private readonly IBranchService _branches;
         private readonly ILogger<InvoiceFacade> _logger;
-        public InvoiceFacade(IInvoiceService service, ISaleReturnService returnService, ILogger<InvoiceFacade> logger)
-        { _service = service; _returnService = returnService; _logger = logger; }
+        public InvoiceFacade(IInvoiceService service, ISaleReturnService returnService, IBranchService branches, ILogger<InvoiceFacade> logger)
+        { _service = service; _returnService = returnService; _branches = branches; _logger = logger; }
 
         public Task<int> CreateAsync(InvoiceCreateRequestDto dto, RequestScopeModel scope, CancellationToken ct = default)
         {
@@ -35,14 +37,14 @@ namespace ElsaNix.Web.Application.Facades
         public async Task<InvoiceResponseDto> GetAsync(int id, RequestScopeModel scope, CancellationToken ct = default)
         {
             var inv = await _service.GetAsync(id, scope, ct);
-            return Map(inv);
+            return (await MapAsync([inv], ct))[0];
         }
 
         public async Task<InvoiceResponseDto?> FindByNoAsync(string invoiceNo, RequestScopeModel scope, CancellationToken ct = default)
         {
             var inv = await _service.FindByNoAsync(invoiceNo, scope, ct);
             // An unknown number gives null rather than an exception.
-            return inv == null ? null : Map(inv);
+            return inv == null ? null : (await MapAsync([inv], ct))[0];
         }
 
         public Task<int> ReturnAsync(int id, SaleReturnRequestDto dto, RequestScopeModel scope, CancellationToken ct = default)
@@ -58,7 +60,7 @@ namespace ElsaNix.Web.Application.Facades
         public async Task<List<InvoiceResponseDto>> GetDailyAsync(DateTime day, RequestScopeModel scope, CancellationToken ct = default)
         {
             var list = await _service.GetDailyAsync(day, scope, ct);
-            return list.Select(Map).ToList();
+            return await MapAsync(list, ct);
         }
 
         public async Task<string?> GetLastSaleDayAsync(DateTime beforeDay, RequestScopeModel scope, CancellationToken ct = default)
@@ -69,13 +71,23 @@ namespace ElsaNix.Web.Application.Facades
             return d?.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
         }
 
+        /// <summary>The invoices with their seller's and branch's names, read once per seller.</summary>
+        private async Task<List<InvoiceResponseDto>> MapAsync(IReadOnlyCollection<Domain.Entities.Sales.Invoice> invoices, CancellationToken ct)
+        {
+            var branches = new List<Branch>();
+            foreach (var sellerId in invoices.Select(i => i.SellerId).Distinct())
+                branches.AddRange(await _branches.GetBySellerAsync(sellerId, ct));
+            return invoices.Select(inv => Map(inv, branches.FirstOrDefault(b => b.Id == inv.BranchId))).ToList();
+        }
+
         /// <summary>
         /// Payments and returns are ordered by Id, while items keep their loaded order. Enums go
         /// out as ints. IsVoided is derived from VoidedAt alone.
         /// </summary>
-        private static InvoiceResponseDto Map(Domain.Entities.Sales.Invoice inv) => new()
+        private static InvoiceResponseDto Map(Domain.Entities.Sales.Invoice inv, Branch? branch) => new()
         {
             Id = inv.Id, InvoiceNo = inv.InvoiceNo, ClientInvoiceId = inv.ClientInvoiceId,
+            SellerName = branch?.Seller.Name, BranchName = branch?.Name,
             CustomerId = inv.CustomerId, CustomerName = inv.Customer?.FullName,
             TotalPrice = inv.TotalPrice, ItemsDiscount = inv.ItemsDiscount, Discount = inv.Discount,
             TaxPercent = inv.TaxPercent, DutyPercent = inv.DutyPercent,

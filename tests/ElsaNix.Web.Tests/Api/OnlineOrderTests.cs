@@ -1,11 +1,13 @@
 using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json.Nodes;
+using ElsaNix.Web.API.Platform;
 using ElsaNix.Web.Domain.Entities.Sales;
 using ElsaNix.Web.Infrastructure.DbContexts;
 using ElsaNix.Web.Tests.Support;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Options;
 using static ElsaNix.Web.Tests.Api.CatalogTests;
 
 namespace ElsaNix.Web.Tests.Api;
@@ -46,6 +48,10 @@ public class OnlineOrderTests
 
         Assert.Equal(HttpStatusCode.NoContent, await StatusAsync(admin, dropped, "cancelled"));
         Assert.Equal(HttpStatusCode.NotFound, await StatusAsync(admin, dropped, "cancelled"));
+        // An order left Requested (its stock short) holds no reservation; the shop cancels it and nothing is released.
+        var unmet = StoreHost.OrderId(await StoreHost.PlaceAsync(buyer, "Pickup", (milk, 9)));
+        Assert.Equal(HttpStatusCode.NoContent, await StatusAsync(admin, unmet, "cancelled"));
+        Assert.Equal(OnlineOrderStatus.Cancelled, (await host.OrderAsync(unmet)).Status);
         Assert.Equal((milk, 3, 0), Assert.Single(await host.StockAsync()));
 
         Assert.Equal(HttpStatusCode.NotFound, await StatusAsync(admin, kept, "shipped"));
@@ -64,6 +70,22 @@ public class OnlineOrderTests
         Assert.Equal(HttpStatusCode.BadRequest, await StatusAsync(admin, kept, "paid", new string('7', 12)));
         Assert.Equal(HttpStatusCode.BadRequest, await StatusAsync(admin, kept, "shipped", new string('7', 51)));
         Assert.Equal(HttpStatusCode.BadRequest, (await admin.GetAsync("/api/POS/online-orders?page=0")).StatusCode);
+    }
+
+    [Fact]
+    public async Task A_reserved_order_the_shop_marks_paid_by_hand_after_its_bank_confirms_becomes_paid_with_its_invoice()
+    {
+        await using var host = new StoreHost();
+        var (admin, milk, buyer) = await OpenAsync(host);
+        var id = StoreHost.OrderId(await StoreHost.PlaceAsync(buyer, "Pickup", (milk, 2)));
+        host.Services.GetRequiredService<IOptionsMonitor<StorefrontOptions>>().CurrentValue.Sites[StoreHost.Shop].OrderPilotManualPaymentApproved = true;
+
+        Assert.Equal(HttpStatusCode.NoContent, await StatusAsync(admin, id, "paid", "884412", bankConfirmed: true));
+        var order = await host.OrderAsync(id);
+        Assert.Equal((OnlineOrderStatus.Paid, "884412"), (order.Status, order.GatewayReference));
+        var invoice = (await CallAsync(admin.GetAsync($"/api/Invoice/{order.InvoiceId}")))["result"]!;
+        Assert.Equal((order.Total, "884412"), ((decimal)invoice["payable"]!, (string?)invoice["payments"]![0]!["reference"]));
+        Assert.Equal((milk, 3, 0), Assert.Single(await host.StockAsync()));
     }
 
     [Fact]

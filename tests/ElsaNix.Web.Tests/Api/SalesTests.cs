@@ -1,7 +1,9 @@
+using System.IO.Compression;
 using System.Net;
 using System.Net.Http.Json;
 using System.Text;
 using System.Text.Json.Nodes;
+using System.Text.RegularExpressions;
 using ElsaNix.Web.Application.Dtos.Sales;
 using ElsaNix.Web.Application.Facades.Interfaces;
 using ElsaNix.Web.Domain.Models.Common;
@@ -97,9 +99,14 @@ public class SalesTests
         var receipt = await admin.GetAsync($"/api/Invoice/{id}/receipt.pdf");
         Assert.Equal("application/pdf", receipt.Content.Headers.ContentType!.MediaType);
         Assert.Equal($"Invoice_{no}.pdf", receipt.Content.Headers.ContentDisposition!.FileName);
-        var pdf = Encoding.Latin1.GetString(await receipt.Content.ReadAsByteArrayAsync());
+        var bytes = await receipt.Content.ReadAsByteArrayAsync();
+        var pdf = Encoding.Latin1.GetString(bytes);
         Assert.StartsWith("%PDF", pdf);
         Assert.Contains("/Subtype/Image", pdf); // the QR code
+        // The page's words, shown one by one in its (deflated) content stream: the seeded seller's and branch's names head it.
+        var content = Regex.Match(pdf, @"/Length (\d+)/Filter/FlateDecode>>\nstream\n");
+        var text = new StreamReader(new ZLibStream(new MemoryStream(bytes, content.Index + content.Length, int.Parse(content.Groups[1].Value)), CompressionMode.Decompress), Encoding.Latin1).ReadToEnd();
+        Assert.StartsWith("Default SellerMain Branch", string.Concat(Regex.Matches(text, @"\((.*?)\) Tj").Select(m => m.Groups[1].Value)));
         Assert.Equal(HttpStatusCode.NotFound, (await admin.GetAsync("/api/Invoice/99/receipt.pdf")).StatusCode);
     }
 

@@ -66,6 +66,8 @@ public class InvoiceResponseDto
     public int Id { get; set; }
     public string InvoiceNo { get; set; } = "";
     public Guid? ClientInvoiceId { get; set; }
+    public string? SellerName { get; set; }
+    public string? BranchName { get; set; }
     public int? CustomerId { get; set; }
     public string? CustomerName { get; set; }
     public decimal TotalPrice { get; set; }
