@@ -1,4 +1,5 @@
 using System.Data;
+using System.Text.RegularExpressions;
 using ElsaNix.Web.Domain.Exceptions;
 using ElsaNix.Web.Infrastructure.DbContexts;
 using Microsoft.Data.SqlClient;
@@ -243,7 +244,7 @@ public static class SqlRestore
     {
         var message = string.Join(" ", ex.Errors.Cast<SqlError>().Select(e => e.Message));
         // OS error 5 inside 3201 is access denied, so this must come before the general 3201 case.
-        if (Has(ex, 3201) && message.Contains("error 5", StringComparison.OrdinalIgnoreCase))
+        if (Has(ex, 3201) && Regex.IsMatch(message, @"error 5(?!\d)", RegexOptions.IgnoreCase))
             return new DomainValidationException(
                 $"SQL Server اجازه‌ی دسترسی به پوشه‌ی بکاپ «{dir}» را ندارد. به حساب سرویس SQL Server (مثلاً NT Service\\MSSQLSERVER) روی این پوشه اجازه‌ی Modify بدهید یا مسیر دیگری با تنظیم Backup__Directory بگذارید");
         if (Has(ex, 3201))
