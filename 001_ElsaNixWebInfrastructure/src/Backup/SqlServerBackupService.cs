@@ -143,7 +143,7 @@ public sealed partial class SqlServerBackupService : IDatabaseBackupService
     }
   }
 
-  /// <summary>The small summary of backup health, without touching the database.</summary>
+  /// <summary>The small summary of backup health, touching the database at most once to resolve its name.</summary>
   public BackupHealth GetHealth(DateTime nowUtc)
   {
     var settings = LoadSettings();
@@ -837,7 +837,7 @@ public sealed partial class SqlServerBackupService : IDatabaseBackupService
   /// connection resolves to is the fallback (an integrated-security string names none), and the
   /// only place the server tells it is a query. Kept per tenant — tenants do not share one.
   /// </summary>
-  private string DatabaseName => S.DatabaseName ?? new SqlConnectionStringBuilder(ConnectionString).InitialCatalog;
+  private string DatabaseName => S.DatabaseName ?? GetDatabaseNameAsync(CancellationToken.None).GetAwaiter().GetResult();
 
   private async Task<string> GetDatabaseNameAsync(CancellationToken ct)
   {
