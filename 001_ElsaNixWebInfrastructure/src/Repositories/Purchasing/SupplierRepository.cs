@@ -215,7 +215,7 @@ public class SupplierRepository(ApplicationDbContext context)
             .Where(p => p.Method == PaymentMethod.Cheque);
         if (status.HasValue)
         {
-            paymentQuery = paymentQuery.Where(p => p.ChequeStatus == status);
+            paymentQuery = paymentQuery.Where(p => (p.ChequeStatus ?? ChequeStatus.Pending) == status.Value);
         }
 
         if (scope.SellerId != 0)
@@ -257,7 +257,7 @@ public class SupplierRepository(ApplicationDbContext context)
             .Where(t => t.Method == PaymentMethod.Cheque);
         if (status.HasValue)
         {
-            transactionQuery = transactionQuery.Where(t => t.ChequeStatus == status);
+            transactionQuery = transactionQuery.Where(t => (t.ChequeStatus ?? ChequeStatus.Pending) == status.Value);
         }
 
         if (scope.SellerId != 0)
