@@ -108,7 +108,8 @@ public class RepositoryBase<TEntity> : IRepositoryBase<TEntity>, IDisposable whe
         var propertyAccess = Expression.Property(parameter, property);
         // The value is converted to the property's type so both sides of Expression.Equal match,
         // e.g. the string "42" becomes 42 for an int column. An unconvertible value throws here.
-        var valueExpression = Expression.Constant(Convert.ChangeType(value, property.PropertyType));
+        var targetType = Nullable.GetUnderlyingType(property.PropertyType) ?? property.PropertyType;
+        var valueExpression = Expression.Constant(Convert.ChangeType(value, targetType), property.PropertyType);
         var predicate = Expression.Lambda<Func<TEntity, bool>>(
             Expression.Equal(propertyAccess, valueExpression), parameter);
         
