@@ -190,7 +190,7 @@ public class CustomerAccountRepository : ICustomerAccountRepository
 		IQueryable<InvoicePayment> chequesQ = Queryable.Where(EntityFrameworkQueryableExtensions.IgnoreQueryFilters<InvoicePayment>(EntityFrameworkQueryableExtensions.AsNoTracking<InvoicePayment>((IQueryable<InvoicePayment>)_db.InvoicePayments)),
 			(InvoicePayment p) => p.Method == PaymentMethod.Cheque);
 		if (status.HasValue)
-			chequesQ = Queryable.Where(chequesQ, (InvoicePayment p) => p.ChequeStatus == status);
+			chequesQ = Queryable.Where(chequesQ, (InvoicePayment p) => (p.ChequeStatus ?? ChequeStatus.Pending) == status);
 		if (scope.SellerId != 0)
 			chequesQ = Queryable.Where(chequesQ, (InvoicePayment p) => p.Invoice.SellerId == scope.SellerId);
 		if (scope.BranchId != 0)
@@ -200,7 +200,7 @@ public class CustomerAccountRepository : ICustomerAccountRepository
 			EntityFrameworkQueryableExtensions.AsNoTracking<CustomerTransaction>((IQueryable<CustomerTransaction>)_db.CustomerTransactions)),
 			(CustomerTransaction t) => t.Method == PaymentMethod.Cheque);
 		if (status.HasValue)
-			receiptsQ = Queryable.Where(receiptsQ, (CustomerTransaction t) => t.ChequeStatus == status);
+			receiptsQ = Queryable.Where(receiptsQ, (CustomerTransaction t) => (t.ChequeStatus ?? ChequeStatus.Pending) == status);
 		if (scope.SellerId != 0)
 			receiptsQ = Queryable.Where(receiptsQ, (CustomerTransaction t) => t.SellerId == scope.SellerId);
 		if (scope.BranchId != 0)
