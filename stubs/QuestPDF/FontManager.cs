@@ -1,5 +1,5 @@
 // Stand-in for QuestPDF (not used here: paid licence), written from its callers in
-// 006_ElsaNixWebApplication/src/Reporting; the pages are laid out with PDFsharp.
+// ElsaNix.Web.Application/src/Reporting; the pages are laid out with PDFsharp.
 using PdfSharp.Drawing;
 using PdfSharp.Fonts;
 
