@@ -34,7 +34,7 @@ public static class SqlRestore
         {
             // DB_ID is NULL for a missing database, so current stays empty and every file keeps
             // its backup path.
-            await using (var cmd = Command(master, "SELECT type_desc, physical_name FROM sys.master_files WHERE database_id = DB_ID(@db) ORDER BY file_id", timeoutSeconds, ("@db", (object)db)))
+            await using (var cmd = Command(master, "SELECT type_desc, physical_name FROM sys.master_files WHERE database_id = DB_ID(@db) ORDER BY file_id", timeoutSeconds, ("@db", db)))
             await using (var reader = await cmd.ExecuteReaderAsync())
             {
                 // Anything other than LOG counts as "D", so backup files of any type other than L
@@ -43,7 +43,7 @@ public static class SqlRestore
                     current.Add((reader.GetString(0) == "LOG" ? "L" : "D", reader.GetString(1)));
             }
 
-            await using (var cmd = Command(master, "RESTORE FILELISTONLY FROM DISK = @path", timeoutSeconds, ("@path", (object?)path)))
+            await using (var cmd = Command(master, "RESTORE FILELISTONLY FROM DISK = @path", timeoutSeconds, ("@path", path)))
             await using (var reader = await cmd.ExecuteReaderAsync())
             {
                 // Columns are looked up by name because FILELISTONLY returns a different column

@@ -263,7 +263,7 @@ public class AuditLogInterceptor : SaveChangesInterceptor
             {
                 Action = action,
                 EntityType = entry.Metadata.ClrType.Name,
-                EntityLabel = Truncate(spec.Label(entry.Entity), 200),
+                EntityLabel = Truncate(spec.Label(entry.Entity), AuditLog.EntityLabelMaxLength),
                 Changes = changes is { Count: > 0 } ? JsonSerializer.Serialize(changes, JsonOptions) : null,
             };
             actor.Fill(log, now);
@@ -389,7 +389,7 @@ public class AuditLogInterceptor : SaveChangesInterceptor
         {
             // Composite keys are joined with commas in invariant culture, so keys 5 and 12 are
             // stored as "5,12", capped at 50 characters.
-            log.EntityId = Truncate(KeyOf(entry), 50);
+            log.EntityId = Truncate(KeyOf(entry), AuditLog.EntityIdMaxLength);
             context.Set<AuditLog>().Add(log);
         }
 
@@ -462,12 +462,12 @@ public class AuditLogInterceptor : SaveChangesInterceptor
             if (log.UserId is null && log.UserName is null)
             {
                 log.UserId = UserId;
-                log.UserName = Truncate(UserName, 100);
+                log.UserName = Truncate(UserName, AuditLog.UserNameMaxLength);
                 log.BranchId ??= BranchId;
             }
 
-            log.Ip ??= Truncate(Ip, 64);
-            log.UserAgent ??= Truncate(UserAgent, 500);
+            log.Ip ??= Truncate(Ip, AuditLog.IpMaxLength);
+            log.UserAgent ??= Truncate(UserAgent, AuditLog.UserAgentMaxLength);
         }
 
         /// <summary>

@@ -114,23 +114,23 @@ public class RepositoryBase<TEntity> : IRepositoryBase<TEntity>, IDisposable whe
             Expression.Equal(propertyAccess, valueExpression), parameter);
         
         // e => e.Id
-        var idProperty2 = Expression.Property(parameter, idProperty);
+        var idAccess = Expression.Property(parameter, idProperty);
         // Id is boxed to object so one selector type serves any key type. The row with the highest
         // Id counts as the latest.
         var idPropertySelector = Expression.Lambda<Func<TEntity, object>>(
-            Expression.Convert(idProperty2, typeof(object)), parameter);
+            Expression.Convert(idAccess, typeof(object)), parameter);
 
-        var items = await DbSet.Where(predicate)
+        var latest = await DbSet.Where(predicate)
             .OrderByDescending(idPropertySelector)
             .FirstOrDefaultAsync(cancellationToken);
         
         // This throws instead of returning null, so callers must expect an exception when nothing
         // matches.
-        if (items == null)
+        if (latest == null)
             throw new InvalidOperationException(
                 $"Entity of type '{entityType.Name}' with {columnName} = '{value}' was not found.");
 
-        return items;
+        return latest;
     }
     
     /// <summary>

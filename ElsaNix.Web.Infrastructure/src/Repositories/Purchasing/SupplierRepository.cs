@@ -100,11 +100,11 @@ public class SupplierRepository(ApplicationDbContext context)
         {
             // A Payment-kind transaction lowers what is owed. It is shown as a Payment entry
             // with the amount in the Debit column, matching the subtraction in GetBalancesAsync.
-            var credit = t.Kind == SupplierTransactionKind.Payment;
+            var isPayment = t.Kind == SupplierTransactionKind.Payment;
             entries.Add(new SupplierAccountEntryModel
             {
                 Date = t.CreatedAt,
-                Type = credit
+                Type = isPayment
                     ? SupplierAccountEntryType.Payment
                     : SupplierAccountEntryType.Receipt,
                 DocumentNo = t.DocumentNo,
@@ -112,8 +112,8 @@ public class SupplierRepository(ApplicationDbContext context)
                 Method = t.Method,
                 Reference = t.Reference,
                 Note = t.Note,
-                Debit = credit ? t.Amount : 0,
-                Credit = credit ? 0 : t.Amount
+                Debit = isPayment ? t.Amount : 0,
+                Credit = isPayment ? 0 : t.Amount
             });
             // A bounced cheque adds a second, credit line for the same amount, which cancels the
             // payment line above. For example, a 500 cheque payment followed by a bounce nets to 0

@@ -127,11 +127,9 @@ public class PurchaseReportRepository : IPurchaseReportRepository
         
         // Products whose summed Qty is zero or less are dropped; a take of 0 returns an empty
         // list.
-        var list  = await grouped.Where(x => x.QtyPurchased > 0)
+        return await grouped.Where(x => x.QtyPurchased > 0)
             .OrderByDescending(x => x.QtyPurchased)
             .Take(take)
             .ToListAsync(ct);
-
-        return list;
     }
 }

@@ -20,9 +20,9 @@ public class CustomerAccountRepository : ICustomerAccountRepository
 	/// Returns null when no customer has this id. The result is untracked and cannot be saved
 	/// through this context.
 	/// </summary>
-	public Task<Customer> GetCustomerAsync(int customerId, CancellationToken ct = default(CancellationToken))
+	public Task<Customer> GetCustomerAsync(int customerId, CancellationToken ct = default)
 	{
-		return EntityFrameworkQueryableExtensions.FirstOrDefaultAsync<Customer>(EntityFrameworkQueryableExtensions.AsNoTracking<Customer>((IQueryable<Customer>)_db.Customers), (System.Linq.Expressions.Expression<Func<Customer, bool>>)((Customer c) => c.Id == customerId), ct);
+		return _db.Customers.AsNoTracking().FirstOrDefaultAsync((Customer c) => c.Id == customerId, ct);
 	}
 
 	/// <summary>
@@ -30,30 +30,30 @@ public class CustomerAccountRepository : ICustomerAccountRepository
 	/// the surrounding transaction ends. Outside a transaction the lock is released when this
 	/// statement finishes.
 	/// </summary>
-	public Task LockCustomerAsync(int customerId, CancellationToken ct = default(CancellationToken))
+	public Task LockCustomerAsync(int customerId, CancellationToken ct = default)
 	{
-		return RelationalDatabaseFacadeExtensions.ExecuteSqlInterpolatedAsync(_db.Database, $"SELECT Id FROM Sales.Customers WITH (UPDLOCK, HOLDLOCK) WHERE Id = {customerId}", ct);
+		return _db.Database.ExecuteSqlInterpolatedAsync($"SELECT Id FROM Sales.Customers WITH (UPDLOCK, HOLDLOCK) WHERE Id = {customerId}", ct);
 	}
 
-	public Task<List<Customer>> GetAccountCustomersAsync(CancellationToken ct = default(CancellationToken))
+	public Task<List<Customer>> GetAccountCustomersAsync(CancellationToken ct = default)
 	{
 		// Customers flagged IsDefault are left out. The list is sorted by FullName.
-		return EntityFrameworkQueryableExtensions.ToListAsync<Customer>((IQueryable<Customer>)Queryable.OrderBy(Queryable.Where(EntityFrameworkQueryableExtensions.AsNoTracking<Customer>((IQueryable<Customer>)_db.Customers), (System.Linq.Expressions.Expression<Func<Customer, bool>>)((Customer c) => !c.IsDefault)), (System.Linq.Expressions.Expression<Func<Customer, string>>)((Customer c) => c.FullName)), ct);
+		return _db.Customers.AsNoTracking().Where((Customer c) => !c.IsDefault).OrderBy((Customer c) => c.FullName).ToListAsync(ct);
 	}
 
 	/// <summary>
 	/// Entries come back unsorted: invoices, refunds, returned sale cheques, then transactions with
 	/// any returned-cheque row directly after its own transaction. Callers order them by date.
 	/// </summary>
-	public async Task<List<CustomerAccountEntryModel>> GetEntriesAsync(int customerId, CancellationToken ct = default(CancellationToken))
+	public async Task<List<CustomerAccountEntryModel>> GetEntriesAsync(int customerId, CancellationToken ct = default)
 	{
-		IQueryable<InvoicePayment> onAccountPayments = Queryable.Where(EntityFrameworkQueryableExtensions.AsNoTracking<InvoicePayment>((IQueryable<InvoicePayment>)_db.InvoicePayments),
-			(InvoicePayment p) => p.Method == PaymentMethod.Credit && p.Invoice.CustomerId == (int?)customerId);
+		IQueryable<InvoicePayment> onAccountPayments = _db.InvoicePayments.AsNoTracking()
+			.Where((InvoicePayment p) => p.Method == PaymentMethod.Credit && p.Invoice.CustomerId == customerId);
 		// Grouping per invoice turns several on-account payments on one invoice into one debit
 		// row. Two payments of 30 and 20 give a single debit of 50.
-		List<CustomerAccountEntryModel> list = await EntityFrameworkQueryableExtensions.ToListAsync<CustomerAccountEntryModel>(Queryable.Select(
-			Queryable.GroupBy(onAccountPayments, (InvoicePayment p) => new { p.InvoiceId, p.Invoice.InvoiceNo, p.Invoice.CreatedAt }),
-			g => new CustomerAccountEntryModel
+		List<CustomerAccountEntryModel> creditSales = await onAccountPayments
+			.GroupBy((InvoicePayment p) => new { p.InvoiceId, p.Invoice.InvoiceNo, p.Invoice.CreatedAt })
+			.Select(g => new CustomerAccountEntryModel
 			{
 				Date = g.Key.CreatedAt,
 				Type = CustomerAccountEntryType.CreditSale,
@@ -61,9 +61,8 @@ public class CustomerAccountRepository : ICustomerAccountRepository
 				InvoiceId = g.Key.InvoiceId,
 				Method = PaymentMethod.Credit,
 				Debit = g.Sum((InvoicePayment p) => p.Amount)
-			}), ct);
-		IQueryable<SaleReturn> baseQuery4 = EntityFrameworkQueryableExtensions.AsNoTracking<SaleReturn>((IQueryable<SaleReturn>)_db.SaleReturns);
-		List<CustomerAccountEntryModel> list2 = await EntityFrameworkQueryableExtensions.ToListAsync<CustomerAccountEntryModel>((IQueryable<CustomerAccountEntryModel>)Queryable.Select(Queryable.Where(baseQuery4, (System.Linq.Expressions.Expression<Func<SaleReturn, bool>>)((SaleReturn r) => r.RefundMethod == PaymentMethod.Credit && r.Invoice.CustomerId == (int?)customerId)), (System.Linq.Expressions.Expression<Func<SaleReturn, CustomerAccountEntryModel>>)((SaleReturn r) => new CustomerAccountEntryModel
+			}).ToListAsync(ct);
+		List<CustomerAccountEntryModel> creditRefunds = await _db.SaleReturns.AsNoTracking().Where((SaleReturn r) => r.RefundMethod == PaymentMethod.Credit && r.Invoice.CustomerId == customerId).Select((SaleReturn r) => new CustomerAccountEntryModel
 		{
 			Date = r.CreatedAt,
 			Type = CustomerAccountEntryType.CreditRefund,
@@ -72,12 +71,12 @@ public class CustomerAccountRepository : ICustomerAccountRepository
 			Method = PaymentMethod.Credit,
 			Note = r.Reason,
 			Credit = r.Amount
-		})), ct);
-		IQueryable<InvoicePayment> returnedCheques = Queryable.Where(EntityFrameworkQueryableExtensions.AsNoTracking<InvoicePayment>((IQueryable<InvoicePayment>)_db.InvoicePayments),
-			(InvoicePayment p) => p.Method == PaymentMethod.Cheque && p.ChequeStatus == ChequeStatus.Bounced && p.Invoice.CustomerId == (int?)customerId);
+		}).ToListAsync(ct);
+		IQueryable<InvoicePayment> returnedCheques = _db.InvoicePayments.AsNoTracking()
+			.Where((InvoicePayment p) => p.Method == PaymentMethod.Cheque && p.ChequeStatus == ChequeStatus.Bounced && p.Invoice.CustomerId == customerId);
 		// Dated when the cheque status changed, or at the invoice date when no status date was
 		// recorded.
-		List<CustomerAccountEntryModel> list3 = await EntityFrameworkQueryableExtensions.ToListAsync<CustomerAccountEntryModel>(Queryable.Select(returnedCheques, (InvoicePayment p) => new CustomerAccountEntryModel
+		List<CustomerAccountEntryModel> bouncedCheques = await returnedCheques.Select((InvoicePayment p) => new CustomerAccountEntryModel
 		{
 			Date = p.ChequeStatusAt ?? p.Invoice.CreatedAt,
 			Type = CustomerAccountEntryType.BouncedCheque,
@@ -86,38 +85,38 @@ public class CustomerAccountRepository : ICustomerAccountRepository
 			Method = PaymentMethod.Cheque,
 			Reference = p.Reference,
 			Debit = p.Amount
-		}), ct);
-		List<CustomerTransaction> transactions = await EntityFrameworkQueryableExtensions.ToListAsync<CustomerTransaction>((IQueryable<CustomerTransaction>)Queryable.Where(EntityFrameworkQueryableExtensions.AsNoTracking<CustomerTransaction>((IQueryable<CustomerTransaction>)_db.CustomerTransactions), (System.Linq.Expressions.Expression<Func<CustomerTransaction, bool>>)((CustomerTransaction t) => t.CustomerId == customerId)), ct);
-		List<CustomerAccountEntryModel> entries = Enumerable.ToList<CustomerAccountEntryModel>(Enumerable.Concat<CustomerAccountEntryModel>(Enumerable.Concat<CustomerAccountEntryModel>(list, list2), list3));
-		foreach (CustomerTransaction t2 in transactions)
+		}).ToListAsync(ct);
+		List<CustomerTransaction> transactions = await _db.CustomerTransactions.AsNoTracking().Where((CustomerTransaction t) => t.CustomerId == customerId).ToListAsync(ct);
+		List<CustomerAccountEntryModel> entries = creditSales.Concat(creditRefunds).Concat(bouncedCheques).ToList();
+		foreach (CustomerTransaction transaction in transactions)
 		{
 			// Any kind other than Receipt is shown as a Payment debit.
-			bool isReceipt = t2.Kind == CustomerTransactionKind.Receipt;
+			bool isReceipt = transaction.Kind == CustomerTransactionKind.Receipt;
 			entries.Add(new CustomerAccountEntryModel
 			{
-				Date = t2.CreatedAt,
+				Date = transaction.CreatedAt,
 				Type = (isReceipt ? CustomerAccountEntryType.Receipt : CustomerAccountEntryType.Payment),
-				DocumentNo = t2.DocumentNo,
-				TransactionId = t2.Id,
-				Method = t2.Method,
-				Reference = t2.Reference,
-				Note = t2.Note,
-				Debit = (isReceipt ? decimal.Zero : t2.Amount),
-				Credit = (isReceipt ? t2.Amount : decimal.Zero)
+				DocumentNo = transaction.DocumentNo,
+				TransactionId = transaction.Id,
+				Method = transaction.Method,
+				Reference = transaction.Reference,
+				Note = transaction.Note,
+				Debit = (isReceipt ? decimal.Zero : transaction.Amount),
+				Credit = (isReceipt ? transaction.Amount : decimal.Zero)
 			});
 			// A returned cheque keeps its original receipt credit and adds a matching debit, so
 			// the two cancel. Without a status date it falls back to the transaction date.
-			if (t2.ChequeStatus == ChequeStatus.Bounced)
+			if (transaction.ChequeStatus == ChequeStatus.Bounced)
 			{
 				entries.Add(new CustomerAccountEntryModel
 				{
-					Date = ((DateTime?)t2.ChequeStatusAt).GetValueOrDefault(t2.CreatedAt),
+					Date = transaction.ChequeStatusAt.GetValueOrDefault(transaction.CreatedAt),
 					Type = CustomerAccountEntryType.BouncedCheque,
-					DocumentNo = t2.DocumentNo,
-					TransactionId = t2.Id,
+					DocumentNo = transaction.DocumentNo,
+					TransactionId = transaction.Id,
 					Method = PaymentMethod.Cheque,
-					Reference = t2.Reference,
-					Debit = t2.Amount
+					Reference = transaction.Reference,
+					Debit = transaction.Amount
 				});
 			}
 		}
@@ -130,30 +129,30 @@ public class CustomerAccountRepository : ICustomerAccountRepository
 	/// no matching rows are absent from the result, so callers must treat a missing key as zero. A
 	/// null customerId returns every customer.
 	/// </summary>
-	public async Task<Dictionary<int, decimal>> GetBalancesAsync(int? customerId = null, CancellationToken ct = default(CancellationToken))
+	public async Task<Dictionary<int, decimal>> GetBalancesAsync(int? customerId = null, CancellationToken ct = default)
 	{
 		// The CustomerId null check lets the grouping below read CustomerId.Value. Returned
 		// cheques count for any invoice payment, not only on-account ones.
-		IQueryable<InvoicePayment> payments = Queryable.Where(EntityFrameworkQueryableExtensions.AsNoTracking<InvoicePayment>((IQueryable<InvoicePayment>)_db.InvoicePayments),
-			(InvoicePayment p) => p.Invoice.CustomerId != null && (p.Method == PaymentMethod.Credit || (p.Method == PaymentMethod.Cheque && p.ChequeStatus == ChequeStatus.Bounced)));
-		IQueryable<SaleReturn> saleReturns = Queryable.Where(EntityFrameworkQueryableExtensions.AsNoTracking<SaleReturn>((IQueryable<SaleReturn>)_db.SaleReturns), (System.Linq.Expressions.Expression<Func<SaleReturn, bool>>)((SaleReturn r) => r.RefundMethod == PaymentMethod.Credit && r.Invoice.CustomerId != null));
-		IQueryable<CustomerTransaction> transactions = EntityFrameworkQueryableExtensions.AsNoTracking<CustomerTransaction>((IQueryable<CustomerTransaction>)_db.CustomerTransactions);
+		IQueryable<InvoicePayment> payments = _db.InvoicePayments.AsNoTracking()
+			.Where((InvoicePayment p) => p.Invoice.CustomerId != null && (p.Method == PaymentMethod.Credit || (p.Method == PaymentMethod.Cheque && p.ChequeStatus == ChequeStatus.Bounced)));
+		IQueryable<SaleReturn> saleReturns = _db.SaleReturns.AsNoTracking().Where((SaleReturn r) => r.RefundMethod == PaymentMethod.Credit && r.Invoice.CustomerId != null);
+		IQueryable<CustomerTransaction> transactions = _db.CustomerTransactions.AsNoTracking();
 		if (customerId.HasValue)
 		{
 			int cid = customerId.Value;
-			payments = Queryable.Where(payments, (System.Linq.Expressions.Expression<Func<InvoicePayment, bool>>)((InvoicePayment p) => p.Invoice.CustomerId == cid));
-			saleReturns = Queryable.Where(saleReturns, (System.Linq.Expressions.Expression<Func<SaleReturn, bool>>)((SaleReturn r) => r.Invoice.CustomerId == cid));
-			transactions = Queryable.Where(transactions, (System.Linq.Expressions.Expression<Func<CustomerTransaction, bool>>)((CustomerTransaction t) => t.CustomerId == cid));
+			payments = payments.Where((InvoicePayment p) => p.Invoice.CustomerId == cid);
+			saleReturns = saleReturns.Where((SaleReturn r) => r.Invoice.CustomerId == cid);
+			transactions = transactions.Where((CustomerTransaction t) => t.CustomerId == cid);
 		}
-		var rows = await EntityFrameworkQueryableExtensions.ToListAsync(Queryable.Select(Queryable.GroupBy(payments, (InvoicePayment p) => p.Invoice.CustomerId.Value),
-			(IGrouping<int, InvoicePayment> g) => new { CustomerId = g.Key, Amount = g.Sum((InvoicePayment p) => p.Amount) }), ct);
-		var refunds = await EntityFrameworkQueryableExtensions.ToListAsync(Queryable.Select(Queryable.GroupBy(saleReturns, (SaleReturn r) => r.Invoice.CustomerId.Value),
-			(IGrouping<int, SaleReturn> g) => new { CustomerId = g.Key, Amount = g.Sum((SaleReturn r) => r.Amount) }), ct);
+		var rows = await payments.GroupBy((InvoicePayment p) => p.Invoice.CustomerId.Value)
+			.Select((IGrouping<int, InvoicePayment> g) => new { CustomerId = g.Key, Amount = g.Sum((InvoicePayment p) => p.Amount) }).ToListAsync(ct);
+		var refunds = await saleReturns.GroupBy((SaleReturn r) => r.Invoice.CustomerId.Value)
+			.Select((IGrouping<int, SaleReturn> g) => new { CustomerId = g.Key, Amount = g.Sum((SaleReturn r) => r.Amount) }).ToListAsync(ct);
 		// Transactions net per customer: Payment adds its amount and every other kind
 		// subtracts it, then any transaction whose cheque Bounced adds its amount back. A 100
 		// receipt by cheque later returned nets −100 + 100 = 0.
-		var net = await EntityFrameworkQueryableExtensions.ToListAsync(Queryable.Select(Queryable.GroupBy(transactions, (CustomerTransaction t) => t.CustomerId),
-			(IGrouping<int, CustomerTransaction> g) => new { CustomerId = g.Key, Amount = g.Sum((CustomerTransaction t) => (t.Kind == CustomerTransactionKind.Payment) ? t.Amount : (-t.Amount)) + g.Sum((CustomerTransaction t) => (t.ChequeStatus == ChequeStatus.Bounced) ? t.Amount : 0m) }), ct);
+		var net = await transactions.GroupBy((CustomerTransaction t) => t.CustomerId)
+			.Select((IGrouping<int, CustomerTransaction> g) => new { CustomerId = g.Key, Amount = g.Sum((CustomerTransaction t) => (t.Kind == CustomerTransactionKind.Payment) ? t.Amount : (-t.Amount)) + g.Sum((CustomerTransaction t) => (t.ChequeStatus == ChequeStatus.Bounced) ? t.Amount : 0m) }).ToListAsync(ct);
 		// The three sets can name different customers, so each loop starts an unseen key at 0
 		// through GetValueOrDefault.
 		Dictionary<int, decimal> balances = new Dictionary<int, decimal>();
@@ -161,13 +160,13 @@ public class CustomerAccountRepository : ICustomerAccountRepository
 		{
 			balances[row.CustomerId] = balances.GetValueOrDefault(row.CustomerId) + row.Amount;
 		}
-		foreach (var row2 in refunds)
+		foreach (var row in refunds)
 		{
-			balances[row2.CustomerId] = balances.GetValueOrDefault(row2.CustomerId) - row2.Amount;
+			balances[row.CustomerId] = balances.GetValueOrDefault(row.CustomerId) - row.Amount;
 		}
-		foreach (var row3 in net)
+		foreach (var row in net)
 		{
-			balances[row3.CustomerId] = balances.GetValueOrDefault(row3.CustomerId) + row3.Amount;
+			balances[row.CustomerId] = balances.GetValueOrDefault(row.CustomerId) + row.Amount;
 		}
 		return balances;
 	}
@@ -184,29 +183,28 @@ public class CustomerAccountRepository : ICustomerAccountRepository
 	/// Lists cheques from sales and from customer receipts. A null status returns every status, and
 	/// a SellerId or BranchId of 0 means no filter on that field.
 	/// </summary>
-	public async Task<List<ChequeModel>> GetChequesAsync(ChequeStatus? status, RequestScopeModel scope, CancellationToken ct = default(CancellationToken))
+	public async Task<List<ChequeModel>> GetChequesAsync(ChequeStatus? status, RequestScopeModel scope, CancellationToken ct = default)
 	{
 		// Global query filters on the context are bypassed for both sources.
-		IQueryable<InvoicePayment> chequesQ = Queryable.Where(EntityFrameworkQueryableExtensions.IgnoreQueryFilters<InvoicePayment>(EntityFrameworkQueryableExtensions.AsNoTracking<InvoicePayment>((IQueryable<InvoicePayment>)_db.InvoicePayments)),
-			(InvoicePayment p) => p.Method == PaymentMethod.Cheque);
+		IQueryable<InvoicePayment> chequesQ = _db.InvoicePayments.AsNoTracking().IgnoreQueryFilters()
+			.Where((InvoicePayment p) => p.Method == PaymentMethod.Cheque);
 		if (status.HasValue)
-			chequesQ = Queryable.Where(chequesQ, (InvoicePayment p) => (p.ChequeStatus ?? ChequeStatus.Pending) == status);
+			chequesQ = chequesQ.Where((InvoicePayment p) => (p.ChequeStatus ?? ChequeStatus.Pending) == status);
 		if (scope.SellerId != 0)
-			chequesQ = Queryable.Where(chequesQ, (InvoicePayment p) => p.Invoice.SellerId == scope.SellerId);
+			chequesQ = chequesQ.Where((InvoicePayment p) => p.Invoice.SellerId == scope.SellerId);
 		if (scope.BranchId != 0)
-			chequesQ = Queryable.Where(chequesQ, (InvoicePayment p) => p.Invoice.BranchId == scope.BranchId);
+			chequesQ = chequesQ.Where((InvoicePayment p) => p.Invoice.BranchId == scope.BranchId);
 
-		IQueryable<CustomerTransaction> receiptsQ = Queryable.Where(EntityFrameworkQueryableExtensions.IgnoreQueryFilters<CustomerTransaction>(
-			EntityFrameworkQueryableExtensions.AsNoTracking<CustomerTransaction>((IQueryable<CustomerTransaction>)_db.CustomerTransactions)),
-			(CustomerTransaction t) => t.Method == PaymentMethod.Cheque);
+		IQueryable<CustomerTransaction> receiptsQ = _db.CustomerTransactions.AsNoTracking().IgnoreQueryFilters()
+			.Where((CustomerTransaction t) => t.Method == PaymentMethod.Cheque);
 		if (status.HasValue)
-			receiptsQ = Queryable.Where(receiptsQ, (CustomerTransaction t) => (t.ChequeStatus ?? ChequeStatus.Pending) == status);
+			receiptsQ = receiptsQ.Where((CustomerTransaction t) => (t.ChequeStatus ?? ChequeStatus.Pending) == status);
 		if (scope.SellerId != 0)
-			receiptsQ = Queryable.Where(receiptsQ, (CustomerTransaction t) => t.SellerId == scope.SellerId);
+			receiptsQ = receiptsQ.Where((CustomerTransaction t) => t.SellerId == scope.SellerId);
 		if (scope.BranchId != 0)
-			receiptsQ = Queryable.Where(receiptsQ, (CustomerTransaction t) => t.BranchId == scope.BranchId);
+			receiptsQ = receiptsQ.Where((CustomerTransaction t) => t.BranchId == scope.BranchId);
 
-		List<ChequeModel> saleCheques = await EntityFrameworkQueryableExtensions.ToListAsync<ChequeModel>(Queryable.Select(chequesQ,
+		List<ChequeModel> saleCheques = await chequesQ.Select(
 			(InvoicePayment p) => new ChequeModel
 		{
 			Source = ChequeSource.Sale,
@@ -224,9 +222,9 @@ public class CustomerAccountRepository : ICustomerAccountRepository
 			Status = p.ChequeStatus ?? ChequeStatus.Pending,
 			StatusAt = p.ChequeStatusAt,
 			ReceivedAt = p.Invoice.CreatedAt
-		}), ct);
+		}).ToListAsync(ct);
 
-		var receiptRows = await EntityFrameworkQueryableExtensions.ToListAsync(Queryable.Select(receiptsQ,
+		var receiptRows = await receiptsQ.Select(
 			(CustomerTransaction t) => new
 			{
 				Id = t.Id,
@@ -240,11 +238,11 @@ public class CustomerAccountRepository : ICustomerAccountRepository
 				ChequeStatus = t.ChequeStatus,
 				ChequeStatusAt = t.ChequeStatusAt,
 				CreatedAt = t.CreatedAt
-			}), ct);
+			}).ToListAsync(ct);
 
 		// The merge and sort run in memory. Cheques without a due date sort first, and ties are
 		// broken by received date.
-		return Enumerable.ToList<ChequeModel>(Enumerable.ThenBy(Enumerable.OrderBy(Enumerable.Concat<ChequeModel>(saleCheques, Enumerable.Select(receiptRows, t => new ChequeModel
+		return saleCheques.Concat(receiptRows.Select(t => new ChequeModel
 		{
 			Source = ChequeSource.Receipt,
 			Id = t.Id,
@@ -260,29 +258,30 @@ public class CustomerAccountRepository : ICustomerAccountRepository
 			Status = t.ChequeStatus ?? ChequeStatus.Pending,
 			StatusAt = t.ChequeStatusAt,
 			ReceivedAt = t.CreatedAt
-		})),
-			(ChequeModel c) => c.DueDate),
-			(ChequeModel c) => c.ReceivedAt));
+		}))
+			.OrderBy((ChequeModel c) => c.DueDate)
+			.ThenBy((ChequeModel c) => c.ReceivedAt)
+			.ToList();
 	}
 
-	public async Task<InvoicePayment> GetSaleChequeForUpdateAsync(int paymentId, RequestScopeModel scope, CancellationToken ct = default(CancellationToken))
+	public async Task<InvoicePayment> GetSaleChequeForUpdateAsync(int paymentId, RequestScopeModel scope, CancellationToken ct = default)
 	{
 		// The lock is taken before the scope check, so a row outside the caller's seller or branch
 		// is still locked even though null is returned. The load is tracked, so changes to the
 		// payment and its invoice are saved with the context.
-		await RelationalDatabaseFacadeExtensions.ExecuteSqlInterpolatedAsync(_db.Database, $"SELECT Id FROM Sales.InvoicePayments WITH (UPDLOCK, HOLDLOCK) WHERE Id = {paymentId}", ct);
-		return await EntityFrameworkQueryableExtensions.FirstOrDefaultAsync<InvoicePayment>(EntityFrameworkQueryableExtensions.Include<InvoicePayment, Invoice>((IQueryable<InvoicePayment>)_db.InvoicePayments, (System.Linq.Expressions.Expression<Func<InvoicePayment, Invoice>>)((InvoicePayment p) => p.Invoice)), (InvoicePayment p) => p.Id == paymentId && p.Method == PaymentMethod.Cheque
+		await _db.Database.ExecuteSqlInterpolatedAsync($"SELECT Id FROM Sales.InvoicePayments WITH (UPDLOCK, HOLDLOCK) WHERE Id = {paymentId}", ct);
+		return await _db.InvoicePayments.Include((InvoicePayment p) => p.Invoice).FirstOrDefaultAsync((InvoicePayment p) => p.Id == paymentId && p.Method == PaymentMethod.Cheque
 			&& (scope.SellerId == 0 || p.Invoice.SellerId == scope.SellerId)
 			&& (scope.BranchId == 0 || p.Invoice.BranchId == scope.BranchId), ct);
 	}
 
-	public async Task<CustomerTransaction> GetReceiptChequeForUpdateAsync(int transactionId, RequestScopeModel scope, CancellationToken ct = default(CancellationToken))
+	public async Task<CustomerTransaction> GetReceiptChequeForUpdateAsync(int transactionId, RequestScopeModel scope, CancellationToken ct = default)
 	{
 		// As with sale cheques, the row is locked before scope filtering and loaded tracked for
 		// update.
-		await RelationalDatabaseFacadeExtensions.ExecuteSqlInterpolatedAsync(_db.Database, $"SELECT Id FROM Sales.CustomerTransactions WITH (UPDLOCK, HOLDLOCK) WHERE Id = {transactionId}", ct);
-		return await EntityFrameworkQueryableExtensions.FirstOrDefaultAsync<CustomerTransaction>((IQueryable<CustomerTransaction>)_db.CustomerTransactions,
-			(CustomerTransaction t) => t.Id == transactionId && t.Method == PaymentMethod.Cheque
+		await _db.Database.ExecuteSqlInterpolatedAsync($"SELECT Id FROM Sales.CustomerTransactions WITH (UPDLOCK, HOLDLOCK) WHERE Id = {transactionId}", ct);
+		return await _db.CustomerTransactions
+			.FirstOrDefaultAsync((CustomerTransaction t) => t.Id == transactionId && t.Method == PaymentMethod.Cheque
 			&& (scope.SellerId == 0 || t.SellerId == scope.SellerId)
 			&& (scope.BranchId == 0 || t.BranchId == scope.BranchId), ct);
 	}
