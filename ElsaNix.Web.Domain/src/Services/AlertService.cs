@@ -92,9 +92,9 @@ public class AlertService : IAlertService
         }
 
         // Flags every alert this user has already read.
-        var forgotten = await _seen.GetKeysAsync(userId, ct);
+        var seenKeys = await _seen.GetKeysAsync(userId, ct);
         // Compared with default string equality, which is ordinal and case-sensitive.
-        var seen = forgotten.ToHashSet();
+        var seen = seenKeys.ToHashSet();
         foreach (var item in items)
         {
             // Set on every item, so items whose key isn't recorded are explicitly marked unread.
@@ -103,7 +103,7 @@ public class AlertService : IAlertService
 
         // Only for what was just CHECKED — a page that shows one kind must not erase what was read
         // of the others (a salesperson, a page whose cheques failed, or a user switched off a type).
-        var stale = AlertPlan.Forgotten(forgotten, items, checkedTypes);
+        var stale = AlertPlan.Forgotten(seenKeys, items, checkedTypes);
         if (stale.Count > 0)
         {
             await _seen.RemoveAsync(userId, stale, ct);
@@ -136,7 +136,7 @@ public class AlertService : IAlertService
         }
         // A key must be short and name a known alert type — anything else is not one of ours
         // and must not reach the table.
-        if (clean.Any(k => k.Length > 120 || AlertPlan.TypeOf(k) is null))
+        if (clean.Any(k => k.Length > Entities.Security.AlertSeen.KeyMaxLength || AlertPlan.TypeOf(k) is null))
         {
             throw new DomainValidationException("شناسه\u200Cی هشدار نامعتبر است");
         }
@@ -224,7 +224,7 @@ public class AlertService : IAlertService
         var items = new List<AlertItem>();
         foreach (var (branchId, branchName) in targets)
         {
-            var low = await _stock.GetLowStockAsync(branchId, 5, ct);
+            var low = await _stock.GetLowStockAsync(branchId, StockReportService.DefaultThreshold, ct);
             var item = AlertPlan.LowStock(new LowStockBranch(
                 branchId, branchName, low.Select(x => (x.ProductId, x.ProductName)).ToList()));
             // A null item means the branch has nothing to report.

@@ -56,14 +56,14 @@ public class AuditLogService : IAuditLogService
 
         filter.EntityType = Clean(filter.EntityType);
         if (filter.EntityType != null &&
-            filter.EntityType.Length > AuditLogService.DefaultPageSize)
+            filter.EntityType.Length > AuditLog.EntityTypeMaxLength)
         {
             throw new DomainValidationException("نوع موضوع نامعتبر است");
         }
 
         filter.EntityId = Clean(filter.EntityId);
         if (filter.EntityId != null &&
-            filter.EntityId.Length > AuditLogService.DefaultPageSize)
+            filter.EntityId.Length > AuditLog.EntityIdMaxLength)
         {
             throw new DomainValidationException("شناسه\u200Cی موضوع نامعتبر است");
         }

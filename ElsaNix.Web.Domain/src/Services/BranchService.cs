@@ -79,10 +79,10 @@ public class BranchService : IBranchService
         b.Address = string.IsNullOrWhiteSpace(b.Address) ? null : b.Address.Trim();
         if (b.Name.Length == 0)
             throw new DomainValidationException("عنوان شعبه الزامی است");
-        if (b.Name.Length > 150) // ستون Varchar(150)
-            throw new DomainValidationException($"عنوان شعبه حداکثر {150} کاراکتر است");
-        if (b.Address is { Length: > 500 }) // ستون Varchar(500)
-            throw new DomainValidationException($"آدرس شعبه حداکثر {500} کاراکتر است");
+        if (b.Name.Length > Branch.NameMaxLength) // ستون Varchar(150)
+            throw new DomainValidationException($"عنوان شعبه حداکثر {Branch.NameMaxLength} کاراکتر است");
+        if (b.Address is { Length: > Branch.AddressMaxLength }) // ستون Varchar(500)
+            throw new DomainValidationException($"آدرس شعبه حداکثر {Branch.AddressMaxLength} کاراکتر است");
     }
 
     public async Task UpdateStatusAsync(int branchId, bool isActive, CancellationToken ct = default)

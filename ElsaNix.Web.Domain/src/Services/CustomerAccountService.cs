@@ -43,14 +43,14 @@ namespace ElsaNix.Web.Domain.Services
         public async Task<CustomerAccountModel> GetAccountAsync(int customerId, CancellationToken ct = default)
         {
             var customer = await RequireAccountCustomerAsync(customerId, ct);
-            var recent = Statement(await _repo.GetEntriesAsync(customerId, ct));
+            var statement = Statement(await _repo.GetEntriesAsync(customerId, ct));
             return new CustomerAccountModel
             {
                 CustomerId = customer.Id,
                 FullName = customer.FullName,
                 Mobile = customer.Mobile,
-                Balance = recent.Count > 0 ? recent[^1].Balance : 0m,
-                Entries = recent
+                Balance = statement.Count > 0 ? statement[^1].Balance : 0m,
+                Entries = statement
             };
         }
 
@@ -156,7 +156,7 @@ namespace ElsaNix.Web.Domain.Services
             var note = string.IsNullOrWhiteSpace(model.Note) ? null : model.Note.Trim();
             if (reference?.Length > 50) throw new DomainValidationException($"شماره‌ی پیگیری/چک حداکثر {50} کاراکتر است");
             if (bankName?.Length > 100) throw new DomainValidationException($"نام بانک حداکثر {100} کاراکتر است");
-            if (note?.Length > 200) throw new DomainValidationException($"توضیح حداکثر {200} کاراکتر است");
+            if (note?.Length > CustomerTransaction.NoteMaxLength) throw new DomainValidationException($"توضیح حداکثر {CustomerTransaction.NoteMaxLength} کاراکتر است");
 
             var isCheque = model.Method == PaymentMethod.Cheque;
             if (isCheque && reference is null)

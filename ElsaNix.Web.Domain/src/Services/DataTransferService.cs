@@ -30,7 +30,7 @@ public class DataTransferService : IDataTransferService
     private const int DescriptionMax = 500;
     private const int CategoryTitleMax = 150;
     private const int CustomerNameMax = 200;
-    private const int PhoneMax = 20;
+    private const int NationalIdMax = 20;
     private const int AddressMax = 1000;
 
     /// <summary>
@@ -158,9 +158,9 @@ public class DataTransferService : IDataTransferService
             if (row.PurchasePrice < 0m) errors.Add("قیمت خرید نمی‌تواند منفی باشد");
             if (row.Stock < 0) errors.Add("موجودی نمی‌تواند منفی باشد");
             // Allowed range is 0 to 1,000,000 inclusive; null passes and leaves MinStock unset.
-            if (row.MinStock is < 0 or > 1000000)
+            if (row.MinStock is < 0 or > ProductService.MaxMinStock)
             {
-                errors.Add($"حداقل موجودی باید بین ۰ و {1000000:N0} باشد");
+                errors.Add($"حداقل موجودی باید بین ۰ و {ProductService.MaxMinStock:N0} باشد");
             }
 
             var matches = barcode == null ? null : existing.GetValueOrDefault(barcode);
@@ -299,7 +299,7 @@ public class DataTransferService : IDataTransferService
             // "09123456789".
             var mobile = NormalizeMobile(row.Mobile);
             CheckLength(errors, row.FullName, CustomerNameMax, "نام مشتری");
-            CheckLength(errors, row.NationalId, PhoneMax, "کد ملی");
+            CheckLength(errors, row.NationalId, NationalIdMax, "کد ملی");
             CheckLength(errors, row.Address, AddressMax, "آدرس");
             if (mobile != null && !Regex.IsMatch(mobile, @"^09\d{9}$"))
             {

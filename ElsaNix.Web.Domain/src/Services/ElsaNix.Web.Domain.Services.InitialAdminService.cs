@@ -215,7 +215,7 @@ public class InitialAdminService : IInitialAdminService
         // Record the reset in the audit log under the operator's name.
         var audit = AuditEvents.About("Update", admin, "ServerCommand", null);
         // The operator name is cut to 100 characters; a 130-character name keeps its first 100.
-        audit.UserName = actor.Length <= 100 ? actor : actor[..100];
+        audit.UserName = actor.Length <= AuditLog.UserNameMaxLength ? actor : actor[..AuditLog.UserNameMaxLength];
         _auditLogs.Add(audit);
 
         // Revoke every session of the reset admin.

@@ -222,7 +222,7 @@ public class EmailService : IEmailService
             row.CodeAttempts++;
             // Five wrong entries in all. The first leaves 4, and the fifth reaches 0 and discards
             // the pending code.
-            var left = 5 - row.CodeAttempts;
+            var left = EmailPlan.MaxCodeAttempts - row.CodeAttempts;
             if (left <= 0) ClearPending(row);
             await _uow.SaveChangesAsync(ct);
             throw new DomainValidationException(

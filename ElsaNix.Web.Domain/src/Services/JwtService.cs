@@ -39,8 +39,7 @@ public class JwtService : IJwtService
         };
 
         // The tenant claim is added only when IsCloud is true; other tokens carry no tenant.
-        var onPrimary = _tenants.IsCloud;
-        if (onPrimary)
+        if (_tenants.IsCloud)
         {
             claims.Add(new Claim("tenant", _tenants.CurrentId));
         }

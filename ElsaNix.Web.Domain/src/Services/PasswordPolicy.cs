@@ -27,7 +27,7 @@ public static class PasswordPolicy
         if (string.IsNullOrWhiteSpace(password))
             throw new DomainValidationException("رمز عبور الزامی است");
         // Length counts UTF-16 code units, not bytes.
-        if (password.Length < 8)
+        if (password.Length < Models.Security.SecurityConstants.MinPasswordLength)
             throw new DomainValidationException("رمز عبور باید حداقل 8 کاراکتر باشد");
         if (System.Text.Encoding.UTF8.GetByteCount(password) > MaxPasswordBytes)
             throw new DomainValidationException("رمز عبور خیلی طولانی است (حداکثر 72 حرف و عدد انگلیسی)");

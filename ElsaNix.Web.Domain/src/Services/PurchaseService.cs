@@ -172,10 +172,10 @@ public class PurchaseService : IPurchaseService
         var supplierInvoiceNo = string.IsNullOrWhiteSpace(model.SupplierInvoiceNo)
             ? null : model.SupplierInvoiceNo.Trim();
         var note = string.IsNullOrWhiteSpace(model.Note) ? null : model.Note.Trim();
-        if (supplierInvoiceNo?.Length > 50)
+        if (supplierInvoiceNo?.Length > PurchaseInvoice.SupplierInvoiceNoMaxLength)
             throw new DomainValidationException(
                 "شماره\u200Cی فاکتور تأمین\u200Cکننده حداکثر 50 کاراکتر است");
-        if (note?.Length > 200)
+        if (note?.Length > PurchaseInvoice.NoteMaxLength)
             throw new DomainValidationException("توضیح حداکثر 200 کاراکتر است");
 
         // Payable is SubTotal minus Discount plus TaxAmount, e.g. 1000 − 100 + 90 = 990. Payments
@@ -291,7 +291,7 @@ public class PurchaseService : IPurchaseService
         RequestScopeModel scope, CancellationToken ct = default)
     {
         var reason = string.IsNullOrWhiteSpace(model.Reason) ? null : model.Reason.Trim();
-        if (reason?.Length > 200)
+        if (reason?.Length > PurchaseReturn.ReasonMaxLength)
             throw new DomainValidationException(
                 "علت برگشت حداکثر 200 کاراکتر است");
         // The refund defaults to supplier credit, and cheque refunds are refused.
@@ -372,7 +372,7 @@ public class PurchaseService : IPurchaseService
 
             // The return number extends the purchase number with R and a count, so with two
             // earlier returns it ends in R3.
-            var preview = new PurchaseReturn
+            var purchaseReturn = new PurchaseReturn
             {
                 ReturnNo = $"{purchase.PurchaseNo}-R{purchase.Returns.Count + 1}",
                 PurchaseInvoiceId = purchase.Id,
@@ -382,14 +382,14 @@ public class PurchaseService : IPurchaseService
                 RefundMethod = method, Items = items
             };
 
-            purchase.Returns.Add(preview);
+            purchase.Returns.Add(purchaseReturn);
             // ReturnedAmount sets the refundable balance that BuildReturnItems uses for later
             // returns.
-            purchase.ReturnedAmount += preview.Amount;
+            purchase.ReturnedAmount += purchaseReturn.Amount;
             await _uow.SaveChangesAsync(ct);
             await _uow.CommitAsync(ct);
             // The Id is assigned by the save above.
-            return preview.Id;
+            return purchaseReturn.Id;
         }
         catch
         {
@@ -429,7 +429,7 @@ public class PurchaseService : IPurchaseService
                 Amount = Math.Max(0, amount)
             };
         }).ToList();
-        var full = purchase.Payable - purchase.ReturnedAmount;
+        var refundable = purchase.Payable - purchase.ReturnedAmount;
         // True only when this return takes every remaining unit of every line. Lines already fully
         // returned match, since their requested total is 0.
         var all = remaining.All(r => r.Value == lines.Where(l => l.line.Id == r.Key).Sum(l => l.qty));
@@ -437,8 +437,8 @@ public class PurchaseService : IPurchaseService
         // On the final return the last item absorbs the difference, so all returns add up to
         // Payable exactly. Otherwise the last item is trimmed only when the total would exceed
         // what is still refundable. ReturnAsync always passes at least one line.
-        if (all || sum > full)
-            items[^1].Amount += full - sum;
+        if (all || sum > refundable)
+            items[^1].Amount += refundable - sum;
         return items;
     }
 

@@ -94,7 +94,7 @@ public class SupplierService : ISupplierService
         s.Note = Clean(s.Note);
         if (s.Name.Length == 0)
             throw new DomainValidationException("نام تأمین‌کننده الزامی است");
-        if (s.Name.Length > 200)
+        if (s.Name.Length > Supplier.NameMaxLength)
             throw new DomainValidationException("نام تأمین‌کننده حداکثر 200 کاراکتر است");
         // An optional leading plus, then 4 to 19 digits. Spaces or dashes inside the number fail,
         // because Trim only removes them at the ends.
@@ -176,7 +176,7 @@ public class SupplierService : ISupplierService
         // Only the draft's method, amount, reference, bank, due date, cheque status and note are
         // used. Kind comes from the parameter.
         var draft = CustomerAccountService.Build(CustomerTransactionKind.Receipt, model);
-        if (draft.Note?.Length > 200)
+        if (draft.Note?.Length > SupplierTransaction.NoteMaxLength)
             throw new DomainValidationException("توضیح حداکثر 200 کاراکتر است");
         var (sellerId, branchId) = scope.RequireEffectiveIds();
         var transaction = new SupplierTransaction

@@ -14,7 +14,7 @@ using System.Text.Json;
 namespace ElsaNix.Web.Domain.Services;
 
 /// <summary>
-/// پیاده‌سازی سرویس مدیریت کاربران (فاز 7.4d).
+/// پیاده‌سازی سرویس مدیریت کاربران.
 ///
 /// • رمز فقط با <see cref="IPasswordHasherService"/> هش می‌شود؛ رمز خام هرگز ثبت یا ذخیره نمی‌شود.<br/>
 /// • حذف فیزیکی نداریم — «فعال/غیرفعال» الگو است (<see cref="User.IsActive"/>).<br/>
@@ -136,12 +136,11 @@ public class UserService : IUserService
 
         // The password is hashed before the transaction opens. A failure here leaves nothing to
         // roll back.
-        string hash = await passwordHasher.HashAsync(password);
-        user.PasswordHash = hash;
-        // رمز ادمین سازنده موقت است و کاربر باید عوض کند (BM-023).
+        user.PasswordHash = await passwordHasher.HashAsync(password);
+        // رمز ادمین سازنده موقت است و کاربر باید عوض کند.
         user.MustChangePassword = true;
 
-        // CreateUser + SaveChanges + CommitTransaction — هر ناموفقی rollback (BM-027).
+        // CreateUser + SaveChanges + CommitTransaction — هر ناموفقی rollback.
         await uow.BeginTransactionAsync(ct);
         try
         {
@@ -222,7 +221,7 @@ public class UserService : IUserService
 
         AuditRoles(user, current, resolved.Select(r => r.Name));
 
-        // JWT access عمر 15-20 دق بدون بازبینی — بدون ابطال تا ۲۰ دق دسترسی فانتوم (BM-022).
+        // JWT access عمر 15-20 دق بدون بازبینی — بدون ابطال تا ۲۰ دق دسترسی فانتوم.
         await sessions.RevokeAsync(user, SessionRevocation.AccessTokensOnly, ct);
     }
 
@@ -305,14 +304,14 @@ public class UserService : IUserService
     }
 
     /// <summary>
-    /// تریم و اعتبارسنجی نام نمایشی: خالی => null؛ سقف ۱۰۰ (هم‌سد DB/DTO) BM-021.
+    /// تریم و اعتبارسنجی نام نمایشی: خالی => null؛ سقف ۱۰۰ (هم‌سد DB/DTO).
     /// </summary>
     private static string? NormalizeDisplayName(string? value)
     {
         // A blank value clears the name. The 100-character limit applies after trimming, so 101
         // characters fail but 98 characters with 5 surrounding spaces pass.
         string? trimmed = string.IsNullOrWhiteSpace(value) ? null : value.Trim();
-        if (trimmed is not null && trimmed.Length > 100)
+        if (trimmed is not null && trimmed.Length > User.DisplayNameMaxLength)
         {
             throw new DomainValidationException("نام نمایشی حداکثر 100 کاراکتر است");
         }
@@ -327,10 +326,9 @@ public class UserService : IUserService
 
         PasswordPolicy.Validate(newPassword, user.UserName);
 
-        string hash = await passwordHasher.HashAsync(newPassword);
-        user.PasswordHash = hash;
+        user.PasswordHash = await passwordHasher.HashAsync(newPassword);
         user.MustChangePassword = true;
-        // ریست = رفع قفل: ورود با رمز موقت بدون باز کردن حسابِ قفل میسر نیست (BM-024).
+        // ریست = رفع قفل: ورود با رمز موقت بدون باز کردن حسابِ قفل میسر نیست.
         user.AccessFailedCount = 0;
         user.LockoutEndUtc = null;
 
@@ -347,7 +345,7 @@ public class UserService : IUserService
         user.AccessFailedCount = 0;
         user.LockoutEndUtc = null;
 
-        // رفع قفل باید ممیزی شود (BM-024).
+        // رفع قفل باید ممیزی شود.
         auditLogs.Add(AuditEvents.About("Unlock", user, null, null));
 
         await uow.SaveChangesAsync(ct);
@@ -359,8 +357,7 @@ public class UserService : IUserService
             ?? throw new DomainValidationException(UserNotFoundMessage);
 
         // The audit entry is added before revocation, in the same order as UnlockAsync.
-        var auditLog = AuditEvents.About("RevokeSessions", user, null, null);
-        auditLogs.Add(auditLog);
+        auditLogs.Add(AuditEvents.About("RevokeSessions", user, null, null));
 
         await sessions.RevokeAsync(user, SessionRevocation.AllSessions, ct);
     }
@@ -372,7 +369,7 @@ public class UserService : IUserService
         List<string> prev = before.Order(StringComparer.OrdinalIgnoreCase).ToList();
         List<string> next = after.Order(StringComparer.OrdinalIgnoreCase).ToList();
 
-        // انتساب همان نقش‌ها (مجموعه‌ها یکی) ردیف ممیزی نمی‌سازد (BM-029).
+        // انتساب همان نقش‌ها (مجموعه‌ها یکی) ردیف ممیزی نمی‌سازد.
         if (prev.SequenceEqual(next, StringComparer.OrdinalIgnoreCase))
         {
             return;
@@ -382,8 +379,7 @@ public class UserService : IUserService
         // keyword, and the JSON key is "new".
         string json = JsonSerializer.Serialize(
             new Dictionary<string, object?> { ["Roles"] = new { old = prev, @new = next } });
-        var auditLog = AuditEvents.About("RolesChanged", user, null, json);
-        auditLogs.Add(auditLog);
+        auditLogs.Add(AuditEvents.About("RolesChanged", user, null, json));
     }
 
     #endregion
@@ -393,11 +389,11 @@ public class UserService : IUserService
     /// <summary>
     /// اعتبارسنجی شعبه. شعبه الزامی و باید فعال باشد.
     /// SellerId در صورت ارائه باید با شعبه همگام باشد.
-    /// BM-038: شعبه فعال باشد و فروشنده نیز فعال باشد.
+    /// شعبه فعال باشد و فروشنده نیز فعال باشد.
     /// </summary>
     private async Task<Branch> ResolveBranchAsync(int? sellerId, int? branchId, CancellationToken ct)
     {
-        // شعبه باید معلوم باشد — کاربر بدون شعبه مجاز نیست (BM-028).
+        // شعبه باید معلوم باشد — کاربر بدون شعبه مجاز نیست.
         if (branchId is null or <= 0)
         {
             // Both null and any value of 0 or below count as a missing branch.
@@ -422,7 +418,7 @@ public class UserService : IUserService
             throw new DomainValidationException("شعبه غیرفعال است");
         }
 
-        // فروشنده نیز باید فعال باشد BM-038.
+        // فروشنده نیز باید فعال باشد.
         Seller? seller = await sellers.GetByIdAsync(branch.SellerId, ct);
         // A seller that is missing is rejected the same way as an inactive one.
         if (seller is null || !seller.IsActive)

@@ -4,7 +4,7 @@ using ElsaNix.Web.Domain.Models.Security;
 
 namespace ElsaNix.Web.Domain.Services.Interfaces;
 
-/// <summary>نتیجهٔ Resolve برای دسترسی ادمین (چرخش رمز Bootstrap — BM-060).</summary>
+/// <summary>نتیجهٔ Resolve برای دسترسی ادمین (چرخش رمز Bootstrap).</summary>
 public enum AdminResetOutcome
 {
     /// <summary>پسورد ذخیره و OK.</summary>
@@ -32,7 +32,7 @@ public sealed record AdminResetResult(
     string UserName,
     IReadOnlyList<string> Admins);
 
-/// <summary>سرویس مدیریت کاربران به‌درخواست ادمین (BM-023؛ فاز 7.3d). بدون ثبت‌نام عمومی.</summary>
+/// <summary>سرویس مدیریت کاربران به‌درخواست ادمین. بدون ثبت‌نام عمومی.</summary>
 public interface IUserService
 {
     #region Query
@@ -48,29 +48,29 @@ public interface IUserService
     #endregion
 
     #region Mutation
-    /// <summary>ایجاد کاربر تازه (BM-023 تا 025؛ BM-028, BM-038).
+    /// <summary>ایجاد کاربر تازه.
     /// شعبه الزامی است، شعبه و فروشنده‌ی آن باید فعال باشند.</summary>
     // Returns the new user's Id.
     public Task<int> CreateUserAsync(User user, string password, IEnumerable<string> roleNames,
         CancellationToken ct = default);
 
-    /// <summary>تخصیص مرکب نقش‌ها (BM-022).
+    /// <summary>تخصیص مرکب نقش‌ها.
     /// actorUserId is the user making the change and is kept apart from the target userId.
     /// </summary>
     Task AssignRolesAsync(int actorUserId, int userId, IEnumerable<string> roleNames, CancellationToken ct = default);
 
-    /// <summary>فعال/غیرفعال (BM-022).
+    /// <summary>فعال/غیرفعال.
     /// Takes an actor like AssignRolesAsync; the setters below take only the target.
     /// </summary>
     Task SetActiveAsync(int actorUserId, int userId, bool isActive, CancellationToken ct = default);
 
-    /// <summary>تغییر شعبه (BM-028).</summary>
+    /// <summary>تغییر شعبه.</summary>
     Task SetBranchAsync(int userId, int branchId, CancellationToken ct = default);
 
     /// <summary>نام نمایشی دلخواه (null/تهی = خالی کردن).</summary>
     Task SetDisplayNameAsync(int userId, string? displayName, CancellationToken ct = default);
 
-    /// <summary>بازنشانی رمز توسط ادمین (BM-024).</summary>
+    /// <summary>بازنشانی رمز توسط ادمین.</summary>
     Task ResetPasswordAsync(int userId, string newPassword, CancellationToken ct = default);
 
     /// <summary>رفع قفل (AccessFailedCount=0 + LockoutEndUtc=null).</summary>
