@@ -121,7 +121,7 @@ public static class EmailPlan
         var a = input?.Trim();
         // The length cap and the whitespace check run before parsing, so no form with a space
         // inside ever reaches MailAddress.
-        if (string.IsNullOrEmpty(a) || a.Length > 254 || a.Any(char.IsWhiteSpace))
+        if (string.IsNullOrEmpty(a) || a.Length > Entities.Security.UserEmail.AddressMaxLength || a.Any(char.IsWhiteSpace))
         {
             return null;
         }
