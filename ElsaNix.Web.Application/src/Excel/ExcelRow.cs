@@ -90,7 +90,7 @@ public sealed class ExcelRow
             return null;
         }
         // An oversized text number that parses to infinity also fails this bound.
-        if (double.IsNaN(number) || Math.Abs(number) >= 1e15)
+        if (double.IsNaN(number) || Math.Abs(number) >= ExcelSheet.MaxMoney)
         {
             Errors.Add($"«{cell.Column.Header}» بیش از حد بزرگ است");
             return null;

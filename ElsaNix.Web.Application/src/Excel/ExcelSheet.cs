@@ -22,7 +22,7 @@ public static class ExcelSheet
     private const string GuideSheet = "راهنما";
 
     /// <summary>
-    /// Holds 1e15, the same bound ExcelRow.Money checks as a literal. Absolute values at or above
+    /// Holds 1e15, the bound ExcelRow.Money checks. Absolute values at or above
     /// it are rejected.
     /// </summary>
     internal const double MaxMoney = 1e15;

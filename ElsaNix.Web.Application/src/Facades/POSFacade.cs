@@ -88,8 +88,8 @@ namespace ElsaNix.Web.Application.Facades
             // A SellerId of 0 falls back to HomeSellerId, then to 0. For example, SellerId 0 with
             // HomeSellerId 5 gives 5, and if both are missing the result is 0 and no lookup is
             // made.
-            var homeSellerId = scope.SellerId != 0 ? scope.SellerId : scope.HomeSellerId ?? 0;
-            var seller = homeSellerId > 0 ? await _sellerService.GetByIdAsync(homeSellerId, ct) : null;
+            var sellerId = scope.SellerId != 0 ? scope.SellerId : scope.HomeSellerId ?? 0;
+            var seller = sellerId > 0 ? await _sellerService.GetByIdAsync(sellerId, ct) : null;
             // Tax and duty are 0 when no seller is found. MaxDiscountPercent is null unless the
             // scope is discount-limited, and a limited scope without a seller gets 100.
             return new PosSettingsResponseDto

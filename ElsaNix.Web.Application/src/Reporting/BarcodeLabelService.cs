@@ -92,9 +92,9 @@ public sealed class BarcodeLabelService
         {
             // A null result means the barcode cannot be encoded, and one such product fails the
             // whole request.
-            LinearBarcode path = LinearBarcode.Create(product.Barcode)
+            LinearBarcode barcode = LinearBarcode.Create(product.Barcode)
                 ?? throw new DomainValidationException($"بارکد کالای «{product.Name}» برای چاپ خطی معتبر نیست. از حروف انگلیسی، اعداد انگلیسی یا نشانه‌های قابل چاپ استفاده کنید.");
-            return new Label(product.Name, product.Barcode, path.Total * ModuleWidth, path.ToSvg());
+            return new Label(product.Name, product.Barcode, barcode.Total * ModuleWidth, barcode.ToSvg());
         }).ToArray();
 
         var rows = new List<List<Label>>();

@@ -1,5 +1,8 @@
 using FluentValidation;
 using ElsaNix.Web.Application.Dtos.Alerts;
+using ElsaNix.Web.Domain.Alerts;
+using ElsaNix.Web.Domain.Entities.Security;
+using ElsaNix.Web.Domain.Services;
 
 namespace ElsaNix.Web.Application.Validators;
 
@@ -9,8 +12,8 @@ public class AlertSettingsValidator : AbstractValidator<AlertSettingsDto>
     {
         // Both ends are inclusive, so 0 passes.
         RuleFor(x => x.ChequeDays)
-            .InclusiveBetween(0, 60)
-            .WithMessage($"تعداد روزهای یادآوری چک باید بین ۰ تا {60} باشد");
+            .InclusiveBetween(0, AlertPlan.MaxChequeDays)
+            .WithMessage($"تعداد روزهای یادآوری چک باید بین ۰ تا {AlertPlan.MaxChequeDays} باشد");
     }
 }
 
@@ -21,10 +24,10 @@ public class AlertSeenRequestValidator : AbstractValidator<AlertSeenRequestDto>
         // With FluentValidation's default cascade the Must still runs after NotNull fails, so it
         // guards null itself. At most 500 keys per request.
         RuleFor(x => x.Keys).NotNull().WithMessage("هشداری انتخاب نشده")
-            .Must(k => k == null || k.Count <= 500)
-            .WithMessage($"حداکثر {500} هشدار در هر بار");
+            .Must(k => k == null || k.Count <= AlertService.MaxSeenKeys)
+            .WithMessage($"حداکثر {AlertService.MaxSeenKeys} هشدار در هر بار");
         // Each key must be non-blank and at most 120 characters.
-        RuleForEach(x => x.Keys).NotEmpty().MaximumLength(120)
+        RuleForEach(x => x.Keys).NotEmpty().MaximumLength(AlertSeen.KeyMaxLength)
             .WithMessage("شناسه\u200Cی هشدار نامعتبر است");
     }
 }

@@ -1,5 +1,6 @@
 using FluentValidation;
 using ElsaNix.Web.Application.Dtos.Backup;
+using ElsaNix.Web.Domain.Backup;
 
 namespace ElsaNix.Web.Application.Validators;
 
@@ -14,8 +15,8 @@ public class BackupSettingsValidator : AbstractValidator<BackupSettingsDto>
 
         // At least one automatic backup is always kept, and at most 365.
         RuleFor(x => x.KeepCount)
-            .InclusiveBetween(1, 365)
-            .WithMessage($"تعداد نگهداری بکاپ خودکار باید بین {1} تا {365} باشد");
+            .InclusiveBetween(BackupSettings.MinKeepCount, BackupSettings.MaxKeepCount)
+            .WithMessage($"تعداد نگهداری بکاپ خودکار باید بین {BackupSettings.MinKeepCount} تا {BackupSettings.MaxKeepCount} باشد");
     }
 }
 

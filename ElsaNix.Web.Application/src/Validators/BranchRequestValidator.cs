@@ -10,9 +10,9 @@ public class BranchRequestValidator : AbstractValidator<ElsaNix.Web.Application.
         RuleFor(x => x.SellerId).GreaterThan(0).WithMessage(ValidationMessages.Required("فروشنده"));
         RuleFor(x => x.Name)
             .NotEmpty().WithMessage(ValidationMessages.Required("عنوان شعبه"))
-            .MaximumLength(150).WithMessage(ValidationMessages.MaxLength("عنوان شعبه", 150));
+            .MaximumLength(ValidationMessages.NameMax).WithMessage(ValidationMessages.MaxLength("عنوان شعبه", ValidationMessages.NameMax));
         // Address is optional; null passes and only its length is limited.
         RuleFor(x => x.Address)
-            .MaximumLength(500).WithMessage(ValidationMessages.MaxLength("آدرس شعبه", 500));
+            .MaximumLength(ValidationMessages.BranchAddressMax).WithMessage(ValidationMessages.MaxLength("آدرس شعبه", ValidationMessages.BranchAddressMax));
     }
 }

@@ -10,11 +10,11 @@ public class BranchUpdateRequestValidator : AbstractValidator<BranchUpdateReques
     {
         RuleFor(x => x.Name)
             .NotEmpty().WithMessage(ValidationMessages.Required("عنوان شعبه"))
-            .MaximumLength(150).WithMessage(ValidationMessages.MaxLength("عنوان شعبه", 150));
+            .MaximumLength(ValidationMessages.NameMax).WithMessage(ValidationMessages.MaxLength("عنوان شعبه", ValidationMessages.NameMax));
 
         // Address is optional: MaximumLength lets null and empty through, so only text over 500
         // characters fails.
         RuleFor(x => x.Address)
-            .MaximumLength(500).WithMessage(ValidationMessages.MaxLength("آدرس شعبه", 500));
+            .MaximumLength(ValidationMessages.BranchAddressMax).WithMessage(ValidationMessages.MaxLength("آدرس شعبه", ValidationMessages.BranchAddressMax));
     }
 }

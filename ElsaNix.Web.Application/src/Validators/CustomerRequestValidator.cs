@@ -1,5 +1,6 @@
 using FluentValidation;
 using ElsaNix.Web.Application.Dtos.Sales;
+using ElsaNix.Web.Domain.Entities.Sales;
 
 namespace ElsaNix.Web.Application.Validators
 {
@@ -13,16 +14,16 @@ namespace ElsaNix.Web.Application.Validators
         public CustomerRequestValidator()
         {
             RuleFor(x => x.FullName)
-                .MaximumLength(200).WithMessage(ValidationMessages.MaxLength("نام مشتری", 200));
+                .MaximumLength(ValidationMessages.CustomerNameMax).WithMessage(ValidationMessages.MaxLength("نام مشتری", ValidationMessages.CustomerNameMax));
 
             RuleFor(x => x.Mobile)
-                .MaximumLength(20).WithMessage(ValidationMessages.MaxLength("موبایل", 20));
+                .MaximumLength(ValidationMessages.PhoneMax).WithMessage(ValidationMessages.MaxLength("موبایل", ValidationMessages.PhoneMax));
 
             RuleFor(x => x.NationalId)
-                .MaximumLength(20).WithMessage(ValidationMessages.MaxLength("کد ملی", 20));
+                .MaximumLength(Customer.NationalIdMaxLength).WithMessage(ValidationMessages.MaxLength("کد ملی", Customer.NationalIdMaxLength));
 
             RuleFor(x => x.Address)
-                .MaximumLength(1000).WithMessage(ValidationMessages.MaxLength("آدرس", 1000));
+                .MaximumLength(ValidationMessages.AddressMax).WithMessage(ValidationMessages.MaxLength("آدرس", ValidationMessages.AddressMax));
         }
     }
 }

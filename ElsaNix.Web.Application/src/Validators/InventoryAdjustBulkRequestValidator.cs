@@ -14,7 +14,7 @@ public class InventoryAdjustBulkRequestValidator
         // list.
         RuleFor(x => x.Items)
             .NotEmpty().WithMessage("حداقل یک قلم کالا لازم است")
-            .Must(items => items == null || items.Count <= 500).WithMessage(ValidationMessages.TooManyItems(500));
+            .Must(items => items == null || items.Count <= ValidationMessages.MaxItems).WithMessage(ValidationMessages.TooManyItems(ValidationMessages.MaxItems));
 
         // Each entry goes through the single-adjustment validator.
         RuleForEach(x => x.Items)

@@ -9,12 +9,12 @@ public class ProductRequestValidator : AbstractValidator<ProductRequestDto>
     {
         RuleFor(x => x.Name)
             .NotEmpty().WithMessage(ValidationMessages.Required("نام کالا"))
-            .MaximumLength(150).WithMessage(ValidationMessages.MaxLength("نام کالا", 150));
+            .MaximumLength(ValidationMessages.NameMax).WithMessage(ValidationMessages.MaxLength("نام کالا", ValidationMessages.NameMax));
         RuleFor(x => x.Barcode)
             .NotEmpty().WithMessage(ValidationMessages.Required("بارکد"))
-            .MaximumLength(50).WithMessage(ValidationMessages.MaxLength("بارکد", 50));
+            .MaximumLength(ValidationMessages.BarcodeMax).WithMessage(ValidationMessages.MaxLength("بارکد", ValidationMessages.BarcodeMax));
         RuleFor(x => x.Description)
-            .MaximumLength(500).WithMessage(ValidationMessages.MaxLength("توضیحات", 500));
+            .MaximumLength(ValidationMessages.DescriptionMax).WithMessage(ValidationMessages.MaxLength("توضیحات", ValidationMessages.DescriptionMax));
         // Zero passes for both prices and the stock count; only negatives fail.
         RuleFor(x => x.Price).GreaterThanOrEqualTo(0).WithMessage(ValidationMessages.NotNegative("قیمت فروش"));
         RuleFor(x => x.PurchasePrice).GreaterThanOrEqualTo(0).WithMessage(ValidationMessages.NotNegative("قیمت خرید"));
@@ -33,7 +33,7 @@ public class CategoryRequestValidator : AbstractValidator<CategoryRequestDto>
             .NotEmpty().WithMessage(ValidationMessages.Required("عنوان دسته\u200Cبندی"))
             .MaximumLength(150).WithMessage(ValidationMessages.MaxLength("عنوان دسته\u200Cبندی", 150));
         RuleFor(x => x.Description)
-            .MaximumLength(500).WithMessage(ValidationMessages.MaxLength("توضیحات", 500));
+            .MaximumLength(ValidationMessages.DescriptionMax).WithMessage(ValidationMessages.MaxLength("توضیحات", ValidationMessages.DescriptionMax));
         // Null passes, and so does any non-negative value, including 0.
         RuleFor(x => x.ParentId).GreaterThanOrEqualTo(0).When(x => x.ParentId.HasValue)
             .WithMessage(ValidationMessages.Invalid("دسته\u200Cی والد"));

@@ -15,11 +15,11 @@ public class InvoiceCreateRequestValidator : AbstractValidator<InvoiceCreateRequ
         RuleFor(x => x.Discount).GreaterThanOrEqualTo(0).WithMessage(ValidationMessages.NotNegative("تخفیف"));
         RuleFor(x => x.Items)
             .NotEmpty().WithMessage("حداقل یک قلم کالا لازم است")
-            .Must(items => items == null || items.Count <= 500).WithMessage(ValidationMessages.TooManyItems(500));
+            .Must(items => items == null || items.Count <= ValidationMessages.MaxItems).WithMessage(ValidationMessages.TooManyItems(ValidationMessages.MaxItems));
         RuleForEach(x => x.Items).NotNull().WithMessage(ValidationMessages.Invalid("قلم فاکتور")).SetValidator(new InvoiceItemRequestValidator());
         // A null payments list passes; only more than ten entries fail, and null entries are
         // reported by the rule below.
-        RuleFor(x => x.Payments).Must(p => p == null || p.Count <= 10).WithMessage(ValidationMessages.TooManyPayments(10));
+        RuleFor(x => x.Payments).Must(p => p == null || p.Count <= ValidationMessages.MaxPayments).WithMessage(ValidationMessages.TooManyPayments(ValidationMessages.MaxPayments));
         RuleForEach(x => x.Payments).NotNull().WithMessage(ValidationMessages.Invalid("پرداخت")).SetValidator(new InvoicePaymentValidator());
     }
 }

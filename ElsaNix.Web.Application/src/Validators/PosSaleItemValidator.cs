@@ -9,7 +9,7 @@ public class PosSaleItemValidator : AbstractValidator<PosSaleItemRequestDto>
     {
         // Whitespace-only barcodes count as empty; 50 characters pass, 51 fail.
         RuleFor(x => x.Barcode).NotEmpty().WithMessage(ValidationMessages.Required("بارکد"))
-            .MaximumLength(50).WithMessage(ValidationMessages.MaxLength("بارکد", 50));
+            .MaximumLength(ValidationMessages.BarcodeMax).WithMessage(ValidationMessages.MaxLength("بارکد", ValidationMessages.BarcodeMax));
         // Zero quantity is rejected, while a zero row discount passes.
         RuleFor(x => x.Qty).GreaterThan(0).WithMessage(ValidationMessages.Positive("تعداد"));
         RuleFor(x => x.Discount).GreaterThanOrEqualTo(0).WithMessage(ValidationMessages.NotNegative("تخفیف ردیف"));

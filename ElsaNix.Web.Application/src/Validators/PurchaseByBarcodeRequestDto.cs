@@ -14,7 +14,7 @@ public class PurchaseByBarcodeRequestValidator
         // reports only one message. More than 500 items is rejected.
         RuleFor(x => x.Items)
             .NotEmpty().WithMessage("حداقل یک قلم کالا لازم است")
-            .Must(items => items == null || items.Count <= 500).WithMessage(ValidationMessages.TooManyItems(500));
+            .Must(items => items == null || items.Count <= ValidationMessages.MaxItems).WithMessage(ValidationMessages.TooManyItems(ValidationMessages.MaxItems));
 
         RuleForEach(x => x.Items)
             .NotNull().WithMessage(ValidationMessages.Invalid("قلم خرید"))
@@ -29,7 +29,7 @@ public class PurchaseByBarcodeItemValidator
     {
         RuleFor(x => x.Barcode)
             .NotEmpty().WithMessage(ValidationMessages.Required("بارکد"))
-            .MaximumLength(50).WithMessage(ValidationMessages.MaxLength("بارکد", 50));
+            .MaximumLength(ValidationMessages.BarcodeMax).WithMessage(ValidationMessages.MaxLength("بارکد", ValidationMessages.BarcodeMax));
 
         RuleFor(x => x.Qty)
             .GreaterThan(0).WithMessage(ValidationMessages.Positive("تعداد"));

@@ -14,8 +14,8 @@ public class SaleReturnRequestValidator : AbstractValidator<SaleReturnRequestDto
     public SaleReturnRequestValidator()
     {
         RuleFor(x => x.Reason)
-            .MaximumLength(200)
-                .WithMessage(ValidationMessages.MaxLength("علت برگشت", 200));
+            .MaximumLength(ValidationMessages.ReturnReasonMax)
+                .WithMessage(ValidationMessages.MaxLength("علت برگشت", ValidationMessages.ReturnReasonMax));
 
         // When covers the whole chain, so a missing refund method is accepted. Only a supplied
         // value outside 1 to 3 fails.
@@ -29,8 +29,8 @@ public class SaleReturnRequestValidator : AbstractValidator<SaleReturnRequestDto
         RuleFor(x => x.Items)
             .NotEmpty()
                 .WithMessage("حداقل یک قلم کالا لازم است")
-            .Must(items => items == null || items.Count <= 500)
-                .WithMessage(ValidationMessages.TooManyItems(500));
+            .Must(items => items == null || items.Count <= ValidationMessages.MaxItems)
+                .WithMessage(ValidationMessages.TooManyItems(ValidationMessages.MaxItems));
 
         // A null element gets only the NotNull error, because ChildRules skips null instances.
         RuleForEach(x => x.Items)

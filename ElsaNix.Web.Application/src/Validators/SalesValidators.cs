@@ -59,12 +59,12 @@ public class InvoicePaymentValidator : AbstractValidator<InvoicePaymentDto>
         // MaximumLength lets a null Reference or BankName through, so both fields are optional
         // here.
         RuleFor(x => x.Reference)
-            .MaximumLength(50)
-                .WithMessage(ValidationMessages.MaxLength("شماره‌ی پیگیری/چک", 50));
+            .MaximumLength(ValidationMessages.PaymentReferenceMax)
+                .WithMessage(ValidationMessages.MaxLength("شماره‌ی پیگیری/چک", ValidationMessages.PaymentReferenceMax));
 
         RuleFor(x => x.BankName)
-            .MaximumLength(100)
-                .WithMessage(ValidationMessages.MaxLength("نام بانک", 100));
+            .MaximumLength(ValidationMessages.BankNameMax)
+                .WithMessage(ValidationMessages.MaxLength("نام بانک", ValidationMessages.BankNameMax));
     }
 }
 
@@ -84,20 +84,20 @@ public class CustomerTransactionRequestValidator : AbstractValidator<CustomerTra
         RuleFor(x => x.Amount)
             .GreaterThan(0)
                 .WithMessage(ValidationMessages.Positive("مبلغ"))
-            .LessThanOrEqualTo(1_000_000_000_000m)
+            .LessThanOrEqualTo(ValidationMessages.MaxAmount)
                 .WithMessage(ValidationMessages.Invalid("مبلغ"));
 
         RuleFor(x => x.Reference)
-            .MaximumLength(50)
-                .WithMessage(ValidationMessages.MaxLength("شماره‌ی پیگیری/چک", 50));
+            .MaximumLength(ValidationMessages.PaymentReferenceMax)
+                .WithMessage(ValidationMessages.MaxLength("شماره‌ی پیگیری/چک", ValidationMessages.PaymentReferenceMax));
 
         RuleFor(x => x.BankName)
-            .MaximumLength(100)
-                .WithMessage(ValidationMessages.MaxLength("نام بانک", 100));
+            .MaximumLength(ValidationMessages.BankNameMax)
+                .WithMessage(ValidationMessages.MaxLength("نام بانک", ValidationMessages.BankNameMax));
 
         RuleFor(x => x.Note)
-            .MaximumLength(200)
-                .WithMessage(ValidationMessages.MaxLength("توضیح", 200));
+            .MaximumLength(ValidationMessages.AccountNoteMax)
+                .WithMessage(ValidationMessages.MaxLength("توضیح", ValidationMessages.AccountNoteMax));
     }
 }
 

@@ -14,12 +14,12 @@ public class LoginRequestValidator : AbstractValidator<LoginRequestDto>
         // 100-character cap is still checked after that failure.
         RuleFor(x => x.UserName)
             .NotEmpty().WithMessage(ValidationMessages.Required("نام کاربری"))
-            .MaximumLength(100).WithMessage(ValidationMessages.MaxLength("نام کاربری", 100));
+            .MaximumLength(ValidationMessages.UserNameMax).WithMessage(ValidationMessages.MaxLength("نام کاربری", ValidationMessages.UserNameMax));
 
         // The 128-character cap matches both password fields in ChangePasswordRequestValidator.
         RuleFor(x => x.Password)
             .NotEmpty().WithMessage(ValidationMessages.Required("رمز عبور"))
-            .MaximumLength(128).WithMessage(ValidationMessages.MaxLength("رمز عبور", 128));
+            .MaximumLength(ValidationMessages.PasswordMax).WithMessage(ValidationMessages.MaxLength("رمز عبور", ValidationMessages.PasswordMax));
     }
 }
 
@@ -32,11 +32,11 @@ public class ChangePasswordRequestValidator : AbstractValidator<ChangePasswordRe
     {
         RuleFor(x => x.CurrentPassword)
             .NotEmpty().WithMessage(ValidationMessages.Required("رمز عبور فعلی"))
-            .MaximumLength(128).WithMessage(ValidationMessages.MaxLength("رمز عبور فعلی", 128));
+            .MaximumLength(ValidationMessages.PasswordMax).WithMessage(ValidationMessages.MaxLength("رمز عبور فعلی", ValidationMessages.PasswordMax));
 
         RuleFor(x => x.NewPassword)
             .NotEmpty().WithMessage(ValidationMessages.Required("رمز عبور جدید"))
-            .MaximumLength(128).WithMessage(ValidationMessages.MaxLength("رمز عبور جدید", 128));
+            .MaximumLength(ValidationMessages.PasswordMax).WithMessage(ValidationMessages.MaxLength("رمز عبور جدید", ValidationMessages.PasswordMax));
     }
 }
 
@@ -49,6 +49,6 @@ public class RefreshTokenRequestValidator : AbstractValidator<RefreshTokenReques
     {
         // Only the length is checked, so a null or empty token passes this validator.
         RuleFor(x => x.RefreshToken)
-            .MaximumLength(200).WithMessage(ValidationMessages.Invalid("توکن تمدید"));
+            .MaximumLength(ValidationMessages.RefreshTokenMax).WithMessage(ValidationMessages.Invalid("توکن تمدید"));
     }
 }

@@ -9,6 +9,6 @@ public class SellerRequestValidator : AbstractValidator<ElsaNix.Web.Application.
         // Name must be non-blank and at most 150 characters; whitespace-only fails.
         RuleFor(x => x.Name)
             .NotEmpty().WithMessage(ValidationMessages.Required("عنوان فروشنده"))
-            .MaximumLength(150).WithMessage(ValidationMessages.MaxLength("عنوان فروشنده", 150));
+            .MaximumLength(ValidationMessages.NameMax).WithMessage(ValidationMessages.MaxLength("عنوان فروشنده", ValidationMessages.NameMax));
     }
 }

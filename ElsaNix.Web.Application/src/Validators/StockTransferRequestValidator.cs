@@ -17,7 +17,7 @@ public class StockTransferRequestValidator : AbstractValidator<ElsaNix.Web.Appli
 
         RuleFor(x => x.Items)
             .NotEmpty().WithMessage("حداقل یک قلم کالا لازم است")
-            .Must(items => items == null || items.Count <= 500).WithMessage(ValidationMessages.TooManyItems(500));
+            .Must(items => items == null || items.Count <= ValidationMessages.MaxItems).WithMessage(ValidationMessages.TooManyItems(ValidationMessages.MaxItems));
 
         // Null entries get their own message; each entry needs a positive product id and quantity.
         RuleForEach(x => x.Items).NotNull().WithMessage(ValidationMessages.Invalid("قلم انتقال")).ChildRules(item =>

@@ -1,5 +1,6 @@
 using FluentValidation;
 using ElsaNix.Web.Application.Dtos.Purchasing;
+using ElsaNix.Web.Domain.Entities.Purchasing;
 
 namespace ElsaNix.Web.Application.Validators;
 
@@ -9,12 +10,12 @@ public class SupplierRequestValidator : AbstractValidator<SupplierRequestDto>
     public SupplierRequestValidator()
     {
         RuleFor(x => x.Name).NotEmpty().WithMessage(ValidationMessages.Required("نام تأمین\u200Cکننده"))
-            .MaximumLength(200).WithMessage(ValidationMessages.MaxLength("نام تأمین\u200Cکننده", 200));
+            .MaximumLength(ValidationMessages.SupplierNameMax).WithMessage(ValidationMessages.MaxLength("نام تأمین\u200Cکننده", ValidationMessages.SupplierNameMax));
         // Mobile, national ID, address and note are optional: MaximumLength passes null and empty,
         // so only overlong input fails.
-        RuleFor(x => x.Mobile).MaximumLength(20).WithMessage(ValidationMessages.MaxLength("شماره\u200Cی تماس", 20));
-        RuleFor(x => x.NationalId).MaximumLength(20).WithMessage(ValidationMessages.MaxLength("کد ملی/شناسه\u200Cی اقتصادی", 20));
-        RuleFor(x => x.Address).MaximumLength(1000).WithMessage(ValidationMessages.MaxLength("آدرس", 1000));
-        RuleFor(x => x.Note).MaximumLength(500).WithMessage(ValidationMessages.MaxLength("توضیحات", 500));
+        RuleFor(x => x.Mobile).MaximumLength(ValidationMessages.PhoneMax).WithMessage(ValidationMessages.MaxLength("شماره\u200Cی تماس", ValidationMessages.PhoneMax));
+        RuleFor(x => x.NationalId).MaximumLength(Supplier.NationalIdMaxLength).WithMessage(ValidationMessages.MaxLength("کد ملی/شناسه\u200Cی اقتصادی", Supplier.NationalIdMaxLength));
+        RuleFor(x => x.Address).MaximumLength(ValidationMessages.AddressMax).WithMessage(ValidationMessages.MaxLength("آدرس", ValidationMessages.AddressMax));
+        RuleFor(x => x.Note).MaximumLength(Supplier.NoteMaxLength).WithMessage(ValidationMessages.MaxLength("توضیحات", Supplier.NoteMaxLength));
     }
 }
