@@ -54,7 +54,7 @@ namespace ElsaNix.Web.API.Controllers
             Response.Headers.CacheControl = "no-store";
             // The minimum client version is fixed here. Older apps are judged against this
             // constant.
-            var result = new AppVersionDto(AppVersion.Server, "1.0.0");
+            var result = new AppVersionDto(AppVersion.Server, AppVersion.MinClientVersion);
             return Ok(new ApiResponse<AppVersionDto>
             {
                 Code = PublicMethods.GetResponseCode200(),

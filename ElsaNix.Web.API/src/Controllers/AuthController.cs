@@ -58,7 +58,7 @@ public class AuthController : ControllerBase
         var response = new ApiResponse<LoginResponseDto>
         {
             Code = PublicMethods.GetResponseCode200(),
-            Message = PublicMethods.GetAuthMessage(200),
+            Message = PublicMethods.GetAuthMessage(StatusCodes.Status200OK),
             Result = PublicMethods.GetSafeResult(result)
         };
 
@@ -93,7 +93,7 @@ public class AuthController : ControllerBase
         return Ok(new ApiResponse<LoginResponseDto>
         {
             Code = PublicMethods.GetResponseCode200(),
-            Message = PublicMethods.GetChangePasswordMessage(200),
+            Message = PublicMethods.GetChangePasswordMessage(StatusCodes.Status200OK),
             Result = PublicMethods.GetSafeResult(result)
         });
     }
@@ -132,7 +132,7 @@ public class AuthController : ControllerBase
         return Ok(new ApiResponse<LoginResponseDto>
         {
             Code = PublicMethods.GetResponseCode200(),
-            Message = PublicMethods.GetAuthMessage(200),
+            Message = PublicMethods.GetAuthMessage(StatusCodes.Status200OK),
             Result = PublicMethods.GetSafeResult(result)
         });
     }

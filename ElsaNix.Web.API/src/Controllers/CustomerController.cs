@@ -53,7 +53,7 @@ public class CustomerController : ControllerBase
         var response = new ApiResponse<List<CustomerResponseDto>>
         {
             Code = PublicMethods.GetResponseCode200(),
-            Message = customers.Any() ? PublicMethods.GetCustomerMessage(200) : PublicMethods.GetResponseMessage(null),
+            Message = customers.Any() ? PublicMethods.GetCustomerMessage(StatusCodes.Status200OK) : PublicMethods.GetResponseMessage(null),
             Result = PublicMethods.GetSafeResult(customers)
         };
 
@@ -85,7 +85,7 @@ public class CustomerController : ControllerBase
         var response = new ApiResponse<int>
         {
             Code = PublicMethods.GetResponseCode200(),
-            Message = PublicMethods.GetCustomerMessage(200),
+            Message = PublicMethods.GetCustomerMessage(StatusCodes.Status200OK),
             Result = result
         };
 

@@ -56,7 +56,7 @@ namespace ElsaNix.Web.API.Controllers
             var response = new ApiResponse<FinanceReportResponseDto>
             {
                 Code = PublicMethods.GetResponseCode200(),
-                Message = PublicMethods.GetReportMessage(200),
+                Message = PublicMethods.GetReportMessage(StatusCodes.Status200OK),
                 Result = result
             };
 
@@ -88,8 +88,8 @@ namespace ElsaNix.Web.API.Controllers
 
             return Ok(new ApiResponse<FinanceReportResponseDto>
             {
-                Code = 200,
-                Message = PublicMethods.GetReportMessage(200),
+                Code = StatusCodes.Status200OK,
+                Message = PublicMethods.GetReportMessage(StatusCodes.Status200OK),
                 Result = result
             });
         }
@@ -103,8 +103,8 @@ namespace ElsaNix.Web.API.Controllers
 
             return Ok(new ApiResponse<decimal>
             {
-                Code = 200,
-                Message = PublicMethods.GetReportMessage(200),
+                Code = StatusCodes.Status200OK,
+                Message = PublicMethods.GetReportMessage(StatusCodes.Status200OK),
                 Result = result
             });
         }

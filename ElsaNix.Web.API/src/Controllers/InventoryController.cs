@@ -57,7 +57,7 @@ namespace ElsaNix.Web.API.Controllers
             var response = new ApiResponse<string>
             {
                 Code = PublicMethods.GetResponseCode200(),
-                Message = PublicMethods.GetInventoryMessage(200),
+                Message = PublicMethods.GetInventoryMessage(StatusCodes.Status200OK),
                 Result = "OK"
             };
 
@@ -85,7 +85,7 @@ namespace ElsaNix.Web.API.Controllers
             var response = new ApiResponse<string>
             {
                 Code = PublicMethods.GetResponseCode200(),
-                Message = PublicMethods.GetInventoryMessage(200),
+                Message = PublicMethods.GetInventoryMessage(StatusCodes.Status200OK),
                 Result = "OK"
             };
 
@@ -112,7 +112,7 @@ namespace ElsaNix.Web.API.Controllers
             var response = new ApiResponse<string>
             {
                 Code = PublicMethods.GetResponseCode200(),
-                Message = PublicMethods.GetInventoryMessage(200),
+                Message = PublicMethods.GetInventoryMessage(StatusCodes.Status200OK),
                 Result = "OK"
             };
 
@@ -140,7 +140,7 @@ namespace ElsaNix.Web.API.Controllers
             var response = new ApiResponse<string>
             {
                 Code = PublicMethods.GetResponseCode200(),
-                Message = PublicMethods.GetInventoryMessage(200),
+                Message = PublicMethods.GetInventoryMessage(StatusCodes.Status200OK),
                 Result = "OK"
             };
 
@@ -163,7 +163,7 @@ namespace ElsaNix.Web.API.Controllers
             var response = new ApiResponse<List<BranchResponseDto>>
             {
                 Code = PublicMethods.GetResponseCode200(),
-                Message = PublicMethods.GetInventoryMessage(200),
+                Message = PublicMethods.GetInventoryMessage(StatusCodes.Status200OK),
                 Result = branches
             };
 

@@ -65,7 +65,7 @@ namespace ElsaNix.Web.API.Controllers
             var response = new ApiResponse<int>
             {
                 Code = PublicMethods.GetResponseCode200(),
-                Message = PublicMethods.GetInvoiceMessage(200),
+                Message = PublicMethods.GetInvoiceMessage(StatusCodes.Status200OK),
                 Result = id
             };
             Log.ForContext("UserName", user).ForContext("IP", ip).ForContext("MessageType", "Info")
@@ -250,15 +250,15 @@ namespace ElsaNix.Web.API.Controllers
             // A missing invoice yields a 404 with an ApiResponse body rather than a PDF.
             if (dto == null)
             {
-                var respNF = new ApiResponse<string>
+                var notFoundResponse = new ApiResponse<string>
                 {
                     Code = PublicMethods.GetResponseCode404(),
-                    Message = PublicMethods.GetInvoiceMessage(404),
+                    Message = PublicMethods.GetInvoiceMessage(StatusCodes.Status404NotFound),
                     Result = "Invoice not found"
                 };
                 Log.ForContext("UserName", user).ForContext("IP", ip).ForContext("MessageType", "Info")
-                    .Information("[GetInvoiceReceiptPdf] Output: {@Response}", respNF);
-                return NotFound(respNF);
+                    .Information("[GetInvoiceReceiptPdf] Output: {@Response}", notFoundResponse);
+                return NotFound(notFoundResponse);
             }
 
             var bytes = await _receipt.GenerateAsync(dto, ct);

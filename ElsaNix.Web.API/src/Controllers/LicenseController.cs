@@ -60,7 +60,7 @@ namespace ElsaNix.Web.API.Controllers
         }
 
         /// <summary>
-        /// P-08: گرفتن لایسنس از سایت ixveno با کد فعال‌سازی (ادمین، فقط نصب محلی)
+        /// گرفتن لایسنس از سایت ixveno با کد فعال‌سازی (ادمین، فقط نصب محلی)
         /// </summary>
         [HttpPost("activate")]
         [SwaggerOperation(Summary = "P-08: گرفتن لایسنس از سایت فروش\u200Cآرا با کد فعال\u200Cسازی (ادمین، فقط نصب محلی)")]
@@ -82,7 +82,7 @@ namespace ElsaNix.Web.API.Controllers
         }
 
         /// <summary>
-        /// P-08: بررسی الان: لایسنس تازه‌ی کد فعال‌سازی از سایت ixveno (ادمین)
+        /// بررسی الان: لایسنس تازه‌ی کد فعال‌سازی از سایت ixveno (ادمین)
         /// </summary>
         [HttpPost("refresh")]
         [SwaggerOperation(Summary = "P-08: بررسی الان: لایسنس تازه\u200Cی کد فعال\u200Cسازی از سایت فروش\u200Cآرا (ادمین)")]

@@ -65,7 +65,7 @@ public class POSController : ControllerBase
         var resp = new ApiResponse<int>
         {
             Code = PublicMethods.GetResponseCode200(),
-            Message = PublicMethods.GetInvoiceMessage(200),
+            Message = PublicMethods.GetInvoiceMessage(StatusCodes.Status200OK),
             Result = id
         };
 

@@ -41,7 +41,7 @@ public class ProductController(ILogger<ProductController> logger, IProductFacade
     /// </summary>
     [HttpPut("{id:int}/image")]
     [Authorize(Policy = "ManageCatalog")]
-    [RequestSizeLimit(512 * 1024)]
+    [RequestSizeLimit(CatalogImageResults.MaxRequestBytes)]
     [SwaggerOperation(Summary = "تصویر کالا: data URL تصویر PNG/JPG/WebP (حداکثر ۳۰۰ کیلوبایت)، \"\" = حذف")]
     public async Task<IActionResult> SetImage(int id, [FromBody] ImageRequestDto dto, CancellationToken ct)
     {
@@ -88,7 +88,7 @@ public class ProductController(ILogger<ProductController> logger, IProductFacade
         var resp = new ApiResponse<PagedResultDto<ProductResponseDto>>
         {
             Code = PublicMethods.GetResponseCode200(),
-            Message = entity.Items.Count > 0 ? PublicMethods.GetProductMessage(200) : PublicMethods.GetResponseMessage(null),
+            Message = entity.Items.Count > 0 ? PublicMethods.GetProductMessage(StatusCodes.Status200OK) : PublicMethods.GetResponseMessage(null),
             Result = entity
         };
 
@@ -106,7 +106,7 @@ public class ProductController(ILogger<ProductController> logger, IProductFacade
     [HttpPost("barcode-labels")]
     [RequestSizeLimit(16 * 1024)]
     [SwaggerOperation(Summary = "دانلود PDF برچسب بارکد A4 برای کالاهای انتخابی یا یک دسته")]
-    [ProducesResponseType(typeof(FileResult), 200, "application/pdf")]
+    [ProducesResponseType(typeof(FileResult), StatusCodes.Status200OK, "application/pdf")]
     public async Task<IActionResult> PrintBarcodeLabels(BarcodeLabelsRequestDto request, [FromServices] BarcodeLabelService labels, CancellationToken ct)
     {
         // The request holds only product ids or a category, which is why the body is capped at 16
@@ -135,7 +135,7 @@ public class ProductController(ILogger<ProductController> logger, IProductFacade
         var resp = new ApiResponse<ProductResponseDto>
         {
             Code = PublicMethods.GetResponseCode200(),
-            Message = PublicMethods.GetProductMessage(200),
+            Message = PublicMethods.GetProductMessage(StatusCodes.Status200OK),
             Result = entity
         };
         //Loging Output
@@ -166,7 +166,7 @@ public class ProductController(ILogger<ProductController> logger, IProductFacade
         var resp = new ApiResponse<int>
         {
             Code = PublicMethods.GetResponseCode200(),
-            Message = PublicMethods.GetProductMessage(200),
+            Message = PublicMethods.GetProductMessage(StatusCodes.Status200OK),
             Result = id
         };
         //Loging Output
@@ -196,7 +196,7 @@ public class ProductController(ILogger<ProductController> logger, IProductFacade
         var resp = new ApiResponse<ProductDetailDto>
         {
             Code = PublicMethods.GetResponseCode200(),
-            Message = PublicMethods.GetProductMessage(200),
+            Message = PublicMethods.GetProductMessage(StatusCodes.Status200OK),
             Result = await _facade.GetDetailAsync(id, cancellationToken)
         };
         return Ok(resp);
@@ -236,7 +236,7 @@ public class ProductController(ILogger<ProductController> logger, IProductFacade
 
         // Exemption applies to later sales only. Past invoices keep the tax they were issued with.
         await _facade.SetTaxExemptAsync(id, taxExempt, cancellationToken);
-        return Ok(new ApiResponse<int> { Code = PublicMethods.GetResponseCode200(), Message = PublicMethods.GetProductMessage(200), Result = id });
+        return Ok(new ApiResponse<int> { Code = PublicMethods.GetResponseCode200(), Message = PublicMethods.GetProductMessage(StatusCodes.Status200OK), Result = id });
     }
 
     [HttpPatch("{id:int}/min-stock")]
@@ -254,7 +254,7 @@ public class ProductController(ILogger<ProductController> logger, IProductFacade
         // A null minStock clears the product's own threshold, and the low-stock report falls back
         // to its default.
         await _facade.SetMinStockAsync(id, minStock, cancellationToken);
-        return Ok(new ApiResponse<int> { Code = PublicMethods.GetResponseCode200(), Message = PublicMethods.GetProductMessage(200), Result = id });
+        return Ok(new ApiResponse<int> { Code = PublicMethods.GetResponseCode200(), Message = PublicMethods.GetProductMessage(StatusCodes.Status200OK), Result = id });
     }
 
     /// <summary>
@@ -276,7 +276,7 @@ public class ProductController(ILogger<ProductController> logger, IProductFacade
         var resp = new ApiResponse<int>
         {
             Code = PublicMethods.GetResponseCode200(),
-            Message = PublicMethods.GetProductMessage(200),
+            Message = PublicMethods.GetProductMessage(StatusCodes.Status200OK),
             Result = id
         };
         //Loging Output

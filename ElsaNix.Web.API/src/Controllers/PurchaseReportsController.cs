@@ -49,12 +49,11 @@ namespace ElsaNix.Web.API.Controllers
             // The scope comes only from the signed-in User. No query parameter feeds into it.
             var scope = ScopeHelper.BuildScope(User);
             var result = await _facade.GetDailyAsync(day, scope, ct);
-            var data = result;
             var response = new ApiResponse<PurchaseSummaryDto>
             {
                 Code = PublicMethods.GetResponseCode200(),
-                Message = PublicMethods.GetResponseMessage(data),
-                Result = PublicMethods.GetSafeResult(data)
+                Message = PublicMethods.GetResponseMessage(result),
+                Result = PublicMethods.GetSafeResult(result)
             };
             // {@Response} makes Serilog destructure the whole response, so the full report result
             // is written to the log.
@@ -83,12 +82,11 @@ namespace ElsaNix.Web.API.Controllers
             var scope = ScopeHelper.BuildScope(User);
             // The argument order here puts the token before persian.
             var result = await _facade.GetMonthlyAsync(year, month, scope, ct, persian);
-            var data = result;
             var response = new ApiResponse<PurchaseSummaryDto>
             {
                 Code = PublicMethods.GetResponseCode200(),
-                Message = PublicMethods.GetResponseMessage(data),
-                Result = PublicMethods.GetSafeResult(data)
+                Message = PublicMethods.GetResponseMessage(result),
+                Result = PublicMethods.GetSafeResult(result)
             };
             Log.ForContext("UserName", user).ForContext("IP", ip).ForContext("MessageType", "Info")
                 .Information("[PurchaseReports.Monthly] Output: {@Response}", response);
@@ -107,12 +105,11 @@ namespace ElsaNix.Web.API.Controllers
                 .Information("[PurchaseReports.TopProducts] from={From}, to={To}, take={Take}", from, to, take);
             var scope = ScopeHelper.BuildScope(User);
             var result = await _facade.GetTopProductsAsync(from, to, scope, take, ct);
-            var data = result;
             var response = new ApiResponse<List<TopPurchasedProductDto>>
             {
                 Code = PublicMethods.GetResponseCode200(),
-                Message = PublicMethods.GetResponseMessage(data),
-                Result = PublicMethods.GetSafeResult(data)
+                Message = PublicMethods.GetResponseMessage(result),
+                Result = PublicMethods.GetSafeResult(result)
             };
             Log.ForContext("UserName", user).ForContext("IP", ip).ForContext("MessageType", "Info")
                 .Information("[PurchaseReports.TopProducts] Output: {@Response}", response);

@@ -47,12 +47,11 @@ namespace ElsaNix.Web.API.Controllers
             // The scope is built from the User principal only, never from the query.
             var scope = ScopeHelper.BuildScope(User);
             var result = await _facade.GetDailyAsync(day, scope, ct);
-            var data = result;
             var response = new ApiResponse<SalesSummaryDto>
             {
                 Code = PublicMethods.GetResponseCode200(),
-                Message = PublicMethods.GetResponseMessage(data),
-                Result = PublicMethods.GetSafeResult(data)
+                Message = PublicMethods.GetResponseMessage(result),
+                Result = PublicMethods.GetSafeResult(result)
             };
             // The destructured {@Response} writes the full sales summary into the log.
             Log.ForContext("UserName", user).ForContext("IP", ip).ForContext("MessageType", "Info")
@@ -79,12 +78,11 @@ namespace ElsaNix.Web.API.Controllers
             var scope = ScopeHelper.BuildScope(User);
             // In this facade signature the token comes before persian.
             var result = await _facade.GetMonthlyAsync(year, month, scope, ct, persian);
-            var data = result;
             var response = new ApiResponse<SalesSummaryDto>
             {
                 Code = PublicMethods.GetResponseCode200(),
-                Message = PublicMethods.GetResponseMessage(data),
-                Result = PublicMethods.GetSafeResult(data)
+                Message = PublicMethods.GetResponseMessage(result),
+                Result = PublicMethods.GetSafeResult(result)
             };
             Log.ForContext("UserName", user).ForContext("IP", ip).ForContext("MessageType", "Info")
                 .Information("[Reports.Monthly] Output: {@Response}", response);
@@ -103,12 +101,11 @@ namespace ElsaNix.Web.API.Controllers
                 .Information("[Reports.TopProducts] from={From}, to={To}, take={Take}", from, to, take);
             var scope = ScopeHelper.BuildScope(User);
             var result = await _facade.GetTopProductsAsync(from, to, scope, take, ct);
-            var data = result;
             var response = new ApiResponse<List<TopSaleProductDto>>
             {
                 Code = PublicMethods.GetResponseCode200(),
-                Message = PublicMethods.GetResponseMessage(data),
-                Result = PublicMethods.GetSafeResult(data)
+                Message = PublicMethods.GetResponseMessage(result),
+                Result = PublicMethods.GetSafeResult(result)
             };
             Log.ForContext("UserName", user).ForContext("IP", ip).ForContext("MessageType", "Info")
                 .Information("[Reports.TopProducts] Output: {@Response}", response);
@@ -139,7 +136,7 @@ namespace ElsaNix.Web.API.Controllers
             return Ok(new ApiResponse<List<DailySalesRowDto>>
             {
                 Code = PublicMethods.GetResponseCode200(),
-                Message = PublicMethods.GetReportMessage(200),
+                Message = PublicMethods.GetReportMessage(StatusCodes.Status200OK),
                 Result = rows
             });
         }
@@ -170,7 +167,7 @@ namespace ElsaNix.Web.API.Controllers
             return Ok(new ApiResponse<ProductProfitReportDto>
             {
                 Code = PublicMethods.GetResponseCode200(),
-                Message = PublicMethods.GetReportMessage(200),
+                Message = PublicMethods.GetReportMessage(StatusCodes.Status200OK),
                 Result = result
             });
         }

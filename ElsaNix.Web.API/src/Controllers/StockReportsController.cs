@@ -58,7 +58,7 @@ namespace ElsaNix.Web.API.Controllers
             return Ok(new ElsaNix.Web.API.Structure.ApiResponse<ElsaNix.Web.Application.Dtos.Reports.LowStockReportDto>
             {
                 Code = ElsaNix.Web.Common.Public.PublicMethods.GetResponseCode200(),
-                Message = ElsaNix.Web.Common.Public.PublicMethods.GetReportMessage(200),
+                Message = ElsaNix.Web.Common.Public.PublicMethods.GetReportMessage(StatusCodes.Status200OK),
                 Result = result
             });
         }

@@ -58,7 +58,7 @@ public class SupportController : ControllerBase
         if (shopId is null)
         {
             // Sending, unlike reading, is refused with a 400.
-            return ApiProblem.Result(HttpContext, 400, "از این نصب پیام فرستاده نمی‌شود؛ با تلفن یا ایمیل پشتیبانی تماس بگیرید");
+            return ApiProblem.Result(HttpContext, StatusCodes.Status400BadRequest, "از این نصب پیام فرستاده نمی‌شود؛ با تلفن یا ایمیل پشتیبانی تماس بگیرید");
         }
         var userId = UserId();
         // A missing name claim falls back to the user id as text.

@@ -98,7 +98,7 @@ namespace ElsaNix.Web.API.Controllers
             var response = new ApiResponse<int>
             {
                 Code = PublicMethods.GetResponseCode200(),
-                Message = PublicMethods.GetUserMessage(200),
+                Message = PublicMethods.GetUserMessage(StatusCodes.Status200OK),
                 Result = PublicMethods.GetSafeResult<int>(id)
             };
 
@@ -134,7 +134,7 @@ namespace ElsaNix.Web.API.Controllers
             var response = new ApiResponse<string>
             {
                 Code = PublicMethods.GetResponseCode200(),
-                Message = PublicMethods.GetRoleMessage(200),
+                Message = PublicMethods.GetRoleMessage(StatusCodes.Status200OK),
                 Result = PublicMethods.GetSafeResult<string>("ok")
             };
 

@@ -26,6 +26,6 @@ public class PasswordChangeRequiredFilter : IAuthorizationFilter
 
         // The PASSWORD_CHANGE_REQUIRED code lets clients tell this 403 apart from other refusals.
         context.Result = ApiProblem.Result(context.HttpContext, StatusCodes.Status403Forbidden,
-            PublicMethods.GetAuthMessage(403), "PASSWORD_CHANGE_REQUIRED");
+            PublicMethods.GetAuthMessage(StatusCodes.Status403Forbidden), "PASSWORD_CHANGE_REQUIRED");
     }
 }

@@ -29,7 +29,7 @@ public static class SerilogSetup
         // A missing "LogRetention" section falls back to default options. Below, a FileSizeLimitMb
         // under 1 is clamped to 1 MB (e.g. 0 gives 1,048,576 bytes), and a FileDays of 0 or less
         // keeps every file.
-        var ret = ctx.Configuration.GetSection("LogRetention").Get<LogRetentionOptions>() ?? new LogRetentionOptions();
+        var retention = ctx.Configuration.GetSection("LogRetention").Get<LogRetentionOptions>() ?? new LogRetentionOptions();
 
         // The console sink and Serilog's SelfLog, which reports sink failures to stderr, are
         // enabled only in Development.
@@ -53,11 +53,11 @@ public static class SerilogSetup
                     PlatformAdminOptions.IsEnabled(ctx.Configuration) ? "admin-.txt" : "log-.txt"),
                 restrictedToMinimumLevel: LogEventLevel.Verbose,
                 outputTemplate: "{Timestamp:yyyy-MM-dd HH:mm:ss.fff zzz} [{Level:u3}] {Message:lj}{NewLine}{Exception}",
-                fileSizeLimitBytes: Math.Max(1, ret.FileSizeLimitMb) * 1024L * 1024L,
+                fileSizeLimitBytes: Math.Max(1, retention.FileSizeLimitMb) * 1024L * 1024L,
                 rollingInterval: RollingInterval.Day,
                 // One file per day; the size cap only rolls over on outlier days.
                 rollOnFileSizeLimit: true,
-                retainedFileCountLimit: ret.FileDays > 0 ? ret.FileDays : null);
+                retainedFileCountLimit: retention.FileDays > 0 ? retention.FileDays : null);
 
         var logDatabase = ctx.Configuration.GetConnectionString("DbConnection");
 
@@ -99,8 +99,7 @@ public static class SerilogSetup
         // completion event.
         o.EnrichDiagnosticContext = (diagnostics, http) =>
         {
-            string? requestPath = http.Request.Path.Value;
-            diagnostics.Set("RequestPath", requestPath);
+            diagnostics.Set("RequestPath", http.Request.Path.Value);
 
             // Endpoint is set only when routing matched an endpoint, so the property is absent for
             // unmatched paths.

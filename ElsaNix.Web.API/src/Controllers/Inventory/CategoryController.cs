@@ -73,7 +73,7 @@ namespace ElsaNix.Web.API.Controllers.Inventory
 
         [HttpPut("{id:int}/image")]
         [Authorize(Policy = "ManageCatalog")]
-        [RequestSizeLimit(512 * 1024)]
+        [RequestSizeLimit(CatalogImageResults.MaxRequestBytes)]
         [SwaggerOperation(Summary = "تصویر دسته‌بندی: data URL تصویر PNG/JPG/WebP (حداکثر ۳۰۰ کیلوبایت)، \"\" = حذف")]
         public async Task<IActionResult> SetImage(int id, [FromBody] ImageRequestDto dto, CancellationToken ct)
         {
@@ -109,7 +109,7 @@ namespace ElsaNix.Web.API.Controllers.Inventory
             var response = new ApiResponse<List<CategoryResponseDto>>
             {
                 Code = PublicMethods.GetResponseCode200(),
-                Message = result.Any() ? PublicMethods.GetCategoryMessage(200) : PublicMethods.GetResponseMessage(null),
+                Message = result.Any() ? PublicMethods.GetCategoryMessage(StatusCodes.Status200OK) : PublicMethods.GetResponseMessage(null),
                 Result = PublicMethods.GetSafeResult(result)
             };
 
@@ -144,7 +144,7 @@ namespace ElsaNix.Web.API.Controllers.Inventory
             var response = new ApiResponse<int>
             {
                 Code = PublicMethods.GetResponseCode200(),
-                Message = PublicMethods.GetCategoryMessage(200),
+                Message = PublicMethods.GetCategoryMessage(StatusCodes.Status200OK),
                 Result = result
             };
 
