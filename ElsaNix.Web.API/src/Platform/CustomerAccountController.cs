@@ -275,7 +275,7 @@ namespace ElsaNix.Web.API.Platform
             var headless = orderList.Any(o => o.Email == email && o.NewActivation && o.ActivationId is null && o.Status == "paid");
             // Orders made for an activation are listed under installs, so they are left out here.
             // Pending and cancelled orders are not shown at all.
-            var everyone = orderList.Where(o => o.Email == email && !o.ForActivation && o.Status is not ("pending" or "cancelled")).OrderByDescending(o => o.CreatedUtc);
+            var licenseOrders = orderList.Where(o => o.Email == email && !o.ForActivation && o.Status is not ("pending" or "cancelled")).OrderByDescending(o => o.CreatedUtc);
 
             return Ok(new
             {
@@ -285,7 +285,7 @@ namespace ElsaNix.Web.API.Platform
                 loginEmail = account?.ContactEmail, loginMobile = account?.VerifiedMobile,
                 mobileOnly = AccountId.MobileOf(email) is not null, smsLogin = Options.SmsReady,
                 emailLogin = Options.EmailReady, signup = sales.SignupOpen, licenseSales = sales.LicenseSalesOpen,
-                shops, licenses = everyone.Select(o => new
+                shops, licenses = licenseOrders.Select(o => new
                 {
                     id = o.Id, key = o.Key, status = o.Status, serverId = o.ServerId, name = o.Name,
                     plan = o.Plan, planTitle = PlanCatalog.Find(o.Plan)?.Title ?? o.Plan,
@@ -420,8 +420,8 @@ namespace ElsaNix.Web.API.Platform
             try
             {
                 using var scope = tenants.Use(tenant);
-                using var values = services.CreateScope();
-                var payments = values.ServiceProvider.GetRequiredService<IPaymentService>();
+                using var serviceScope = services.CreateScope();
+                var payments = serviceScope.ServiceProvider.GetRequiredService<IPaymentService>();
                 // A missing plan is passed as an empty string. Any rejection from StartAsync comes
                 // back as a DomainValidationException and a 400.
                 return Ok(new { url = await payments.StartAsync(request.Plan ?? "", request.Months, callback, null, email, "account/" + shop, ct) });
@@ -441,8 +441,8 @@ namespace ElsaNix.Web.API.Platform
             if (!TenantIds.IsValid(shop) || tenants.Find(shop) is not { } tenant || !await initializer.EnsureReadyAsync(tenant))
                 return Redirect(back + "?paid=unknown");
             using var scope = tenants.Use(tenant);
-            using var values = services.CreateScope();
-            var result = await values.ServiceProvider.GetRequiredService<IPaymentFacade>().CompleteAsync(authority, status, ct);
+            using var serviceScope = services.CreateScope();
+            var result = await serviceScope.ServiceProvider.GetRequiredService<IPaymentFacade>().CompleteAsync(authority, status, ct);
             if (result.Payment is { Status: "paid" } paid)
                 log.LogInformation("[Platform] Shop {Tenant} paid {Amount} Rial from the account, ref {RefId}", shop, paid.AmountRial, paid.RefId);
             // A ref is appended only when the payment has one.
@@ -540,8 +540,8 @@ namespace ElsaNix.Web.API.Platform
         {
             if (tenants.Find(shop) is not { } tenant || !await initializer.EnsureReadyAsync(tenant)) return null;
             using var scope = tenants.Use(tenant);
-            using var values = services.CreateScope();
-            return values.ServiceProvider.GetRequiredService<IPaymentFacade>().GetOverview();
+            using var serviceScope = services.CreateScope();
+            return serviceScope.ServiceProvider.GetRequiredService<IPaymentFacade>().GetOverview();
         }
 
         /// <summary>

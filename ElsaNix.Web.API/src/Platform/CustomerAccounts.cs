@@ -6,12 +6,12 @@ using System.Security.Cryptography;
 using System.Text;
 using ElsaNix.Web.Domain.Email;
 
-/// <summary>Customer accounts: a confirmed way in, many ways in (GDD 29.1).</summary>
+/// <summary>Customer accounts: a confirmed way in, many ways in.</summary>
 /// <remarks>
 /// A login is a code sent to an address or a mobile number. A code that opens an
 /// account that does not exist yet creates one. A login that adds an address to an
 /// account already open carries which account it is for, and neither the number nor
-/// the email alone is trusted until that code comes back (GDD 29.1.H).
+/// the email alone is trusted until that code comes back.
 /// The session token, like every other secret, is stored hashed.
 /// </remarks>
 public sealed class CustomerAccounts
@@ -22,7 +22,7 @@ public sealed class CustomerAccounts
     /// <summary>Another code to the same mobile number may not be asked for for this long.</summary>
     public static readonly TimeSpan SmsGap = TimeSpan.FromSeconds(60);
 
-    /// <summary>A session that nobody used in this time is closed (GDD 29.1.B).</summary>
+    /// <summary>A session that nobody used in this time is closed.</summary>
     public static readonly TimeSpan SessionIdle = TimeSpan.FromDays(30);
 
     /// <summary>And any session is closed this long after it was opened, used or not.</summary>
@@ -41,7 +41,7 @@ public sealed class CustomerAccounts
     public const int SmsPerHour = 3;
 
     /// <summary>
-    /// And one IP may not send codes to any number of mobiles (GDD 29.9.B).
+    /// And one IP may not send codes to any number of mobiles.
     /// Enough for a family behind one line.
     /// </summary>
     public const int SmsPerIpHour = 10;
@@ -51,7 +51,7 @@ public sealed class CustomerAccounts
     public CustomerAccounts(PlatformData data) => this.data = data;
 
     /// <summary>
-    /// Starts a login: makes a code for the address or number (GDD 29.1.H).
+    /// Starts a login: makes a code for the address or number.
     /// Null means the customer may not have a code now.
     /// </summary>
     public (string Id, string Code)? StartLogin(
@@ -75,12 +75,11 @@ public sealed class CustomerAccounts
             // refused.
             if (sms && list.Any(l => l.Email == target && l.CreatedUtc > nowUtc - SmsGap)) return false;
             // The cap on the address alone is passed by rotating the number.
-            // The cap on the line stops one IP from spending codes on many numbers
-            // (GDD 29.9.B).
+            // The cap on the line stops one IP from spending codes on many numbers.
             if (sms && ip != null && list.Count(l => l.Ip == ip && l.CreatedUtc > hourAgo
                     && AccountId.MobileOf(l.Email) != null) >= SmsPerIpHour) return false;
 
-            // Only the newest code is good for an address (GDD 29.1.B).
+            // Only the newest code is good for an address.
             foreach (var old in list.Where(l => l.Email == target)) old.CodeHash = null;
             list.Add(new AccountLogin
             {
@@ -112,7 +111,7 @@ public sealed class CustomerAccounts
 
     /// <summary>
     /// Checks a code and opens the customer's account, creating it the first time the
-    /// address is seen (GDD 29.1.B).
+    /// address is seen.
     /// </summary>
     public (LoginResult Result, string Token, string Email) Login(
         string id, string code, string ip, DateTime nowUtc)
@@ -122,7 +121,7 @@ public sealed class CustomerAccounts
 
         var mobile = AccountId.MobileOf(target);
 
-        // The address involved decides which account it is for (GDD 29.1.G):
+        // The address involved decides which account it is for:
         // an address another account added opens that one.
         var email = data.Accounts(list =>
         {
@@ -162,7 +161,7 @@ public sealed class CustomerAccounts
 
     /// <summary>
     /// Adds a new address or a second number to an account already open, and from now
-    /// on that address opens this account and no other (GDD 29.1.G).
+    /// on that address opens this account and no other.
     /// </summary>
     public LoginResult Link(string id, string code, string account, DateTime nowUtc)
     {
@@ -185,7 +184,7 @@ public sealed class CustomerAccounts
         });
     }
 
-    /// <summary>Checks a code against the one on file, used once (GDD 29.1.B).</summary>
+    /// <summary>Checks a code against the one on file, used once.</summary>
     private (LoginResult Result, string Target) Check(string id, string code, string linkTo, DateTime nowUtc)
     {
         // Codes are compared after trimming and converting digits to Latin ones. A null code is
@@ -225,7 +224,7 @@ public sealed class CustomerAccounts
         || a.LinkedEmail == target
         || (a.VerifiedMobile != null && AccountId.MobileOf(target) == a.VerifiedMobile);
 
-    /// <summary>Who the session is for, or null if there is none (GDD 29.1.B).</summary>
+    /// <summary>Who the session is for, or null if there is none.</summary>
     public string EmailOf(string token, DateTime nowUtc)
     {
         if (string.IsNullOrWhiteSpace(token) || token.Length > 128) return null;
@@ -247,7 +246,7 @@ public sealed class CustomerAccounts
         return s.Email;
     }
 
-    /// <summary>Ends one session (GDD 29.1.B).</summary>
+    /// <summary>Ends one session.</summary>
     public void Logout(string token)
     {
         if (string.IsNullOrWhiteSpace(token)) return;
@@ -260,8 +259,7 @@ public sealed class CustomerAccounts
     public CustomerAccount Find(string email) => data.Accounts().FirstOrDefault(a => a.Email == email);
 
     /// <summary>
-    /// The account whose login this is, given as an address or as a mobile number
-    /// (GDD 95.9.J, GDD 29.1.G).
+    /// The account whose login this is, given as an address or as a mobile number.
     /// </summary>
     public CustomerAccount FindByVerifiedLogin(string login)
     {
@@ -273,7 +271,7 @@ public sealed class CustomerAccounts
     }
 
     /// <summary>
-    /// Keeps the name and mobile a customer gave the shop, where given (GDD 29.1.C).
+    /// Keeps the name and mobile a customer gave the shop, where given.
     /// </summary>
     public void Remember(string email, string name, string mobile)
     {

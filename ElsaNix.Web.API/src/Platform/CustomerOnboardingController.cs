@@ -240,7 +240,7 @@ public sealed class CustomerOnboardingController(
         if (account == null) return SignedOut();
         OnboardingCase? item = onboarding.Find(account, shop);
         if (item == null) return Missing();
-        if (file.Length > 2_097_152) return Problem(400, "حجم فایل حداکثر ۲ مگابایت باشد");
+        if (file.Length > PlatformOnboarding.DocumentLimit) return Problem(400, "حجم فایل حداکثر ۲ مگابایت باشد");
         using MemoryStream buffer = new((int)file.Length);
         await file.CopyToAsync(buffer, ct);
         return Validate(() => onboarding.Upload(item.Id, service, buffer.ToArray(), DateTime.UtcNow) is { } saved

@@ -93,7 +93,7 @@ public sealed class KavenegarSmsSender : ISmsSender
     private static string Describe(int status) => status switch
     {
         401 or 403 => "کلید API پیامک درست نیست",
-        411 => "شماره‌ی گیرنده درست نیست",
+        InvalidReceptor => "شماره‌ی گیرنده درست نیست",
         418 => "اعتبار پنل پیامک کافی نیست",
         422 or 426 => "مقدار فرستاده‌شده برای قالب پیامک پذیرفته نشد",
         424 => "قالب پیامک در پنل پیدا نشد یا هنوز تأیید نشده است",

@@ -21,14 +21,14 @@ public sealed record LicenseBuyRequest(string ServerId, string Plan, int Months,
 [ApiExplorerSettings(IgnoreApi = true)]
 public sealed class PlatformController : ControllerBase
 {
-    private PlatformData bag;
-    private PlatformSales bah;
-    private PlatformWake bai;
-    private IOptionsMonitor<PlatformOptions> baj;
-    private IOptionsMonitor<TenancyOptions> bak;
-    private IOptionsMonitor<PaymentOptions> bal;
-    private IPaymentGateway bam;
-    private ILogger<PlatformController> ban;
+    private PlatformData _data;
+    private PlatformSales _sales;
+    private PlatformWake _wake;
+    private IOptionsMonitor<PlatformOptions> _platform;
+    private IOptionsMonitor<TenancyOptions> _tenancy;
+    private IOptionsMonitor<PaymentOptions> _payments;
+    private IPaymentGateway _gateway;
+    private ILogger<PlatformController> _log;
 
     private const int CodeTries = 5;
 
@@ -37,26 +37,26 @@ public sealed class PlatformController : ControllerBase
     public PlatformController(PlatformData data, PlatformSales sales, PlatformWake wake, IOptionsMonitor<PlatformOptions> platform,
         IOptionsMonitor<TenancyOptions> tenancy, IOptionsMonitor<PaymentOptions> payments, IPaymentGateway gateway, ILogger<PlatformController> log)
     {
-        bag = data;
-        bah = sales;
-        bai = wake;
-        baj = platform;
-        bak = tenancy;
-        bal = payments;
-        bam = gateway;
-        ban = log;
+        _data = data;
+        _sales = sales;
+        _wake = wake;
+        _platform = platform;
+        _tenancy = tenancy;
+        _payments = payments;
+        _gateway = gateway;
+        _log = log;
     }
 
     /// <summary>
     /// Read on every access, so option changes apply to the next request without a restart.
     /// </summary>
-    private PlatformOptions Options => baj.CurrentValue;
+    private PlatformOptions Options => _platform.CurrentValue;
 
     [HttpGet("info")]
     public IActionResult Info()
     {
         var platform = Options;
-        var payments = bal.CurrentValue;
+        var payments = _payments.CurrentValue;
         // Each price entry is a tuple of plan, months and amount in rial, flattened to named
         // fields for the site.
         var licensePrices = payments.LicensePrices().Select(x => new { plan = x.Item1.Code, title = x.Item1.Title, Months = x.Item2, AmountRial = x.Item3 });
@@ -69,7 +69,7 @@ public sealed class PlatformController : ControllerBase
         }
         // The account flag needs the platform ready and at least one login channel (e-mail or
         // SMS).
-        return Ok(new { signup = bah.SignupOpen, emailCode = platform.EmailReady, baseDomain = bak.CurrentValue.BaseDomain, trialDays = 7, licenseSales = bah.LicenseSalesOpen, account = platform.Ready && (platform.EmailReady || platform.SmsReady), emailLogin = platform.Ready && platform.EmailReady, smsLogin = platform.Ready && platform.SmsReady, onboarding = platform.OnboardingOpen, onlineSales = new { code = "OnlineSales", years = 1, sellerTerms = platform.SellerTermsApproved ? "2026-11-25" : null, eligiblePlans = PlanCatalog.All.Where(PlanCatalog.SupportsOnlineSales).Select(static plan => plan.Code) }, licensePrices, cloudPrices });
+        return Ok(new { signup = _sales.SignupOpen, emailCode = platform.EmailReady, baseDomain = _tenancy.CurrentValue.BaseDomain, trialDays = 7, licenseSales = _sales.LicenseSalesOpen, account = platform.Ready && (platform.EmailReady || platform.SmsReady), emailLogin = platform.Ready && platform.EmailReady, smsLogin = platform.Ready && platform.SmsReady, onboarding = platform.OnboardingOpen, onlineSales = new { code = "OnlineSales", years = 1, sellerTerms = platform.SellerTermsApproved ? "2026-11-25" : null, eligiblePlans = PlanCatalog.All.Where(PlanCatalog.SupportsOnlineSales).Select(static plan => plan.Code) }, licensePrices, cloudPrices });
     }
 
     [HttpGet("signup/check")]
@@ -77,7 +77,7 @@ public sealed class PlatformController : ControllerBase
     {
         // The shop name is trimmed and lower-cased before the check; a missing name reaches
         // ShopProblem as null.
-        var problem = bah.ShopProblem(shop?.Trim().ToLowerInvariant());
+        var problem = _sales.ShopProblem(shop?.Trim().ToLowerInvariant());
         return Ok(new { problem });
     }
 
@@ -92,7 +92,7 @@ public sealed class PlatformController : ControllerBase
         }
 
         var email = EmailPlan.NormalizeAddress(request.Email);
-        if (email is null && bah.SignupOpen)
+        if (email is null && _sales.SignupOpen)
         {
             return Problem(400, "ایمیل درست نیست");
         }
@@ -101,7 +101,7 @@ public sealed class PlatformController : ControllerBase
         SignupRecord record;
         try
         {
-            record = bah.AddSignup(request.Shop, request.ShopName, request.Mobile, email ?? "", "code", HttpContext.Connection.RemoteIpAddress?.ToString(), code, CodeLifetime, request.Ref);
+            record = _sales.AddSignup(request.Shop, request.ShopName, request.Mobile, email ?? "", "code", HttpContext.Connection.RemoteIpAddress?.ToString(), code, CodeLifetime, request.Ref);
         }
         catch (PlatformProblem problem)
         {
@@ -110,7 +110,7 @@ public sealed class PlatformController : ControllerBase
         }
 
         // The code goes out through the mail queue, so a slow mail relay can't hold the signup's request.
-        bag.Enqueue(record.Email, PlatformEmails.SignupCode(record.ShopName, code));
+        _data.Enqueue(record.Email, PlatformEmails.SignupCode(record.ShopName, code));
 
         return Ok(new { id = record.Id, status = record.Status });
     }
@@ -122,7 +122,7 @@ public sealed class PlatformController : ControllerBase
         var now = System.DateTime.UtcNow;
         var code = EmailPlan.ToLatinDigits(request.Code?.Trim() ?? "");   // Persian digits accepted in the form
 
-        var state = bag.Signups<string>(list =>
+        var state = _data.Signups<string>(list =>
         {
             var record = list.FirstOrDefault(x => x.Id == request.Id);
             if (record is null)
@@ -164,20 +164,20 @@ public sealed class PlatformController : ControllerBase
             case "wrong":
                 return Problem(400, "کد درست نیست");
         }
-        bai.Poke();
+        _wake.Poke();
         return Status(request.Id);
     }
 
     [HttpGet("signup/status")]
     public IActionResult Status([FromQuery] string id)
     {
-        var record = bag.Signups().FirstOrDefault(x => x.Id == id);
+        var record = _data.Signups().FirstOrDefault(x => x.Id == id);
         if (record is null)
         {
             return Problem(404, "این ثبت\u200Cنام پیدا نشد");
         }
 
-        return Ok(new { id = record.Id, status = record.Status, shop = record.Shop, address = "https://" + record.Shop + "." + bak.CurrentValue.BaseDomain, email = record.Email });
+        return Ok(new { id = record.Id, status = record.Status, shop = record.Shop, address = "https://" + record.Shop + "." + _tenancy.CurrentValue.BaseDomain, email = record.Email });
     }
     [HttpPost("license")]
     public IActionResult Buy([FromBody] LicenseBuyRequest request)
@@ -202,11 +202,11 @@ public sealed class PlatformController : ControllerBase
                 return Ok(new { license = body });
             case FetchResult.Pending:
                 // Pending answers 202 with a pending flag instead of a license.
-                bai.Poke();
+                _wake.Poke();
                 return StatusCode(StatusCodes.Status202Accepted, new { pending = true });
             case FetchResult.Stopped:
                 // Disabled, or the code has been assigned to another server: no license.
-                ban.LogInformation("[Platform] Activation refused to a server it moved from (or turned off)");
+                _log.LogInformation("[Platform] Activation refused to a server it moved from (or turned off)");
                 return Problem(409, body);
             default:
                 return Problem(400, body);
@@ -218,7 +218,7 @@ public sealed class PlatformController : ControllerBase
     {
         // A missing Authority goes straight to "unknown", so it can never match an order whose
         // Authority is null.
-        var order = string.IsNullOrWhiteSpace(authority) ? null : bag.Orders().FirstOrDefault(o => o.Authority == authority);
+        var order = string.IsNullOrWhiteSpace(authority) ? null : _data.Orders().FirstOrDefault(o => o.Authority == authority);
         if (order is null)
         {
             return Redirect(Options.Site + "/buy/?e=unknown");
@@ -236,7 +236,7 @@ public sealed class PlatformController : ControllerBase
             else
             {
                 // Verified with the gateway using the Authority the buyer came back with.
-                var verify = await bam.VerifyAsync(order.AmountRial, authority!, ct);
+                var verify = await _gateway.VerifyAsync(order.AmountRial, authority!, ct);
                 // The pending check above used a snapshot read before the gateway call, so the
                 // status is checked again inside the change.
                 Change(order.Id, o =>
@@ -261,8 +261,8 @@ public sealed class PlatformController : ControllerBase
                 // A failed verify is kept on the order's Problem and is not logged here.
                 if (verify.Ok)
                 {
-                    ban.LogInformation("[Platform] License order {OrderId} paid {Amount} Rial, ref {RefId}", order.Id, order.AmountRial, verify.RefId);
-                    bai.Poke();
+                    _log.LogInformation("[Platform] License order {OrderId} paid {Amount} Rial, ref {RefId}", order.Id, order.AmountRial, verify.RefId);
+                    _wake.Poke();
                 }
             }
         }
@@ -271,7 +271,7 @@ public sealed class PlatformController : ControllerBase
         {
             // Re-read because the earlier snapshot predates the change; the stored order is used
             // when the re-read finds nothing.
-            var fresh = bag.Orders().FirstOrDefault(o => o.Id == order.Id) ?? order;
+            var fresh = _data.Orders().FirstOrDefault(o => o.Id == order.Id) ?? order;
             var paid = fresh.Status is "paid" or "issued";
             // An order still pending at this point is shown to the site as cancelled, and "issued"
             // counts as paid.
@@ -288,7 +288,7 @@ public sealed class PlatformController : ControllerBase
     [HttpGet("license/order")]
     public IActionResult Order([FromQuery] string? o, [FromQuery] string? k)
     {
-        var order = bag.Orders().FirstOrDefault(x => x.Id == o);
+        var order = _data.Orders().FirstOrDefault(x => x.Id == o);
         // An unknown id and a wrong key give the same 404, so the answer does not tell which one
         // failed.
         if (order is null || !EmailPlan.SameTokens(order.Key, k))
@@ -305,7 +305,7 @@ public sealed class PlatformController : ControllerBase
     /// </summary>
     private void Change(string id, System.Action<LicenseOrder> change)
     {
-        bag.Orders<bool>(list =>
+        _data.Orders<bool>(list =>
         {
             var order = list.FirstOrDefault(x => x.Id == id);
             if (order is not null)

@@ -251,8 +251,8 @@ public sealed partial class PlatformMarketers
     {
         if (sale.Target is not null)
         {
-            var role = referrals.FirstOrDefault(r => r.Kind == sale.Kind && r.Target == sale.Target);
-            if (role is not null) return (marketers.GetValueOrDefault(role.MarketerId), role.AtUtc);
+            var referral = referrals.FirstOrDefault(r => r.Kind == sale.Kind && r.Target == sale.Target);
+            if (referral is not null) return (marketers.GetValueOrDefault(referral.MarketerId), referral.AtUtc);
         }
         if (NormalizeCode(sale.RefCode) is { } code && byCode.TryGetValue(code, out var by))
             return (by, sale.RefUtc ?? DateTime.MinValue);

@@ -177,7 +177,7 @@ public sealed partial class PlatformSales(PlatformData data, PlatformWake wake,
 
         // With a relay, the visitor goes to the relay carrying the escaped authority instead of
         // the gateway's own address.
-        return options.Relay is { } ret ? ret + "?a=" + Uri.EscapeDataString(started.Authority) : started.RedirectUrl;
+        return options.Relay is { } relayUrl ? relayUrl + "?a=" + Uri.EscapeDataString(started.Authority) : started.RedirectUrl;
     }
 
     /// <summary>
@@ -235,7 +235,7 @@ public sealed partial class PlatformSales(PlatformData data, PlatformWake wake,
             return true;
         });
 
-        return options.Relay is { } ret ? ret + "?a=" + Uri.EscapeDataString(started.Authority) : started.RedirectUrl;
+        return options.Relay is { } relayUrl ? relayUrl + "?a=" + Uri.EscapeDataString(started.Authority) : started.RedirectUrl;
     }
 
     /// <summary>

@@ -135,7 +135,7 @@ public sealed class PlatformSupport(PlatformData data, IOptionsMonitor<PlatformO
 
         // The limits are counted and the message added inside the same callback, against the same
         // list. On rejection nothing is added and the reason comes back instead of null.
-        var never = data.Support(list =>
+        var refusal = data.Support(list =>
         {
             // The account actually signed in, not anything the input named, is what the limits count.
             var day = nowUtc - TimeSpan.FromDays(1);
@@ -153,7 +153,7 @@ public sealed class PlatformSupport(PlatformData data, IOptionsMonitor<PlatformO
             list.Add(m);
             return null;
         });
-        if (never is not null) throw new DomainValidationException(never);
+        if (refusal is not null) throw new DomainValidationException(refusal);
 
         // Best effort - the admin opens the panel anyway; a failed mail must never lose the message itself.
         var inbox = options.CurrentValue.NotifyEmail;

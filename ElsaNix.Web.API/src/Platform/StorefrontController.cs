@@ -187,7 +187,7 @@ public sealed class StorefrontController(StorefrontSettings settings, ElsaNix.We
     async Task<IActionResult> ServeCatalogImage(CatalogImageOwner owner, int id, CancellationToken ct) {
         var data = await Db.CatalogImages.AsNoTracking()
             .Where(image => (int)image.OwnerType == (int)owner && image.OwnerId == id
-                && image.Data.Length <= 307200).Select(image => image.Data)
+                && image.Data.Length <= ImageRules.MaxBytes).Select(image => image.Data)
             .SingleOrDefaultAsync(ct);
         return data is not null && ImageRules.ContentType(data) is { } contentType
             ? File(data, contentType)
@@ -202,7 +202,7 @@ public sealed class StorefrontController(StorefrontSettings settings, ElsaNix.We
         if (path is null) return NotFound();
         try {
             await using var stream = System.IO.File.OpenRead(path);
-            if (stream.Length is <= 0 or > 307200) return NotFound();
+            if (stream.Length is <= 0 or > ImageRules.MaxBytes) return NotFound();
             var bytes = new byte[(int)stream.Length];
             await stream.ReadExactlyAsync(bytes, ct);
             return ImageRules.ContentType(bytes) is { } contentType ? File(bytes, contentType) : NotFound();
