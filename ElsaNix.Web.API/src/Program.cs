@@ -743,7 +743,7 @@ public class Program
 
             c.Timeout = TimeSpan.FromSeconds(20));
 
-        var jwtSection = builder.Configuration["JwtSettings:Key"];
+        var jwtKey = builder.Configuration["JwtSettings:Key"];
 
         builder.Services.AddAuthentication("Bearer")
 
@@ -769,7 +769,7 @@ public class Program
 
                     ValidAudience = builder.Configuration["JwtSettings:Audience"],
 
-                    IssuerSigningKey = new SymmetricSecurityKey(Encoding.UTF8.GetBytes(jwtSection)),
+                    IssuerSigningKey = new SymmetricSecurityKey(Encoding.UTF8.GetBytes(jwtKey)),
 
                     ClockSkew = TimeSpan.FromSeconds(30)
 

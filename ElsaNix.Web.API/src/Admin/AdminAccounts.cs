@@ -208,17 +208,17 @@ public sealed partial class AdminAccounts(IOptionsMonitor<PlatformAdminOptions> 
 
     private const string Plain = "plain:";
 
-    private const string AccountKeyed = "dpapi:";
+    private const string Dpapi = "dpapi:";
 
     public static string Protect(byte[] secret) =>
         OperatingSystem.IsWindows()
-            ? AccountKeyed + Convert.ToBase64String(ProtectedData.Protect(secret, Entropy, DataProtectionScope.LocalMachine))
+            ? Dpapi + Convert.ToBase64String(ProtectedData.Protect(secret, Entropy, DataProtectionScope.LocalMachine))
             : Plain + Convert.ToBase64String(secret);
 
     public static byte[] Unprotect(string stored)
     {
-        if (stored.StartsWith(AccountKeyed, StringComparison.Ordinal) && OperatingSystem.IsWindows())
-            return ProtectedData.Unprotect(Convert.FromBase64String(stored[AccountKeyed.Length..]), Entropy, DataProtectionScope.LocalMachine);
+        if (stored.StartsWith(Dpapi, StringComparison.Ordinal) && OperatingSystem.IsWindows())
+            return ProtectedData.Unprotect(Convert.FromBase64String(stored[Dpapi.Length..]), Entropy, DataProtectionScope.LocalMachine);
         if (stored.StartsWith(Plain, StringComparison.Ordinal) && !OperatingSystem.IsWindows())
             return Convert.FromBase64String(stored[Plain.Length..]);
         throw new InvalidOperationException("The authenticator key of this admin cannot be read on this computer; reset it with the admin command");
@@ -230,8 +230,7 @@ public sealed partial class AdminAccounts(IOptionsMonitor<PlatformAdminOptions> 
         if (!File.Exists(file)) return [];
         var text = File.ReadAllText(file);
         if (string.IsNullOrWhiteSpace(text)) return [];
-        var doc = JsonSerializer.Deserialize<AccountsDocument>(text, Json);
-        return doc?.Admins ?? [];
+        return JsonSerializer.Deserialize<AccountsDocument>(text, Json)?.Admins ?? [];
     }
 
     /// <summary>One lock from the read through the write.</summary>

@@ -5,7 +5,7 @@ using Serilog;
 namespace ElsaNix.Web.API.Admin;
 public sealed record AdminAuditEntry(DateTime AtUtc, string User, string Ip, string Action, string? Target, bool Ok, string? Detail);
 
-/// <summary>کارهای حساس مدیر چه زمانی، روی چی و کی انجام شدند (جدول ۱۹). ورود ناموفق هم اینجا می‌افتد؛ رمز و کد هیچ‌وقت نه.</summary>
+/// <summary>کارهای حساس مدیر چه زمانی، روی چی و کی انجام شدند. ورود ناموفق هم اینجا می‌افتد؛ رمز و کد هیچ‌وقت نه.</summary>
 public sealed class AdminAudit
 {
     private static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web);

@@ -5,7 +5,7 @@ using QRCoder;
 namespace ElsaNix.Web.API.Admin;
 
 /// <summary>
-/// مدیر سرور: admin create|list|reset|unlock|delete [نام] (ADMIN_DESIGN، بخش بعد از ساخت).
+/// مدیر سرور: admin create|list|reset|unlock|delete [نام].
 /// رمز/کلید/کد نمایش‌داده‌شده فقط همینجا و فقط یک بار ظاهر می‌شوند و هیچ جا ذخیره نمی‌شوند.
 /// Exit: 0 انجام شد • 1 خطای دامنه • 2 استفاده نادرست
 /// </summary>

@@ -50,16 +50,16 @@ public sealed class HealthEndpoint
     /// </summary>
     private async Task<object> BodyAsync(CancellationToken ct)
     {
-        if (_cached is var c && c.HasValue && DateTime.UtcNow - c.Value.AtUtc < CacheFor)
-            return c.Value.Body;
+        if (_cached is var cached && cached.HasValue && DateTime.UtcNow - cached.Value.AtUtc < CacheFor)
+            return cached.Value.Body;
 
         await _gate.WaitAsync(ct);
         try
         {
             // Rechecked under the gate: requests that waited share the
             // answer of the check that ran before them.
-            if (_cached is var c2 && c2.HasValue && DateTime.UtcNow - c2.Value.AtUtc < CacheFor)
-                return c2.Value.Body;
+            if (_cached is var rechecked && rechecked.HasValue && DateTime.UtcNow - rechecked.Value.AtUtc < CacheFor)
+                return rechecked.Value.Body;
 
             var body = Describe(await _maintenance.StatusAsync(false, CancellationToken.None));
             _cached = (DateTime.UtcNow, body);

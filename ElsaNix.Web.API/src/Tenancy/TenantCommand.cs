@@ -756,8 +756,8 @@ public static class TenantCommand
         // app folder.
         var path = Path.GetFullPath(parsed.Id!.Trim());
 
-        var loader = ActivatorUtilities.CreateInstance<DatabaseRestorer>(services);
-        await loader.RestoreAsync(serverCs, database, path, safetyPath);
+        var restorer = ActivatorUtilities.CreateInstance<DatabaseRestorer>(services);
+        await restorer.RestoreAsync(serverCs, database, path, safetyPath);
 
         output.WriteLine($"دیتابیس {database} از «{path}» بازیابی شد.");
         if (safetyPath is not null)

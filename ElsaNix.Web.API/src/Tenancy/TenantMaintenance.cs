@@ -134,8 +134,7 @@ public sealed class TenantMaintenance
         // A fresh scope gives a context created while the caller's tenant is current.
         using var scope = services.CreateScope();
         var db = scope.ServiceProvider.GetRequiredService<ApplicationDbContext>();
-        var pending = await db.Database.GetPendingMigrationsAsync(ct);
-        return pending.ToList();
+        return (await db.Database.GetPendingMigrationsAsync(ct)).ToList();
     }
 
     /// <summary>
@@ -192,8 +191,7 @@ public sealed class TenantMaintenance
         {
             try
             {
-                var list = await PendingAsync(ct);
-                pending = list.Count;
+                pending = (await PendingAsync(ct)).Count;
                 if (pending > 0)
                 {
                     problems.Add("PENDING_MIGRATIONS");

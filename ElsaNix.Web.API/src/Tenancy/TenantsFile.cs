@@ -57,17 +57,17 @@ public sealed class TenantsFile
         foreach (var (id, node) in tenants)
         {
             // Entries that are not objects are left out of the result.
-            if (node is not JsonObject obj)
+            if (node is not JsonObject shop)
             {
                 continue;
             }
 
             byId[id] = new TenantSettings
             {
-                ConnectionString = Value(obj, nameof(TenantSettings.ConnectionString))?.GetValue<string>(),
-                PlatformSignupId = Value(obj, nameof(TenantSettings.PlatformSignupId))?.GetValue<string>(),
-                ProvisioningId = Value(obj, nameof(TenantSettings.ProvisioningId))?.GetValue<string>(),
-                Disabled = Value(obj, nameof(TenantSettings.Disabled)) is { } disabled &&
+                ConnectionString = Value(shop, nameof(TenantSettings.ConnectionString))?.GetValue<string>(),
+                PlatformSignupId = Value(shop, nameof(TenantSettings.PlatformSignupId))?.GetValue<string>(),
+                ProvisioningId = Value(shop, nameof(TenantSettings.ProvisioningId))?.GetValue<string>(),
+                Disabled = Value(shop, nameof(TenantSettings.Disabled)) is { } disabled &&
                     (disabled.GetValueKind() == JsonValueKind.True ||
                      (disabled.GetValueKind() == JsonValueKind.String &&
                       bool.TryParse(disabled.GetValue<string>(), out var set) && set)),
@@ -100,13 +100,13 @@ public sealed class TenantsFile
 
     public void SetDisabled(string id, bool disabled)
     {
-        var obj = Shop(id);
+        var shop = Shop(id);
         // Every casing of Disabled is removed first so no duplicate keys remain. Re-enabling
         // leaves no Disabled key rather than writing false.
-        RemoveValue(obj, nameof(TenantSettings.Disabled));
+        RemoveValue(shop, nameof(TenantSettings.Disabled));
         if (disabled)
         {
-            obj[nameof(TenantSettings.Disabled)] = true;
+            shop[nameof(TenantSettings.Disabled)] = true;
         }
     }
 
@@ -167,8 +167,8 @@ public sealed class TenantsFile
         FindTenants()?.Select(p => p.Key).FirstOrDefault(k => string.Equals(k, id, StringComparison.OrdinalIgnoreCase));
 
     private JsonObject Shop(string id) =>
-        Key(id) is { } key && FindTenants()[key] is JsonObject obj
-            ? obj
+        Key(id) is { } key && FindTenants()[key] is JsonObject shop
+            ? shop
             : throw new InvalidOperationException($"Shop {id} is not in {Path}");
 
     /// <summary>

@@ -52,8 +52,8 @@ public sealed class AdminAuthController : AdminControllerBase
         }
 
         // Only BadCredentials and Locked return above, so every other status reaches here.
-        var start = sessions.Start(result.Account!.UserName);
-        Response.Cookies.Append("__Host-fa-admin", start.Token, sessions.CookieOptions());
+        var session = sessions.Start(result.Account!.UserName);
+        Response.Cookies.Append("__Host-fa-admin", session.Token, sessions.CookieOptions());
 
         // Detail stays null when neither a backup code nor clock skew applies.
         var details = string.Join(", ", new[]
@@ -61,7 +61,7 @@ public sealed class AdminAuthController : AdminControllerBase
             result.UsedBackupCode ? $"backup code, {result.BackupCodesLeft} left" : null,
             result.Account.ClockSkewSeconds != 0 ? $"server clock off by {result.Account.ClockSkewSeconds}s" : null,
         }.Where(d => d is not null));
-        Audit.Write(start.UserName, Ip, "login", null, true, details.Length > 0 ? details : null);
+        Audit.Write(session.UserName, Ip, "login", null, true, details.Length > 0 ? details : null);
 
         return Ok(Wrap(Me(result.Account)));
     }

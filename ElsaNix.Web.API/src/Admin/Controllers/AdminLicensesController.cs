@@ -68,8 +68,8 @@ public sealed class AdminLicensesController(LicenseDesk desk, AdminAudit audit) 
     public IActionResult Customer(string id) => this.Run(
         book =>
         {
-            var (c, lv) = book.Customer(id);
-            return new { customer = c, licenses = lv };
+            var (customer, licenses) = book.Customer(id);
+            return new { customer, licenses };
         });
 
     /// <summary>

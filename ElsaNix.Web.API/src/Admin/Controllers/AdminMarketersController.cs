@@ -25,9 +25,9 @@ public sealed class AdminMarketersController(PlatformMarketers marketers, Platfo
         var sold = marketers.Sync(Sales(), now);
         if (sold > 0) Record("marketers.sync", null, true, $"{sold} new commission(s)");
         // ToDictionary throws if two marketers share an Id, so marketer ids must be unique.
-        var list = marketers.List().ToDictionary(x => x.Id);
+        var byId = marketers.List().ToDictionary(x => x.Id);
         // Yields null for an id with no listed marketer, so referrals and entries still render.
-        string? Name(string id) => list.GetValueOrDefault(id)?.Name;
+        string? Name(string id) => byId.GetValueOrDefault(id)?.Name;
         // Only the newest 5000 ledger entries are returned; older ones stay stored but are not
         // sent.
         return Ok(Wrap(new
