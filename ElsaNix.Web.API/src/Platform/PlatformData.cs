@@ -1,4 +1,5 @@
 using ElsaNix.Web.Domain.Email;
+using Microsoft.AspNetCore.DataProtection;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
@@ -148,13 +149,13 @@ public sealed class PlatformData(Microsoft.Extensions.Options.IOptionsMonitor<Pl
         Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(id + ":" + code.Trim())));
 
     /// <summary>Shop login passwords must be recoverable, so they cannot be hashed — only sealed
-    /// (DPAPI on Windows, base64 elsewhere).</summary>
+    /// (DPAPI on Windows, ASP.NET Core data protection elsewhere).</summary>
     public static string Seal(string secret)
     {
         var bytes = Encoding.UTF8.GetBytes(secret);
         return OperatingSystem.IsWindows()
             ? "dpapi:" + Convert.ToBase64String(ProtectedData.Protect(bytes, SealEntropy, DataProtectionScope.LocalMachine))
-            : "plain:" + Convert.ToBase64String(bytes);
+            : "dp:" + SealProtector.Protect(secret);
     }
 
     public static string Unseal(string sealedText)
@@ -163,6 +164,8 @@ public sealed class PlatformData(Microsoft.Extensions.Options.IOptionsMonitor<Pl
         {
             if (sealedText.StartsWith("dpapi:", StringComparison.Ordinal) && OperatingSystem.IsWindows())
                 return Encoding.UTF8.GetString(ProtectedData.Unprotect(Convert.FromBase64String(sealedText[6..]), SealEntropy, DataProtectionScope.LocalMachine));
+            if (sealedText.StartsWith("dp:", StringComparison.Ordinal) && !OperatingSystem.IsWindows())
+                return SealProtector.Unprotect(sealedText[3..]);
             if (sealedText.StartsWith("plain:", StringComparison.Ordinal) && !OperatingSystem.IsWindows())
                 return Encoding.UTF8.GetString(Convert.FromBase64String(sealedText[6..]));
         }
@@ -170,6 +173,7 @@ public sealed class PlatformData(Microsoft.Extensions.Options.IOptionsMonitor<Pl
         return null; // written on another machine: cannot be opened
     }
     private static readonly byte[] SealEntropy = "ElsaNix.Platform.ShopLogin"u8.ToArray();
+    private static readonly IDataProtector SealProtector = DataProtectionProvider.Create("ElsaNix.Platform").CreateProtector("ShopLogin");
 
     private List<T> Read<T>(string name)
     {

@@ -299,7 +299,9 @@ public class AdminTests
 
         var signups = data.Signups().ToDictionary(s => s.Id);
         Assert.Equal(("created", "boss"), (signups["s1"].Status, signups["s1"].AdminUserName));
-        Assert.NotNull(signups["s1"].Login(DateTime.UtcNow));
+        // The shop's login password is sealed in the data folder, not only base64-encoded.
+        var password = (string)System.Text.Json.JsonSerializer.SerializeToNode(signups["s1"].Login(DateTime.UtcNow))!["password"]!;
+        Assert.DoesNotContain(Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(password)), File.ReadAllText(host.Platform("signups.json")));
         Assert.Equal("failed", signups["s2"].Status);
         Assert.NotNull(signups["s2"].Problem);
         Assert.Null(signups["s3"].SealedPassword);
