@@ -49,9 +49,9 @@ namespace ElsaNix.Web.Domain.Services
                 }
             }
 
-            // If no default customer exists yet, the customer being created becomes the default,
-            // whatever name it was given.
-            if (await _customerRepository.GetDefaultAsync(ct) == null && !customer.IsDefault)
+            // If no default customer exists yet, a customer with the cash customer's name becomes the
+            // default.
+            if (customer.FullName == "مشتری نقدی" && await _customerRepository.GetDefaultAsync(ct) == null && !customer.IsDefault)
             {
                 customer.IsDefault = true;
             }

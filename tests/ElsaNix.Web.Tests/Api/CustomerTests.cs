@@ -39,8 +39,9 @@ public class CustomerTests
     {
         await using var host = new ShopHost();
         var admin = await host.AdminAsync();
-        // The first customer of a shop becomes its default (cash) customer, whatever its name.
-        var first = (int)(await Ok(admin.PostAsJsonAsync("/api/Customer/add", new { fullName = "اولین" })))!;
+        // A named first customer stays an ordinary one; a blank name makes the shop's default (cash) customer.
+        var sara = (int)(await Ok(admin.PostAsJsonAsync("/api/Customer/add", new { fullName = "سارا" })))!;
+        var first = (int)(await Ok(admin.PostAsJsonAsync("/api/Customer/add", new { fullName = "" })))!;
         var ali = (int)(await Ok(admin.PostAsJsonAsync("/api/Customer/add", new { fullName = "علی", mobile = "09120000000" })))!;
 
         Assert.Equal("مشتری پیش‌فرض (نقدی) ویرایش نمی‌شود", await Refused(admin.PutAsJsonAsync($"/api/Customer/{first}", new { fullName = "x" })));
@@ -54,7 +55,8 @@ public class CustomerTests
         Assert.Equal("این موبایل قبلاً برای «علی» ثبت شده است",
             await Refused(admin.PutAsJsonAsync($"/api/Customer/{other}", new { fullName = "دیگری", mobile = "09120000000" })));
         await Ok(admin.PutAsJsonAsync($"/api/Customer/{ali}", new { fullName = "علی", mobile = "09120000000" }));
-        Assert.Equal([ali, other], (await Ok(admin.GetAsync("/api/Customer/balances")))!.AsArray().Select(b => (int)b!["customerId"]!).Order());
+        await Ok(admin.PutAsJsonAsync($"/api/Customer/{sara}", new { fullName = "سارا کریمی" }));
+        Assert.Equal([sara, ali, other], (await Ok(admin.GetAsync("/api/Customer/balances")))!.AsArray().Select(b => (int)b!["customerId"]!).Order());
     }
 
     [Fact]

@@ -56,8 +56,8 @@ public class SalesTests
         var milk = await ProductAsync(admin, "Milk", "6260000000012", 350000, 10);
         var bread = await ProductAsync(admin, "Bread", "6260000000029", 50000, 20, taxExempt: true);
         var cheese = await ProductAsync(admin, "Cheese", "6260000000036", 120000, 3);
-        // The first customer becomes the default (cash) customer, who can't buy on account.
-        var cash = (int)(await Ok(admin.PostAsJsonAsync("/api/Customer/add", new { fullName = "Walk-in" })))!;
+        // A blank name makes the default (cash) customer, who can't buy on account.
+        var cash = (int)(await Ok(admin.PostAsJsonAsync("/api/Customer/add", new { fullName = "" })))!;
         var sara = (int)(await Ok(admin.PostAsJsonAsync("/api/Customer/add", new { fullName = "Sara Karimi", mobile = "09120000001" })))!;
 
         object Invoice(int customer, decimal credit) => new
