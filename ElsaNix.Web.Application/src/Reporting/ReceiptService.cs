@@ -303,8 +303,8 @@ public class ReceiptService : IReceiptService
             if (File.Exists(path))
             {
                 using var stream = File.OpenRead(path);
-                var familyBase = Path.GetFileNameWithoutExtension(path); // may not be the true family name
-                QuestPDF.Drawing.FontManager.RegisterFont(stream);
+                var familyBase = Path.GetFileNameWithoutExtension(path);
+                QuestPDF.Drawing.FontManager.RegisterFontWithCustomName(familyBase, stream);
                 return familyBase;
             }
         }

@@ -6,12 +6,14 @@ using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
 using ElsaNix.Web.Application.Dtos.Sales;
 using ElsaNix.Web.Application.Facades.Interfaces;
+using ElsaNix.Web.Application.Storage;
 using ElsaNix.Web.Domain.Models.Common;
 using ElsaNix.Web.Domain.Repositories.Inventory;
 using ElsaNix.Web.Domain.Repositories.Sales;
 using ElsaNix.Web.Domain.Time;
 using ElsaNix.Web.Infrastructure.DbContexts;
 using ElsaNix.Web.Tests.Support;
+using Microsoft.AspNetCore.Hosting;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 
@@ -21,6 +23,19 @@ namespace ElsaNix.Web.Tests.Api;
 public class SalesTests
 {
     private static readonly int Year = BusinessClock.Today.Year;
+
+    /// <summary>The shop with a font file in its web root under the first name of ReceiptStorageOptions.PersianFontFiles.</summary>
+    private sealed class FontHost : ShopHost
+    {
+        protected override void ConfigureWebHost(IWebHostBuilder builder)
+        {
+            base.ConfigureWebHost(builder);
+            var root = Path.Combine(Path.GetTempPath(), "elsanix-tests-" + Environment.ProcessId, Database + "-wwwroot");
+            Directory.CreateDirectory(Path.Combine(root, "Fonts"));
+            File.Copy("/usr/share/fonts/truetype/dejavu/DejaVuSansMono.ttf", Path.Combine(root, "Fonts", "Vazirmatn-Regular.ttf"), true);
+            builder.ConfigureServices(services => services.PostConfigure<ReceiptStorageOptions>(o => o.WebRootPath = root));
+        }
+    }
 
     [Fact]
     public async Task A_barcode_sale_at_the_POS_is_priced_by_the_server_numbered_and_takes_the_stock()
@@ -82,7 +97,7 @@ public class SalesTests
     [Fact]
     public async Task An_invoice_is_found_by_id_number_and_day_and_prints_a_receipt_with_its_QR_code()
     {
-        await using var host = new ShopHost();
+        await using var host = new FontHost();
         var admin = await host.AdminAsync();
         await ProductAsync(admin, "Milk", "6260000000012", 350000, 10);
         var id = (int)(await Ok(admin.PostAsJsonAsync("/api/POS/sale", new { items = new[] { new { barcode = "6260000000012", qty = 1 } } })))!;
@@ -103,6 +118,7 @@ public class SalesTests
         var pdf = Encoding.Latin1.GetString(bytes);
         Assert.StartsWith("%PDF", pdf);
         Assert.Contains("/Subtype/Image", pdf); // the QR code
+        Assert.Contains("+DejaVu#20Sans#20Mono", pdf); // the web root's font file, not the machine's font
         // The page's words, shown one by one in its (deflated) content stream: the seeded seller's and branch's names head it.
         var content = Regex.Match(pdf, @"/Length (\d+)/Filter/FlateDecode>>\nstream\n");
         var text = new StreamReader(new ZLibStream(new MemoryStream(bytes, content.Index + content.Length, int.Parse(content.Groups[1].Value)), CompressionMode.Decompress), Encoding.Latin1).ReadToEnd();
